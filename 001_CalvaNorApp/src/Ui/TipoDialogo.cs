@@ -1,0 +1,9 @@
+namespace CalvaNor.App.Ui;
+
+public enum TipoDialogo
+{
+    Erro,
+    Aviso,
+    Sucesso,
+    Info
+}
