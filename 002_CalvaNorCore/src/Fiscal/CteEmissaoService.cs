@@ -75,7 +75,7 @@ public sealed class CteEmissaoService
             CUF = Uf(_emit.Uf), CFOP = e.Cfop, NatOp = Truncar(e.NaturezaOperacao, 60),
             Mod = ModeloDFe.CTe, Serie = e.Serie, NCT = e.Numero,
             DhEmi = new System.DateTimeOffset(e.DataEmissao),
-            TpImp = FormatoImpressaoDACTE.Retrato, TpEmis = _cfg.TipoEmissao,
+            TpImp = FormatoImpressaoDACTE.NormalRetrato, TpEmis = _cfg.TipoEmissao,
             TpAmb = _cfg.Ambiente, TpCTe = TipoCTe.Normal,
             ProcEmi = ProcessoEmissao.AplicativoContribuinte, VerProc = "CalvaNor 1.0",
             CMunEnv = Nz(e.CodMunEnv, e.CodMunIni), XMunEnv = Nz(e.MunEnv, e.MunIni), UFEnv = Uf(NzUf(e.UfEnv, e.UfIni)),
@@ -565,7 +565,7 @@ public sealed class CteEmissaoService
     private static CRT MapCrt(int regime) => regime switch
     {
         1 => CRT.SimplesNacional,
-        2 => CRT.SimplesNacionalExcessoReceita,
+        2 => CRT.SimplesNacionalExcessoSublimite,
         3 => CRT.RegimeNormal,
         4 => CRT.SimplesNacionalMEI,
         _ => CRT.SimplesNacional,
