@@ -2,6 +2,7 @@ using CalvaNor.App.Licenca;
 using CalvaNor.Core;
 using CalvaNor.Core.Data;
 using CalvaNor.Core.Auth;
+using CalvaNor.Core.Dominio;
 
 namespace CalvaNor.App;
 
@@ -242,7 +243,7 @@ static class Program
         try
         {
             var cfg = Db.Config;
-            if (cfg.Motor != MotorBanco.Postgresql) return;
+            if (cfg.Motor != MotorBanco.PostgreSql) return;
             var host = (cfg.Host ?? "").Trim().ToLowerInvariant();
             // Only an empty host or a loopback name counts as local; any other host is a remote
             // server that this machine must not start.
@@ -271,7 +272,7 @@ static class Program
                     string senha = args.Length > 3 ? args[3] : SenhaPostgresPadrao;
                     PostgresEmbutido.GarantirServidorLocal(porta, senha, verificarLan: true);
                     PostgresEmbutido.GarantirBanco("localhost", porta, "postgres", senha, "calvanor");
-                    new BancoConfig { Motor = MotorBanco.Postgresql, Host = "localhost",
+                    new BancoConfig { Motor = MotorBanco.PostgreSql, Host = "localhost",
                                       Porta = porta, Database = "calvanor", Usuario = "postgres",
                                       Senha = senha }.Salvar();
                     CalvaNor.Core.Data.Db.RecarregarConfig();
@@ -290,7 +291,7 @@ static class Program
                     string host = args.Length > 2 ? args[2] : "localhost";
                     int porta = args.Length > 3 && int.TryParse(args[3], out var p2) ? p2 : 5433;
                     string senha = args.Length > 4 ? args[4] : SenhaPostgresPadrao;
-                    new BancoConfig { Motor = MotorBanco.Postgresql, Host = host, Porta = porta,
+                    new BancoConfig { Motor = MotorBanco.PostgreSql, Host = host, Porta = porta,
                                       Database = "calvanor", Usuario = "postgres", Senha = senha }.Salvar();
                     CalvaNor.Core.Data.Db.RecarregarConfig();
                     EmpresaContexto.Inicializar();

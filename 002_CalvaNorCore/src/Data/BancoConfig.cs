@@ -1,4 +1,5 @@
 using System.Text.Json;
+using CalvaNor.Core.Dominio;
 
 namespace CalvaNor.Core.Data;
 
