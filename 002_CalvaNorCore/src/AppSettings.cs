@@ -89,8 +89,8 @@ public sealed class AppSettings
             CertificadoSenha = CertificadoSenha,
             CertificadoSerialOuThumbprint = CertificadoSerialOuThumbprint,
         };
-        // Só a sigla (ex.: "SP"); UF vazia ou inválida mantém o padrão de ConfiguracaoEmpresa.
-        if (Enum.TryParse((Empresa.Uf ?? "").Trim().ToUpperInvariant(), out UFBrasil uf) && !int.TryParse(Empresa.Uf, out _))
+        // UF vazia ou desconhecida mantém o padrão de ConfiguracaoEmpresa.
+        if (Enum.TryParse((Empresa.Uf ?? "").Trim().ToUpperInvariant(), out UFBrasil uf) && Enum.IsDefined(typeof(UFBrasil), uf))
             cfg.Uf = uf;
         return cfg;
     }
