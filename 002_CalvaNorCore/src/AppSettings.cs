@@ -44,6 +44,10 @@ public sealed class AppSettings
     public string BannerUrl { get; set; } = "";
     public string BannerFechadoId { get; set; } = "";
 
+    // --- Consultas públicas de CEP e CNPJ ({0} = o número consultado) ---
+    public string CepUrl { get; set; } = "https://viacep.com.br/ws/{0}/json/";
+    public string CnpjUrl { get; set; } = "https://brasilapi.com.br/api/cnpj/v1/{0}";
+
     public ConfiguracaoEmail Email { get; set; } = new();
     public IbsCbsOpcoes IbsCbs { get; set; } = new();
 

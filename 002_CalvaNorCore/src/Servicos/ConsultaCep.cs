@@ -31,7 +31,7 @@ public static class ConsultaCep
         if (limpo.Length != 8)
             throw new ArgumentException("O CEP deve ter 8 dígitos.");
 
-        using var resp = await _http.GetAsync($"https://viacep.com.br/ws/{limpo}/json/");
+        using var resp = await _http.GetAsync(string.Format(AppSettings.Carregar().CepUrl, limpo));
         if (!resp.IsSuccessStatusCode)
             throw new InvalidOperationException($"Falha na consulta do CEP (HTTP {(int)resp.StatusCode}).");
 
