@@ -9,12 +9,10 @@ namespace CalvaNor.Tests;
 /// <summary>Backup, restauração, backup diário e exportação para o Online, numa empresa em pasta temporária.</summary>
 public class BackupTests : IDisposable
 {
-    private readonly string _pasta = Path.Combine(Path.GetTempPath(), "calvanor-bkp-" + Guid.NewGuid().ToString("N"));
+    private readonly string _pasta = DadosIsolados.NovoBanco();
 
     public BackupTests()
     {
-        EmpresaContexto.Ativar(_pasta);
-        Db.Inicializar();
         new AppSettings { Empresa = new Empresa { RazaoSocial = "Transportes Backup Ltda" } }.Salvar();
     }
 

@@ -3,7 +3,6 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using CalvaNor.Core;
-using CalvaNor.Core.Data;
 using CalvaNor.Core.Servicos;
 
 namespace CalvaNor.Tests;
@@ -16,7 +15,7 @@ public class ConsultasWebTests : IClassFixture<ConsultasWebTests.Substituto>
     public ConsultasWebTests(Substituto sub)
     {
         _sub = sub;
-        EmpresaContexto.Ativar(Path.Combine(sub.Pasta, "empresa"));
+        DadosIsolados.NovaRaiz();
         new AppSettings { CepUrl = sub.Url + "ws/{0}/json/", CnpjUrl = sub.Url + "api/cnpj/v1/{0}" }.Salvar();
     }
 
