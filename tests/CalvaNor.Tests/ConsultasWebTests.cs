@@ -10,11 +10,8 @@ namespace CalvaNor.Tests;
 /// <summary>Serviços que buscam dados por HTTP, apontados (pelas configurações) para servidores em 127.0.0.1.</summary>
 public class ConsultasWebTests : IClassFixture<ConsultasWebTests.Substituto>
 {
-    private readonly Substituto _sub;
-
     public ConsultasWebTests(Substituto sub)
     {
-        _sub = sub;
         DadosIsolados.NovaRaiz();
         new AppSettings { CepUrl = sub.Url + "ws/{0}/json/", CnpjUrl = sub.Url + "api/cnpj/v1/{0}" }.Salvar();
     }
