@@ -17,10 +17,10 @@ namespace CalvaNor.App
         private static readonly (string Texto, TipoDocRef Tipo)[] Tipos =
         {
             ("Nota Fiscal Eletrônica", TipoDocRef.NFe),
-            ("Nota Fiscal", TipoDocRef.NotaFiscal),
-            ("Outros Tipos de Documentos", TipoDocRef.Outro),
-            ("Transporte Anterior/Papel", TipoDocRef.TranspAnteriorPapel),
-            ("Transporte Anterior/Eletrônico", TipoDocRef.TranspAnteriorEletronico),
+            ("Nota Fiscal", TipoDocRef.NF),
+            ("Outros Tipos de Documentos", TipoDocRef.Outros),
+            ("Transporte Anterior/Papel", TipoDocRef.TransportePapel),
+            ("Transporte Anterior/Eletrônico", TipoDocRef.TransporteEletronico),
             ("CT-e a ser complementado", TipoDocRef.CteComplementado),
             ("CT-e de substituição", TipoDocRef.CteSubstituicao),
         };
@@ -179,7 +179,7 @@ namespace CalvaNor.App
 
             if (temDocDetalhe)
             {
-                bool docFiscal = t == TipoDocRef.NFe || t == TipoDocRef.NotaFiscal || t == TipoDocRef.Outro;
+                bool docFiscal = t == TipoDocRef.NFe || t == TipoDocRef.NF || t == TipoDocRef.Outros;
                 // The tab is inserted at index 1 so that the order stays NF-e/CT-e,
                 // Avulsa/Produtor, Transporte Anterior. The Contains checks make repeated calls
                 // idempotent, which matters because this runs on every type change.
@@ -187,7 +187,7 @@ namespace CalvaNor.App
                 if (!docFiscal && _tabs.TabPages.Contains(_tabAvulsa)) _tabs.TabPages.Remove(_tabAvulsa);
                 // For transport-anterior types, the transport tab opens first because it holds the
                 // data that type requires. Every other detail type opens on the key tab.
-                _tabs.SelectedTab = (t == TipoDocRef.TranspAnteriorPapel || t == TipoDocRef.TranspAnteriorEletronico)
+                _tabs.SelectedTab = (t == TipoDocRef.TransportePapel || t == TipoDocRef.TransporteEletronico)
                     ? _tabTransp : _tabChave;
             }
         }
@@ -399,7 +399,7 @@ namespace CalvaNor.App
 
                 // The fields are copied into d before validation. A failed check returns early, so
                 // Resultado stays null and the dialog remains open.
-                if (tipo == TipoDocRef.NFe || tipo == TipoDocRef.TranspAnteriorEletronico)
+                if (tipo == TipoDocRef.NFe || tipo == TipoDocRef.TransporteEletronico)
                 {
                     // Only the NF-e and the electronic earlier transport require a 44-digit key.
                     // For the other types, the key is kept as typed, reduced to digits, and may be
@@ -408,9 +408,9 @@ namespace CalvaNor.App
                 }
                 // A paper invoice has no key, so its number is the only identifier that is
                 // required.
-                if (tipo == TipoDocRef.NotaFiscal && string.IsNullOrWhiteSpace(d.Numero))
+                if (tipo == TipoDocRef.NF && string.IsNullOrWhiteSpace(d.Numero))
                 { Aviso("Informe o número da nota fiscal."); return; }
-                if (tipo == TipoDocRef.TranspAnteriorPapel && string.IsNullOrWhiteSpace(d.EmiNome))
+                if (tipo == TipoDocRef.TransportePapel && string.IsNullOrWhiteSpace(d.EmiNome))
                 { Aviso("Informe o nome do expedidor do documento anterior."); return; }
             }
 

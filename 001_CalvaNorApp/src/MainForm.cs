@@ -671,7 +671,7 @@ public sealed class MainForm : JanelaBase
             AllowUserToDeleteRows = false,
             ReadOnly = true
         };
-        Ui.GridStyler.Moderno(g, colunaChave: "Situacao");   // realce da linha inteira conforme a situação do CT-e
+        Ui.GridStyler.Moderno(g, colunaSituacao: "Situacao");   // realce da linha inteira conforme a situação do CT-e
         // Número/Série/Valores alinhados à direita
         Coluna(g, "Numero", "Número", 70, direita: true);
         Coluna(g, "Serie", "Série", 50, direita: true);

@@ -466,7 +466,7 @@ public sealed class NovoConhecimentoForm : JanelaBase
         using var f = new DocumentoReferenciadoForm(existente);
         if (f.ShowDialog(this) != DialogResult.OK || f.Resultado is not { } novo) return;
 
-        bool spd(TipoDocRef t) => t is TipoDocRef.Complementar or TipoDocRef.Substituicao;
+        bool spd(TipoDocRef t) => t is TipoDocRef.CteComplementado or TipoDocRef.CteSubstituicao;
         if (spd(novo.Tipo) && _docs.Any(d => !ReferenceEquals(d, existente) && spd(d.Tipo)))
         {
             Aviso("Um CT-e só pode referenciar UM documento de complementação ou substituição.");
@@ -518,7 +518,7 @@ public sealed class NovoConhecimentoForm : JanelaBase
                         foreach (var ch in chavesPdf)
                         {
                             if (_docs.Any(x => SoDig(x.Chave) == ch)) continue;  // já existe
-                            var novo = new DocRef { Tipo = TipoDocRef.Nota, Chave = ch };
+                            var novo = new DocRef { Tipo = TipoDocRef.NFe, Chave = ch };
                             if (ch == dPdf.Chave) { novo.Valor = dPdf.Valor; novo.ProdutoDescricao = dPdf.Produto; novo.Ncm = dPdf.Ncm; }
                             _docs.Add(novo);
                             add++;
@@ -532,7 +532,7 @@ public sealed class NovoConhecimentoForm : JanelaBase
                         {
                             _docs.Add(new DocRef
                             {
-                                Tipo = TipoDocRef.Nota, Chave = d.Chave,
+                                Tipo = TipoDocRef.NFe, Chave = d.Chave,
                                 Valor = d.Valor, PesoKg = d.Peso, Ncm = d.Ncm, ProdutoDescricao = d.Produto,
                             });
                             totalPeso += d.Peso;
@@ -561,7 +561,7 @@ public sealed class NovoConhecimentoForm : JanelaBase
     /// Só mexe em campos "automáticos" — não sobrescreve algo que o usuário editou à mão.</summary>
     private void RecalcularCargaDosDocs()
     {
-        var notas = _docs.Where(d => d.Tipo == TipoDocRef.Nota).ToList();
+        var notas = _docs.Where(d => d.Tipo == TipoDocRef.NFe).ToList();
         if (notas.Count == 0) return;
 
         decimal valorTotal = notas.Sum(d => d.Valor);
@@ -1142,7 +1142,7 @@ public sealed class NovoConhecimentoForm : JanelaBase
             FaturaLiquido = ParseMoeda(_faturaVLiq.Text),
             Duplicatas = _duplicatas.ToList(),
             Documentos = _docs.ToList(),
-            ChavesNFe = _docs.Where(d => d.Tipo == TipoDocRef.Nota).Select(d => d.Chave).ToList(),
+            ChavesNFe = _docs.Where(d => d.Tipo == TipoDocRef.NFe).Select(d => d.Chave).ToList(),
             Rntrc = _rntrc.Text.Trim(),
             SimplesNacional = _settings.Empresa.RegimeTributario != 3,
             IcmsCst = IcmsCstSelecionado(),

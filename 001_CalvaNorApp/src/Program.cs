@@ -91,7 +91,7 @@ static class Program
                 "novo" => new NovoConhecimentoForm(AppSettings.Carregar()),
                 "cteos" => new NovoCteOsForm(AppSettings.Carregar()),
                 "listacteos" => new CteOsForm(AppSettings.Carregar()),
-                "cce" => new NovaCorrecaoForm(tipoEvento: 1),
+                "cce" => new NovaCorrecaoForm(nSequencia: 1),
                 "mdfe" => new MdfesForm(AppSettings.Carregar()),
                 "novomdfe" => new NovoMdfeForm(AppSettings.Carregar()),
                 "gnre" => new GnresForm(AppSettings.Carregar()),
