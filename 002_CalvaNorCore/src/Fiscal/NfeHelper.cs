@@ -5,9 +5,7 @@ using UglyToad.PdfPig.Content;
 using CalvaNor.Core.Models;
 using CalvaNor.Core.Utils;
 using Unimake.Business.DFe.Servicos;
-using Unimake.Business.DFe.Servicos.NFe;
 using Unimake.Business.DFe.Utility;
-using Unimake.Business.DFe.Xml.NFe;
 
 namespace CalvaNor.Core.Fiscal;
 
