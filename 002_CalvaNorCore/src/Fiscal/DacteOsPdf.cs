@@ -259,6 +259,7 @@ public static class DacteOsPdf
         // The QuestPDF license is set once per process on the first build; the flag is not
         // synchronised, so two first calls at once may both set it, which has the same effect.
         if (!_licenca) { QuestPDF.Settings.License = LicenseType.Community; _licenca = true; }
+        QuestPDF.Settings.ThrowOnMissingFontFamilies = false;   // sem Segoe UI/Arial (fora do Windows) o texto sai na fonte padrão
 
         return Document.Create(container =>
         {

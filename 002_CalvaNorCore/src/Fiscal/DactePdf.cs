@@ -36,6 +36,7 @@ public static class DactePdf
         if (!_licenca)
         {
             QuestPDF.Settings.License = LicenseType.Professional;
+            QuestPDF.Settings.ThrowOnMissingFontFamilies = false;   // sem Segoe UI/Arial (fora do Windows) o texto sai na fonte padrão
             _licenca = true;
         }
 

@@ -15,6 +15,7 @@ public static class EventoComprovantePdf
         if (!_licenca)
         {
             QuestPDF.Settings.License = LicenseType.Community;
+            QuestPDF.Settings.ThrowOnMissingFontFamilies = false;   // sem Segoe UI/Arial (fora do Windows) o texto sai na fonte padrão
             _licenca = true;
         }
 

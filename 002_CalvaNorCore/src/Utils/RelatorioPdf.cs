@@ -14,6 +14,7 @@ public static class RelatorioPdf
         // Sets the QuestPDF license once per process before any document is generated; the flag is
         // not synchronized, so concurrent first calls may both assign it.
         if (!_licenca) { QuestPDF.Settings.License = LicenseType.Professional; _licenca = true; }
+        QuestPDF.Settings.ThrowOnMissingFontFamilies = false;   // sem Segoe UI/Arial (fora do Windows) o texto sai na fonte padrão
     }
 
     /// <summary>
