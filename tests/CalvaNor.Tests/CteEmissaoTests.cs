@@ -23,6 +23,7 @@ public class CteEmissaoTests
         Assert.Equal("100 - Autorizado o uso do CT-e", resumo.StatusProtocolo);
         Assert.Equal(1500m, resumo.ValorPrestacao);
         Assert.Equal("Industria Alfa SA", resumo.RemNome);
+        Assert.Equal(("SP", "MG"), (resumo.EmitUf, resumo.UfFim));
 
         var d = DacteExtractor.DeConteudo(res.XmlAutorizado);
         Assert.Equal(2, d.DocumentosNFe.Count);
@@ -31,6 +32,7 @@ public class CteEmissaoTests
         Assert.Equal(180m, d.IcmsValor);
         Assert.Equal("Destinatário", d.TomadorPapel);
         Assert.Contains(res.Chave, d.QrCode);
+        Assert.Equal("1133334444", d.Emitente.Fone);
 
         System.Threading.Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("pt-BR");
         using var pdf = PdfDocument.Open(DactePdf.Gerar(d));

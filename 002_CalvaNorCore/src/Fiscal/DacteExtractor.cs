@@ -255,7 +255,7 @@ public static class DacteExtractor
         // CNPJ wins over CPF when both are present.
         p.Documento = Formatadores.CpfCnpj(string.IsNullOrWhiteSpace(cnpj) ? cpf : cnpj);
         p.Ie = T(node, "c:IE", nsm);
-        p.Fone = T(node, "c:fone", nsm);
+        p.Fone = T(node, "c:fone", nsm) is { Length: > 0 } fone ? fone : T(node, $"c:{tagEndereco}/c:fone", nsm);   // o emitente tem o fone no enderEmit
         p.Email = T(node, "c:email", nsm);
         var e = node.SelectSingleNode($"c:{tagEndereco}", nsm);
         if (e != null)

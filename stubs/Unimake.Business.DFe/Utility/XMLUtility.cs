@@ -1,7 +1,8 @@
 // Substituto de Unimake.Business.DFe (stubs/): serialização dos objetos dos leiautes em XML (e de volta),
 // a chave de acesso de 44 dígitos e o documento "proc" (documento assinado + protocolo).
 // Os objetos usam os atributos de System.Xml.Serialization ([XmlRoot], [XmlElement], [XmlAttribute],
-// [XmlEnum], [XmlText], [XmlIgnore]); nulo não sai no XML; double sai com duas casas (ou [Formato]),
+// [XmlEnum], [XmlText], [XmlIgnore]); nulo e "" não saem no XML; double sai com duas casas (ou [Formato]),
+// enum com o texto do [XmlEnum] (ou, com [Formato("G")], o nome: a sigla da UF),
 // DateTime como data (yyyy-MM-dd) e DateTimeOffset como data e hora com fuso.
 using System.Collections;
 using System.Globalization;
@@ -85,6 +86,7 @@ public static class XMLUtility
         return v switch
         {
             string s => s,
+            Enum e when f != null => e.ToString(f),   // [Formato("G")]: o nome (a sigla da UF)
             Enum e => e.GetType().GetField(e.ToString())?.GetCustomAttribute<XmlEnumAttribute>()?.Name ?? Convert.ToInt32(e).ToString(Inv),
             double d => d.ToString(f ?? "0.00", Inv),
             decimal m => m.ToString(f ?? "0.00", Inv),
@@ -135,7 +137,7 @@ public static class XMLUtility
         {
             var campo = t.GetFields(BindingFlags.Public | BindingFlags.Static)
                          .FirstOrDefault(f => f.GetCustomAttribute<XmlEnumAttribute>()?.Name == s);
-            return campo != null ? campo.GetValue(null) : Enum.ToObject(t, int.Parse(s, Inv));
+            return campo != null ? campo.GetValue(null) : char.IsDigit(s[0]) ? Enum.ToObject(t, int.Parse(s, Inv)) : Enum.Parse(t, s);
         }
         if (t == typeof(DateTimeOffset)) return DateTimeOffset.Parse(s, Inv);
         if (t == typeof(DateTime)) return DateTime.Parse(s, Inv);

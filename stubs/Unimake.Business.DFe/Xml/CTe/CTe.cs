@@ -65,15 +65,15 @@ public class Ide
     public SimNao? IndGlobalizado { get; set; }
     public string CMunEnv { get; init; }
     public string XMunEnv { get; init; }
-    [XmlElement("UFEnv")] public UFBrasil UFEnv { get; init; }
+    [XmlElement("UFEnv"), Formato("G")] public UFBrasil UFEnv { get; init; }
     public ModalidadeTransporteCTe Modal { get; init; }
     public TipoServicoCTe TpServ { get; init; }
     public string CMunIni { get; init; }
     public string XMunIni { get; init; }
-    [XmlElement("UFIni")] public UFBrasil UFIni { get; init; }
+    [XmlElement("UFIni"), Formato("G")] public UFBrasil UFIni { get; init; }
     public string CMunFim { get; init; }
     public string XMunFim { get; init; }
-    [XmlElement("UFFim")] public UFBrasil UFFim { get; init; }
+    [XmlElement("UFFim"), Formato("G")] public UFBrasil UFFim { get; init; }
     public SimNao Retira { get; init; }
     public IndicadorIEDestinatario IndIEToma { get; init; }
     public Toma3 Toma3 { get; set; }
@@ -108,7 +108,7 @@ public class Endereco
     public int CMun { get; init; }
     public string XMun { get; init; }
     [XmlElement("CEP")] public string CEP { get; init; }
-    [XmlElement("UF")] public UFBrasil UF { get; init; }
+    [XmlElement("UF"), Formato("G")] public UFBrasil UF { get; init; }
     public int CPais { get; init; }
     public string XPais { get; init; }
 }
@@ -160,7 +160,7 @@ public class EnderEmit
     public int CMun { get; init; }
     public string XMun { get; init; }
     [XmlElement("CEP")] public string CEP { get; init; }
-    [XmlElement("UF")] public UFBrasil UF { get; init; }
+    [XmlElement("UF"), Formato("G")] public UFBrasil UF { get; init; }
     public string Fone { get; init; }
 }
 
@@ -394,7 +394,7 @@ public class EmiDocAnt
     [XmlElement("CNPJ")] public string CNPJ { get; set; }
     [XmlElement("CPF")] public string CPF { get; set; }
     [XmlElement("IE")] public string IE { get; init; }
-    [XmlElement("UF")] public UFBrasil UF { get; init; }
+    [XmlElement("UF"), Formato("G")] public UFBrasil UF { get; init; }
     public string XNome { get; init; }
     [XmlElement("idDocAnt")] public List<IdDocAnt> IdDocAnt { get; init; }
 }

@@ -61,16 +61,16 @@ public class Ide
     public string VerProc { get; init; }
     public string CMunEnv { get; init; }
     public string XMunEnv { get; init; }
-    [XmlElement("UFEnv")] public UFBrasil UFEnv { get; init; }
+    [XmlElement("UFEnv"), Formato("G")] public UFBrasil UFEnv { get; init; }
     public ModalidadeTransporteCTe Modal { get; init; }
     public TipoServicoCTeOS TpServ { get; init; }
     public IndicadorIEDestinatario IndIEToma { get; init; }
     public string CMunIni { get; init; }
     public string XMunIni { get; init; }
-    [XmlElement("UFIni")] public UFBrasil UFIni { get; init; }
+    [XmlElement("UFIni"), Formato("G")] public UFBrasil UFIni { get; init; }
     public string CMunFim { get; init; }
     public string XMunFim { get; init; }
-    [XmlElement("UFFim")] public UFBrasil UFFim { get; init; }
+    [XmlElement("UFFim"), Formato("G")] public UFBrasil UFFim { get; init; }
 }
 
 public class Compl
@@ -96,7 +96,7 @@ public class EnderEmit
     public int CMun { get; init; }
     public string XMun { get; init; }
     [XmlElement("CEP")] public string CEP { get; init; }
-    [XmlElement("UF")] public UFBrasil UF { get; init; }
+    [XmlElement("UF"), Formato("G")] public UFBrasil UF { get; init; }
     public string Fone { get; init; }
 }
 
@@ -119,7 +119,7 @@ public class EnderToma
     public int CMun { get; init; }
     public string XMun { get; init; }
     [XmlElement("CEP")] public string CEP { get; init; }
-    [XmlElement("UF")] public UFBrasil UF { get; init; }
+    [XmlElement("UF"), Formato("G")] public UFBrasil UF { get; init; }
     public int CPais { get; init; }
     public string XPais { get; init; }
 }
@@ -207,7 +207,7 @@ public class RodoOS
 public class Veic
 {
     public string Placa { get; init; }
-    [XmlElement("UF")] public UFBrasil UF { get; init; }
+    [XmlElement("UF"), Formato("G")] public UFBrasil UF { get; init; }
 }
 
 public class InfFretamento
