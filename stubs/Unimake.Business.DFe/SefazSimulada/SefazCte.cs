@@ -51,6 +51,9 @@ public static partial class Sefaz
         var outro = Registros("documentos").FirstOrDefault(r => r.Nome.Length == 44 && r.Nome[6..34] == chave[6..34]);
         if (outro != null)
             return Ret(539, $"Rejeição: Duplicidade de CT-e, com diferença na Chave de Acesso [chCTe:{outro.Nome}][nProt:{V(outro.Xml, "nProt")}][dhAut:{V(outro.Xml, "dhRecbto")}]");
+        // substituto: o original precisa do evento Prestação de Serviço em Desacordo (610110) do tomador
+        if (V(ide, "tpCTe") == "3" && !EventosCte(V(inf.Element(Cte + "infCTeNorm"), "chCte")).Any(e => V(e.Xml, "tpEvento") == "610110"))
+            return Ret(739, "Rejeição: CT-e de substituição sem o evento Prestação de Serviço em Desacordo do tomador no CT-e original");
 
         var nsu = ProximoNsu();
         var digVal = requisicao.GetElementsByTagName("DigestValue", "http://www.w3.org/2000/09/xmldsig#").Item(0)?.InnerText ?? "";
