@@ -43,4 +43,66 @@ public class CteEmissaoTests
         Assert.Contains("Comercio Beta Ltda", texto);
         Assert.Contains("1.500,00", texto);
     }
+
+    [Fact]
+    public void NumeroJaAutorizadoNaSerie_539_EAMesmaChaveDeNovo_204()
+    {
+        var svc = new CteEmissaoService(FiscalTeste.Emitente(), FiscalTeste.Configurar());
+        var primeiro = svc.Emitir(FiscalTeste.Cte(7));
+        Assert.True(primeiro.Autorizado);
+
+        var outro = svc.Emitir(FiscalTeste.Cte(7));
+        Assert.Equal(539, outro.CStat);
+        Assert.Contains(primeiro.Chave, outro.Motivo);
+        Assert.Equal("", outro.XmlAutorizado);
+
+        var reenvio = svc.EmitirDeXml(primeiro.XmlAssinado);
+        Assert.Equal(204, reenvio.CStat);
+        Assert.True(svc.Emitir(FiscalTeste.Cte(8)).Autorizado);
+    }
+
+    [Fact]
+    public void SimplesNacional_IcmsSnCst90ComAvisoNoFisco()
+    {
+        var xml = new CteEmissaoService(FiscalTeste.Emitente(), FiscalTeste.Configurar()).MontarXml(FiscalTeste.Cte(9, simples: true));
+        var d = DacteExtractor.De(xml);
+        Assert.True(d.SimplesNacional);
+        Assert.Equal("90", d.IcmsSituacao);
+        Assert.Equal(0m, d.IcmsValor);
+        Assert.Contains("optante pelo Simples Nacional", d.Observacoes);
+    }
+
+    [Fact]
+    public void EmiteCteOs_TransporteDePessoas_AutorizadoComDacteOsEReleitura()
+    {
+        var cfg = FiscalTeste.Configurar();
+        var os = new CteOsEmissao
+        {
+            Numero = 55, TipoServico = 6, Cfop = "6357", DescricaoServico = "Fretamento de onibus", Quantidade = 42,
+            CodMunIni = "3550308", MunIni = "São Paulo", UfIni = "SP", CodMunFim = "3304557", MunFim = "Rio de Janeiro", UfFim = "RJ",
+            TomadorDoc = "22333444000172", TomadorIe = "222333444555", TomadorNome = "Industria Alfa SA", TomLogradouro = "Avenida Brasil",
+            TomNumero = "500", TomBairro = "Industrial", TomCodMun = "3509502", TomMun = "Campinas", TomCep = "13010000", TomUf = "SP",
+            ValorTotal = 3200m, ValorReceber = 3200m, NroRegEstadual = "123456", Placa = "ABC-1D23", PlacaUf = "SP",
+            TipoFretamento = 1, DhViagem = new DateTime(2026, 3, 10, 14, 30, 0), DocNumero = "881", DocSerie = "1", DocValor = 3200m,
+        };
+
+        var res = new CteOsEmissaoService(FiscalTeste.Emitente(), cfg).Emitir(os);
+
+        Assert.True(res.Autorizado, res.CStat + " " + res.Motivo);
+        Assert.Equal("67", res.Chave.Substring(20, 2));
+        Assert.True(DacteOsPdf.EhCteOs(res.XmlAutorizado));
+        var lido = CteOsXmlLeitor.Ler(res.XmlAutorizado)!;
+        Assert.Equal((55, 6, "Fretamento de onibus", 42m), (lido.Numero, lido.TipoServico, lido.DescricaoServico, lido.Quantidade));
+        Assert.Equal(("22333444000172", "Industria Alfa SA", "Campinas"), (lido.TomadorDoc, lido.TomadorNome, lido.TomMun));
+        Assert.Equal(("ABC1D23", "SP", 1), (lido.Placa, lido.PlacaUf, lido.TipoFretamento));
+        Assert.Equal(new DateTime(2026, 3, 10, 14, 30, 0), lido.DhViagem);
+        Assert.Equal((3200m, "881", "Rio de Janeiro"), (lido.ValorTotal, lido.DocNumero, lido.MunFim));
+
+        using var pdf = PdfDocument.Open(DacteOsPdf.Gerar(res.XmlAutorizado));
+        var texto = string.Concat(pdf.GetPages().Select(p => p.Text));
+        Assert.Contains(res.Protocolo, texto);
+        Assert.Contains("Industria Alfa SA", texto);
+        Assert.Contains("EVENTUAL", texto);
+        Assert.Contains("ABC1D23", texto.Replace("-", ""));
+    }
 }
