@@ -85,7 +85,7 @@ static class Program
             // An unknown first argument falls through to the main window instead of failing.
             Form? form = args[0].ToLowerInvariant() switch
             {
-                "clientes" => new ClientesForm(selecionando: false),
+                "clientes" => new ClientesForm(selecionarParaLancamento: false),
                 "veiculos" => new VeiculosForm(selecionando: false),
                 "motoristas" => new MotoristasForm(selecionando: false),
                 "novo" => new NovoConhecimentoForm(AppSettings.Carregar()),
