@@ -11,7 +11,8 @@ public sealed class ClientesForm : JanelaBase
 {
     private readonly ClienteRepositorio _repo = new();
     private readonly bool _modoSeletor;
-    private readonly BindingSource _fonte = new();
+    // Tipada desde o início: sob o Mono, uma fonte ligada vazia e preenchida depois mostra as linhas sem os valores.
+    private readonly BindingSource _fonte = new() { DataSource = typeof(Cliente) };
     private TextBox _busca = null!;
     private DataGridView _grid = null!;
 
