@@ -90,6 +90,97 @@ public class CadastrosTelasTests
                 (f.ClienteSelecionado!.RazaoSocial, f.ClienteSelecionado.CpfCnpj, f.ClienteSelecionado.Municipio));
         });
     }
+
+    [Fact]
+    public void Seguradoras_NovaAlteraBuscaExcluiESelecionaParaOMdfe()
+    {
+        DadosIsolados.NovoBanco();
+        var repo = new SeguradoraRepositorio();
+        repo.Inserir(new Seguradora { Nome = "Seguros Rota Norte", Cnpj = "55666777000145", Apolice = "RCTRC-2024-1" });
+        Tela.Rodar(() =>
+        {
+            using (var f = new SeguradorasForm(false))
+            {
+                Tela.Abrir(f);
+                var grid = Tela.Todos(f).OfType<DataGridView>().Single();
+                var janelas = Tela.Respondendo(() => Tela.Botao(f, "Novo").PerformClick(), j =>
+                {
+                    if (j is not SeguradoraEditForm e) return;
+                    Tela.Botao(e, "Gravar").PerformClick();
+                    Tela.Campo<TextBox>(e, "_nome").Text = "Carga Segura SA";
+                    Tela.Campo<TextBox>(e, "_cnpj").Text = "66.777.888/0001-36";
+                    Tela.Campo<TextBox>(e, "_apolice").Text = "APL-777";
+                    Tela.Botao(e, "Gravar").PerformClick();
+                });
+                Assert.Contains(janelas, j => j.Contains("Informe o nome da seguradora."));
+                Assert.Equal(("66777888000136", "APL-777"), (repo.Listar("Carga").Single().Cnpj, repo.Listar("Carga").Single().Apolice));
+
+                Tela.Campo<TextBox>(f, "_busca").Text = "apl-7";
+                Assert.Equal("Carga Segura SA", Assert.Single(Tela.Linhas<Seguradora>(grid)).Nome);
+                grid.CurrentCell = grid.Rows[0].Cells[0];
+                Tela.Respondendo(() => Tela.Botao(f, "Alterar").PerformClick(), j =>
+                {
+                    if (j is not SeguradoraEditForm e) return;
+                    Tela.Campo<TextBox>(e, "_descricao").Text = "Apólice anual da frota";
+                    Tela.Botao(e, "Gravar").PerformClick();
+                });
+                Assert.Equal("Apólice anual da frota", repo.Listar("Carga").Single().Descricao);
+
+                Tela.Campo<TextBox>(f, "_busca").Text = "norte";
+                grid.CurrentCell = grid.Rows[0].Cells[0];
+                Tela.Respondendo(() => Tela.Botao(f, "Excluir").PerformClick(), j => j.DialogResult = DialogResult.Yes);
+                Assert.Equal("Carga Segura SA", Assert.Single(repo.Listar()).Nome);
+            }
+
+            using var seletor = new SeguradorasForm(true);
+            Tela.Abrir(seletor);
+            Tela.Botao(seletor, "Selecionar").PerformClick();
+            Assert.Equal((DialogResult.OK, "APL-777"), (seletor.DialogResult, seletor.SeguradoraSelecionada!.Apolice));
+        });
+    }
+
+    [Fact]
+    public void Referencias_CfopEPaisesListadosEFiltradosPelaBusca()
+    {
+        DadosIsolados.NovoBanco();
+        using (var cn = Db.Abrir())
+        {
+            // Sem o arquivo de referências no ambiente de teste as tabelas começam vazias.
+            if (cn.ExecuteScalar<int>("SELECT COUNT(*) FROM Cfops") == 0)
+                cn.Execute("INSERT INTO Cfops (Codigo, Descricao) VALUES (@c, @d)", new[]
+                {
+                    new { c = "5353", d = "Prestação de serviço de transporte a estabelecimento comercial" },
+                    new { c = "6353", d = "Prestação de serviço de transporte a estabelecimento comercial" },
+                    new { c = "5102", d = "Venda de mercadoria adquirida ou recebida de terceiros" },
+                });
+            if (cn.ExecuteScalar<int>("SELECT COUNT(*) FROM Paises") == 0)
+                cn.Execute("INSERT INTO Paises (Codigo, Nome) VALUES (@c, @n)", new[]
+                {
+                    new { c = "1058", n = "BRASIL" }, new { c = "0639", n = "ARGENTINA" }, new { c = "5860", n = "PARAGUAI" },
+                });
+        }
+        Tela.Rodar(() =>
+        {
+            using (var f = new ReferenciasForm(ReferenciasForm.Tipo.Cfop))
+            {
+                Tela.Abrir(f);
+                var grid = Tela.Todos(f).OfType<DataGridView>().Single();
+                int todos = grid.Rows.Count;
+                Tela.Campo<TextBox>(f, "_busca").Text = "transporte a estabelecimento comercial";
+                var achados = Tela.Linhas<Cfop>(grid);
+                Assert.InRange(achados.Count, 2, todos - 1);
+                Assert.Equal("Prestação de serviço de transporte a estabelecimento comercial", Tela.Linha(grid, "6353").Cells["Descricao"].Value);
+            }
+            using (var f = new ReferenciasForm(ReferenciasForm.Tipo.Pais))
+            {
+                Tela.Abrir(f);
+                var grid = Tela.Todos(f).OfType<DataGridView>().Single();
+                Assert.True(grid.Rows.Count >= 3);
+                Tela.Campo<TextBox>(f, "_busca").Text = "argentina";
+                Assert.Equal("0639", Assert.Single(Tela.Linhas<Pais>(grid)).Codigo);
+            }
+        });
+    }
 }
 
 /// <summary>
