@@ -122,29 +122,16 @@ public sealed class ClienteEditForm : JanelaBase
         buscarMun.Click += (_, _) => EscolherMunicipio();
 
         var corpo = new Panel { Dock = DockStyle.Fill };
-        int y = 16;
-        void Linha(params (string Rotulo, Control Campo)[] campos)
-        {
-            int x = 16;
-            foreach (var (rotulo, campo) in campos)
-            {
-                if (campo is Button or CheckBox) { campo.Location = new Point(x, y + (campo is Button ? 1 : 6)); corpo.Controls.Add(campo); x += campo.PreferredSize.Width + 12; continue; }
-                corpo.Controls.Add(new Label { Text = rotulo, AutoSize = true, Location = new Point(x, y + 8), ForeColor = UiTheme.TextoSec });
-                int xl = x + TextRenderer.MeasureText(rotulo, UiTheme.FonteBase).Width + 6;
-                corpo.Controls.Add(new CampoHost(campo, campo.Width + 16, 32) { Location = new Point(xl, y) });
-                x = xl + campo.Width + 28;
-            }
-            y += 40;
-        }
-        Linha(("CPF/CNPJ:", _doc), ("IE:", _ie), ("", _indIe));
-        Linha(("Nome / Razão Social:", _nome));
-        Linha(("Nome Fantasia:", _fantasia));
-        Linha(("Logradouro:", _lgr), ("Número:", _nro));
-        Linha(("Complemento:", _compl), ("Bairro:", _bairro));
-        Linha(("CEP:", _cep), ("UF:", _uf), ("Município:", _mun), ("", buscarMun));
-        Linha(("Cód. IBGE:", _codMun));
-        Linha(("Telefone:", _fone), ("E-mail:", _email));
-        Linha(("", _rem), ("", _dest), ("", _tom), ("", _exped), ("", _receb));
+        var linhas = new LinhasCampos(corpo);
+        linhas.Linha(("CPF/CNPJ:", _doc), ("IE:", _ie), ("", _indIe));
+        linhas.Linha(("Nome / Razão Social:", _nome));
+        linhas.Linha(("Nome Fantasia:", _fantasia));
+        linhas.Linha(("Logradouro:", _lgr), ("Número:", _nro));
+        linhas.Linha(("Complemento:", _compl), ("Bairro:", _bairro));
+        linhas.Linha(("CEP:", _cep), ("UF:", _uf), ("Município:", _mun), ("", buscarMun));
+        linhas.Linha(("Cód. IBGE:", _codMun));
+        linhas.Linha(("Telefone:", _fone), ("E-mail:", _email));
+        linhas.Linha(("", _rem), ("", _dest), ("", _tom), ("", _exped), ("", _receb));
         Controls.Add(corpo);
         Controls.Add(ListaUi.RodapeGravar(Gravar));
 
