@@ -73,6 +73,17 @@ public class CteEmissaoTests
     }
 
     [Fact]
+    public void DocumentosDaListaSaemComOCodigoDoLeiaute()
+    {
+        var e = FiscalTeste.Cte(10);
+        e.Documentos.Add(new DocRef { Tipo = TipoDocRef.Outros, Numero = "77", Valor = 10m });
+        e.Documentos.Add(new DocRef { Tipo = TipoDocRef.TransportePapel, TpDocPapel = 6, Numero = "5", EmiDoc = "44555666000154", EmiNome = "Anterior", EmiUf = "PR" });
+        var xml = new CteEmissaoService(FiscalTeste.Emitente(), FiscalTeste.Configurar()).MontarXml(e).OuterXml;
+        Assert.Contains("<infOutros><tpDoc>99</tpDoc>", xml);
+        Assert.Contains("<idDocAntPap><tpDoc>13</tpDoc>", xml);
+    }
+
+    [Fact]
     public void EmiteCteOs_TransporteDePessoas_AutorizadoComDacteOsEReleitura()
     {
         var cfg = FiscalTeste.Configurar();

@@ -186,7 +186,7 @@ public static class NfeChave
     /// que estão na própria página (Y desc, X asc) — ordem visual, não a ordem interna
     /// do arquivo. Agrupa por linha visual com tolerância de Y.</summary>
     static IEnumerable<string> ReconstruirLinhas(Page page) =>
-        page.Letters.GroupBy(l => (int)Math.Round(l.GlyphRectangle.Bottom / 2.0))
+        page.Letters.GroupBy(l => (int)Math.Round(l.StartBaseLine.Y / 2.0))   // pela linha de base: "-" e "," ficam na linha deles
                     .OrderByDescending(g => g.Key)
                     .Select(g =>
                     {

@@ -1,5 +1,6 @@
 // Substituto de Unimake.Business.DFe (stubs/): os enums que o CalvaNor usa, com os códigos
-// dos leiautes públicos (CT-e 4.00, MDF-e 3.00, GNRE 2.00) como valor e como texto no XML.
+// dos leiautes públicos (CT-e 4.00, MDF-e 3.00, GNRE 2.00) como texto no XML e como valor (ou a posição
+// na lista, onde o CalvaNor converte a posição direto para o enum).
 using System.Xml.Serialization;
 
 namespace Unimake.Business.DFe.Servicos;
@@ -180,24 +181,26 @@ public enum TipoDFe
     [XmlEnum("3")] GNRE = 3,
 }
 
+// O CalvaNor guarda a posição na lista (0-4) e converte direto para este enum (CteEmissaoService).
 public enum TipoDocumentoOriginarioCTe
 {
     [XmlEnum("00")] Declaracao = 0,
-    [XmlEnum("10")] Dutoviario = 10,
-    [XmlEnum("59")] CFeSAT = 59,
-    [XmlEnum("65")] NFCe = 65,
-    [XmlEnum("99")] Outros = 99,
+    [XmlEnum("10")] Dutoviario = 1,
+    [XmlEnum("59")] CFeSAT = 2,
+    [XmlEnum("65")] NFCe = 3,
+    [XmlEnum("99")] Outros = 4,
 }
 
+// O CalvaNor guarda a posição na lista de DocumentoReferenciadoForm (0-6) e converte direto para este enum.
 public enum TipoDocumentoTransporteAnteriorCTe
 {
-    [XmlEnum("07")] ATRE = 7,
-    [XmlEnum("08")] DTA = 8,
-    [XmlEnum("09")] ConhecimentoAereoInternacional = 9,
-    [XmlEnum("10")] ConhecimentoCartaPorteInternacional = 10,
-    [XmlEnum("11")] ConhecimentoAvulso = 11,
-    [XmlEnum("12")] TIF = 12,
-    [XmlEnum("13")] BL = 13,
+    [XmlEnum("07")] ATRE = 0,
+    [XmlEnum("08")] DTA = 1,
+    [XmlEnum("09")] ConhecimentoAereoInternacional = 2,
+    [XmlEnum("10")] ConhecimentoCartaPorteInternacional = 3,
+    [XmlEnum("11")] ConhecimentoAvulso = 4,
+    [XmlEnum("12")] TIF = 5,
+    [XmlEnum("13")] BL = 6,
 }
 
 public enum TipoEmissao

@@ -1,0 +1,48 @@
+using CalvaNor.Core.Data;
+using CalvaNor.Core.Models;
+using CalvaNor.Core.Utils;
+using UglyToad.PdfPig;
+
+namespace CalvaNor.Tests;
+
+public class RelatoriosPdfTests
+{
+    private static string Texto(byte[] pdf)
+    {
+        using var doc = PdfDocument.Open(pdf);
+        return string.Join("\n", doc.GetPages().Select(p => p.Text));
+    }
+
+    [Fact]
+    public void RelatorioDoPeriodo_LinhasETotais()
+    {
+        var ctes = new List<CteArmazenado>
+        {
+            new() { Numero = 101, Serie = 1, DataEmissao = "2026-03-02", DestinatarioNome = "Comercio Beta Ltda", MunicipioFim = "Belo Horizonte", UfFim = "MG", ValorPrestacao = 1500, ValorReceber = 1500, Situacao = "Autorizada" },
+            new() { Numero = 102, Serie = 1, DataEmissao = "2026-03-05", DestinatarioNome = "Loja Gama", MunicipioFim = "Curitiba", UfFim = "PR", ValorPrestacao = 500, ValorReceber = 400, Situacao = "Cancelada" },
+        };
+        var texto = Texto(RelatorioPdf.ConhecimentosPeriodo(ctes, new DateTime(2026, 3, 1), new DateTime(2026, 3, 31), "Transportes Teste Ltda"));
+        Assert.Contains("Conhecimentos no Período (01/03/2026 a 31/03/2026)", texto);
+        Assert.Contains("Comercio Beta Ltda", texto);
+        Assert.Contains("Curitiba/PR", texto);
+        Assert.Contains("Total de conhecimentos: 2", texto);
+        Assert.Contains("Valor total: R$ " + 2000d.ToString("N2"), texto);
+        Assert.Contains("A receber: R$ " + 1900d.ToString("N2"), texto);
+    }
+
+    [Fact]
+    public void RelatorioDeClientes_DoCadastro()
+    {
+        DadosIsolados.NovoBanco();
+        var repo = new ClienteRepositorio();
+        repo.Inserir(new Cliente { RazaoSocial = "Industria Alfa SA", CpfCnpj = "22333444000172", Municipio = "Campinas", Uf = "SP" });
+        repo.Inserir(new Cliente { RazaoSocial = "Joao da Silva", TipoPessoa = "F", CpfCnpj = "12345678909", Telefone = "11999990000" });
+        var linhas = repo.Listar(null).Select(c => new[] { c.RazaoSocial, c.Fantasia, c.DocumentoFormatado, c.Telefone, c.CidadeUf });
+        var texto = Texto(RelatorioPdf.Tabela("Relatório de Clientes", "Transportes Teste Ltda",
+            new[] { "Razão Social / Nome", "Fantasia", "CNPJ/CPF", "Telefone", "Cidade/UF" }, linhas, new[] { 3f, 2f, 1.6f, 1.3f, 1.8f }));
+        Assert.Contains("Relatório de Clientes", texto);
+        Assert.Contains("22.333.444/0001-72", texto);
+        Assert.Contains("Campinas/SP", texto);
+        Assert.Contains("123.456.789-09", texto);
+    }
+}
