@@ -32,6 +32,9 @@ public static partial class Sefaz
         ["eventoCTe"] = EventoCte,
         ["ConsCad"] = ConsultarCadastro,
         ["distDFeInt"] = DistribuirCte,
+        ["MDFe"] = AutorizarMdfe,
+        ["eventoMDFe"] = EventoMdfe,
+        ["consMDFeNaoEnc"] = NaoEncerradosMdfe,
     };
 
     public static XmlDocument Receber(XmlDocument requisicao, X509Certificate2 certificado)

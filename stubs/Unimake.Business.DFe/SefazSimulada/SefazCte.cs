@@ -121,6 +121,8 @@ public static partial class Sefaz
         var protCte = V(doc.Xml.Element(Cte + "protCTe"), "nProt");
         if (tpEvento == "110111" && V(inf!.Element(Cte + "detEvento"), "nProt") != protCte)
             return Ret(222, "Rejeição: Protocolo de Autorização de Uso difere do cadastrado");
+        if (tpEvento == "110111" && MdfeComCte(chave) is { } mdfe)
+            return Ret(528, $"Rejeição: CT-e vinculado a MDF-e autorizado ou encerrado [chMDFe:{mdfe}]");
 
         var nsu = ProximoNsu();
         var nProt = Protocolo(tpAmb, int.TryParse(chave[..2], out var uf) ? uf : 0, nsu);
