@@ -7,7 +7,8 @@ pacotes=$(dotnet nuget locals global-packages -l | sed 's/^global-packages: //')
 runner="$pacotes/xunit.runner.console/2.9.3/tools/net472/xunit.console.exe"
 export HOME=$(mktemp -d)   # instalação nova: nenhum arquivo de licença ou configuração de outra execução
 tela=(); [ -z "${DISPLAY:-}" ] && tela=(xvfb-run -a)
-"${tela[@]}" mono "$runner" tests/CalvaNor.Tests/bin/Debug/CalvaNor.Tests.dll -parallel none "$@" | tee "$HOME/saida.txt"
+# -noshadow: sem cópia-sombra, o Mono acha as bibliotecas nativas (QuestPDF...) ao lado da DLL dos testes
+"${tela[@]}" mono "$runner" tests/CalvaNor.Tests/bin/Debug/CalvaNor.Tests.dll -parallel none -noshadow "$@" | tee "$HOME/saida.txt"
 rc=${PIPESTATUS[0]}
 linha=$(grep -E "Total: [0-9]+, Errors: [0-9]+, Failed: [0-9]+" "$HOME/saida.txt" | tail -1)
 total=$(sed -E 's/.*Total: ([0-9]+).*/\1/' <<<"$linha"); falhas=$(sed -E 's/.*Failed: ([0-9]+).*/\1/' <<<"$linha")

@@ -1,0 +1,148 @@
+using System.Diagnostics;
+using CalvaNor.Core.Data;
+using CalvaNor.Core.Fiscal;
+using CalvaNor.Core.Models;
+using Unimake.Business.DFe.Servicos;
+using Unimake.Business.DFe.Utility;
+using UglyToad.PdfPig;
+
+namespace CalvaNor.Tests;
+
+public class MdfeTests
+{
+    /// <summary>Empresa emitente, configuração com um A1 de teste e SEFAZ simulada numa pasta nova.</summary>
+    internal static (Empresa Emit, ConfiguracaoEmpresa Cfg) Ambiente()
+    {
+        DadosIsolados.NovoBanco();
+        SefazSimulada.Sefaz.Pasta = Path.Combine(Path.GetTempPath(), "calvanor-testes", Guid.NewGuid().ToString("N"), "sefaz");
+        var emit = new Empresa
+        {
+            RazaoSocial = "Transportes Teste Ltda", Cnpj = "12.345.678/0001-95", InscricaoEstadual = "153456789",
+            Logradouro = "Rua A", Numero = "10", Bairro = "Centro", CodigoMunicipio = "1501402", Municipio = "Belém", Uf = "PA",
+            Cep = "66000-000", Telefone = "91 3200-1000", Rntrc = "12345678",
+        };
+        return (emit, new ConfiguracaoEmpresa { Uf = UFBrasil.PA, CertificadoArquivo = CertificadoA1.Arquivo, CertificadoSenha = "1234" });
+    }
+
+    internal static string ChaveCte(int numero) =>
+        XMLUtility.MontarChaveDFe(15, DateTimeOffset.Now, "12345678000195", 57, 1, numero, 1, 12345678 + numero);
+
+    internal static MdfeEmissao Manifesto(int numero, string placa, params string[] chavesCte) => new()
+    {
+        Numero = numero, UfIni = "PA", UfFim = "SP", Percurso = { "TO", "GO", "MG" },
+        Veiculo = new Veiculo { Placa = placa, Renavam = "12345678901", Uf = "PA", Tara = 8000, CapacidadeKg = 25000, TipoRodado = "03", TipoCarroceria = "02" },
+        Reboques = { new Veiculo { Placa = "REB1A23", Uf = "PA", Tara = 6000, CapacidadeKg = 30000, TipoCarroceria = "02" } },
+        Condutor = new Motorista { Nome = "José da Silva", Cpf = "123.456.789-09" },
+        Lacres = { "LAC-0001" }, ChavesCte = chavesCte.ToList(), ValorCarga = 85000m, PesoKg = 18000m, Rntrc = "12345678",
+        CodMunCarrega = "1501402", MunCarrega = "Belém", CodMunDescarga = "3550308", MunDescarga = "São Paulo",
+        NomeSeguradora = "Seguradora Boa Viagem", CnpjSeguradora = "11.222.333/0001-81", NumeroApolice = "AP-778899",
+        NumeroAverbacao = "AV-1", ProdutoPredominante = "Carga geral",
+    };
+
+    private static string SemEspacos(string s) => new(s.Where(c => !char.IsWhiteSpace(c)).ToArray());
+
+    [Fact]
+    public void EmitirMdfe_AutorizaDamdfeMostraOsDadosEOsCtesFicamVinculados()
+    {
+        var (emit, cfg) = Ambiente();
+        string cte1 = ChaveCte(101), cte2 = ChaveCte(102);
+
+        var r = new MdfeEmissaoService(emit, cfg).Emitir(Manifesto(1, "ABC1D23", cte1, cte2));
+
+        Assert.True(r.Autorizado, r.Motivo);
+        Assert.Equal(100, r.CStat);
+        Assert.Equal(44, r.Chave.Length);
+        using (var pdf = PdfDocument.Open(DamdfePdf.Gerar(r.XmlAutorizado)))
+        {
+            var texto = SemEspacos(string.Concat(pdf.GetPages().Select(p => p.Text)));
+            foreach (var esperado in new[] { r.Chave, r.Protocolo, "ABC1D23", "JosédaSilva", cte1, cte2 })
+                Assert.Contains(esperado, texto);
+        }
+        var repo = new MdfeRepositorio();
+        repo.Inserir(new MdfeArmazenado { Numero = 1, Chave = r.Chave, Situacao = "Autorizado", Ambiente = 2, XmlAutorizado = r.XmlAutorizado, XmlAssinado = r.XmlAssinado });
+        Assert.Equal(new[] { cte1, cte2 }, repo.ChavesCteVinculadas(2).OrderBy(c => c));
+    }
+
+    [Fact]
+    public void Eventos_EncerraIncluiCondutorCancelaEConsultaOsNaoEncerrados()
+    {
+        var (emit, cfg) = Ambiente();
+        var emissao = new MdfeEmissaoService(emit, cfg);
+        var a = emissao.Emitir(Manifesto(1, "AAA1A11", ChaveCte(1)));
+        var b = emissao.Emitir(Manifesto(2, "BBB2B22", ChaveCte(2)));
+        var c = emissao.Emitir(Manifesto(3, "CCC3C33", ChaveCte(3)));
+        var eventos = new MdfeEventoService(emit, cfg);
+
+        var enc = eventos.Encerrar(a.Chave, a.Protocolo, DateTime.Today, "SP", "3550308");
+        Assert.True(enc.Sucesso, enc.Motivo);
+        Assert.Contains("<procEventoMDFe", enc.XmlProc);
+        Assert.True(eventos.IncluirCondutor(b.Chave, "Maria Souza", "98765432100").Sucesso);
+        Assert.True(eventos.Cancelar(c.Chave, c.Protocolo, "Manifesto emitido com erro de placa").Sucesso);
+
+        var abertos = new MdfeConsultaService(emit, cfg).NaoEncerrados();
+        Assert.Equal(111, abertos.CStat);
+        Assert.Equal(new[] { b.Chave }, abertos.Chaves);
+
+        var cancEncerrado = eventos.Cancelar(a.Chave, a.Protocolo, "Tentativa de cancelar manifesto encerrado");
+        Assert.False(cancEncerrado.Sucesso);
+        Assert.Equal(609, cancEncerrado.CStat);
+    }
+
+    [Fact]
+    public void Emitir_NumeroJaAutorizadoEPlacaComManifestoAberto_SaoRecusados()
+    {
+        var (emit, cfg) = Ambiente();
+        var emissao = new MdfeEmissaoService(emit, cfg);
+        var a = emissao.Emitir(Manifesto(7, "ABC1D23", ChaveCte(1)));
+
+        var mesmoNumero = emissao.Emitir(Manifesto(7, "XYZ9Z99", ChaveCte(2)));
+        Assert.False(mesmoNumero.Autorizado);
+        Assert.Equal(539, mesmoNumero.CStat);
+        Assert.Equal("", mesmoNumero.XmlAutorizado);
+
+        // mesma placa e mesma UF de descarregamento com o manifesto 7 ainda aberto
+        var mesmaPlaca = emissao.Emitir(Manifesto(8, "ABC1D23", ChaveCte(3)));
+        Assert.Equal(611, mesmaPlaca.CStat);
+        Assert.Equal((a.Chave, a.Protocolo), MdfeEventoService.ExtrairNaoEncerrado(mesmaPlaca.Motivo));
+
+        new MdfeEventoService(emit, cfg).Encerrar(a.Chave, a.Protocolo, DateTime.Today, "SP", "3550308");
+        Assert.True(emissao.Emitir(Manifesto(8, "ABC1D23", ChaveCte(3))).Autorizado);
+    }
+
+    [Fact]
+    public void Encerrar_SegundaVez_RecusaComADataDoPrimeiroEncerramento()
+    {
+        var (emit, cfg) = Ambiente();
+        var a = new MdfeEmissaoService(emit, cfg).Emitir(Manifesto(1, "ABC1D23", ChaveCte(1)));
+        var eventos = new MdfeEventoService(emit, cfg);
+        var primeiro = eventos.Encerrar(a.Chave, a.Protocolo, DateTime.Today, "SP", "3550308");
+
+        var segundo = eventos.Encerrar(a.Chave, a.Protocolo, DateTime.Today, "SP", "3550308");
+
+        Assert.False(segundo.Sucesso);
+        Assert.Equal(631, segundo.CStat);
+        Assert.Equal(primeiro.DataHora, MdfeEventoService.DataDoEventoDuplicado(segundo.Motivo)?.ToString("dd/MM/yyyy HH:mm:ss"));
+    }
+}
+
+/// <summary>Certificado A1 de teste (openssl com 3DES, que o Mono lê), feito uma vez por execução.</summary>
+internal static class CertificadoA1
+{
+    private static readonly Lazy<string> _arquivo = new(() =>
+    {
+        var dir = Path.Combine(Path.GetTempPath(), "calvanor-testes", "cert-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(dir);
+        void Openssl(string args)
+        {
+            using var p = Process.Start(new ProcessStartInfo("openssl", args) { WorkingDirectory = dir, UseShellExecute = false, RedirectStandardError = true })!;
+            p.StandardError.ReadToEnd();
+            p.WaitForExit();
+            if (p.ExitCode != 0) throw new InvalidOperationException("openssl " + args);
+        }
+        Openssl("req -x509 -newkey rsa:2048 -nodes -keyout k.pem -out c.pem -days 30 -subj \"/CN=TRANSPORTES TESTE LTDA:12345678000195\"");
+        Openssl("pkcs12 -export -in c.pem -inkey k.pem -out teste.pfx -passout pass:1234 -certpbe PBE-SHA1-3DES -keypbe PBE-SHA1-3DES -macalg sha1");
+        return Path.Combine(dir, "teste.pfx");
+    });
+
+    public static string Arquivo => _arquivo.Value;
+}
