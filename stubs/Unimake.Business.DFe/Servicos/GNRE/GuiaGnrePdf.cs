@@ -39,11 +39,11 @@ internal static class GuiaGnrePdf
             ("UF favorecida", V(g, "ufFavorecida")),
             ("Receita", V(item, "receita") + (V(item, "detalhamentoReceita") is { Length: > 0 } d ? " / detalhamento " + d : "")
                         + (V(item, "produto") is { Length: > 0 } pr ? " / produto " + pr : "")),
-            ("Contribuinte emitente", $"{V(emit, "razaoSocial")}  {V(emit, "CNPJ")}{V(emit, "CPF")}  IE {V(emit, "IE")}"),
+            ("Contribuinte emitente", $"{V(emit, "razaoSocial")}  {V(emit, "CNPJ")}{V(emit, "CPF")}  {V(emit, "IE")}"),
             ("Endereço", $"{V(emit, "endereco")}  {V(emit, "municipio")}/{V(emit, "uf")}  CEP {V(emit, "cep")}"),
             ("Documento de origem", origem == null ? "" : $"{origem.Value} (tipo {(string?)origem.Attribute("tipo")})"),
-            ("Referência", $"{V(item, "periodo")} {V(item, "mes")}/{V(item, "ano")} {V(item, "parcela")}".Trim()),
-            ("Destinatário", dest == null ? "" : $"{V(dest, "razaoSocial")}  {V(dest, "CNPJ")}{V(dest, "CPF")}  IE {V(dest, "IE")}"),
+            ("Referência", string.Join(" ", new[] { V(item, "periodo"), $"{V(item, "mes")}/{V(item, "ano")}", V(item, "parcela") }.Where(p => p.Trim('/').Length > 0))),
+            ("Destinatário", dest == null ? "" : $"{V(dest, "razaoSocial")}  {V(dest, "CNPJ")}{V(dest, "CPF")}  {V(dest, "IE")}"),
             ("Convênio", V(item, "convenio")),
             ("Valores", string.Join("   ", valores)),
             ("Vencimento", DateTime.TryParse(V(g, "dataLimitePagamento"), CultureInfo.InvariantCulture, DateTimeStyles.None, out var dt) ? dt.ToString("dd/MM/yyyy") : ""),
@@ -65,20 +65,21 @@ internal static class GuiaGnrePdf
                 });
             col.Item().PaddingTop(14).Text(string.Join(" ", Enumerable.Range(0, 4).Select(i => linha.Substring(i * 12, 11) + "-" + linha[i * 12 + 11])))
                 .Bold().FontSize(11);
-            col.Item().PaddingTop(6).Height(50).Svg(Itf(V(g, "codigoBarras")));
+            col.Item().PaddingTop(6).Width(400).Svg(Itf(V(g, "codigoBarras")));
         });
     }
 
     private static string Moeda(string v) =>
         decimal.TryParse(v, NumberStyles.Number, CultureInfo.InvariantCulture, out var x) ? x.ToString("N2", new CultureInfo("pt-BR")) : v;
 
-    /// <summary>Barras do intercalado 2 de 5 como SVG (um módulo por unidade do viewBox).</summary>
+    /// <summary>Barras do intercalado 2 de 5 como SVG (um módulo por unidade do viewBox, 8:1).</summary>
     private static string Itf(string codigo)
     {
         var m = new ZXing.OneD.ITFWriter().encode(codigo, ZXing.BarcodeFormat.ITF, 0, 0);
-        var svg = new StringBuilder($"<svg xmlns='http://www.w3.org/2000/svg' viewBox='0 0 {m.Width} 1' preserveAspectRatio='none'>");
+        int alt = m.Width / 8;
+        var svg = new StringBuilder($"<svg xmlns='http://www.w3.org/2000/svg' viewBox='0 0 {m.Width} {alt}'>");
         for (int x = 0; x < m.Width; x++)
-            if (m[x, 0]) svg.Append($"<rect x='{x}' y='0' width='1' height='1' fill='black'/>");
+            if (m[x, 0]) svg.Append($"<rect x='{x}' y='0' width='1' height='{alt}' fill='black'/>");
         return svg.Append("</svg>").ToString();
     }
 }
