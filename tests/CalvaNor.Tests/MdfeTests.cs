@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using CalvaNor.Core.Data;
 using CalvaNor.Core.Fiscal;
 using CalvaNor.Core.Models;
@@ -10,31 +9,25 @@ namespace CalvaNor.Tests;
 
 public class MdfeTests
 {
-    /// <summary>Empresa emitente, configuração com um A1 de teste e SEFAZ simulada numa pasta nova.</summary>
+    /// <summary>Banco da empresa, A1 de teste e SEFAZ simulada numa pasta nova.</summary>
     internal static (Empresa Emit, ConfiguracaoEmpresa Cfg) Ambiente()
     {
         DadosIsolados.NovoBanco();
-        SefazSimulada.Sefaz.Pasta = Path.Combine(Path.GetTempPath(), "calvanor-testes", Guid.NewGuid().ToString("N"), "sefaz");
-        var emit = new Empresa
-        {
-            RazaoSocial = "Transportes Teste Ltda", Cnpj = "12.345.678/0001-95", InscricaoEstadual = "153456789",
-            Logradouro = "Rua A", Numero = "10", Bairro = "Centro", CodigoMunicipio = "1501402", Municipio = "Belém", Uf = "PA",
-            Cep = "66000-000", Telefone = "91 3200-1000", Rntrc = "12345678",
-        };
-        return (emit, new ConfiguracaoEmpresa { Uf = UFBrasil.PA, CertificadoArquivo = CertificadoA1.Arquivo, CertificadoSenha = "1234" });
+        return (FiscalTeste.Emitente(), FiscalTeste.Configurar(TipoAmbiente.Homologacao));
     }
 
+    /// <summary>Chave de CT-e bem formada que a SEFAZ simulada não precisa conhecer.</summary>
     internal static string ChaveCte(int numero) =>
-        XMLUtility.MontarChaveDFe(15, DateTimeOffset.Now, "12345678000195", 57, 1, numero, 1, 12345678 + numero);
+        XMLUtility.MontarChaveDFe(35, DateTimeOffset.Now, FiscalTeste.CnpjEmitente, 57, 1, numero, 1, 12345678 + numero);
 
     internal static MdfeEmissao Manifesto(int numero, string placa, params string[] chavesCte) => new()
     {
-        Numero = numero, UfIni = "PA", UfFim = "SP", Percurso = { "TO", "GO", "MG" },
-        Veiculo = new Veiculo { Placa = placa, Renavam = "12345678901", Uf = "PA", Tara = 8000, CapacidadeKg = 25000, TipoRodado = "03", TipoCarroceria = "02" },
-        Reboques = { new Veiculo { Placa = "REB1A23", Uf = "PA", Tara = 6000, CapacidadeKg = 30000, TipoCarroceria = "02" } },
+        Numero = numero, UfIni = "SP", UfFim = "BA", Percurso = { "MG" },
+        Veiculo = new Veiculo { Placa = placa, Renavam = "12345678901", Uf = "SP", Tara = 8000, CapacidadeKg = 25000, TipoRodado = "03", TipoCarroceria = "02" },
+        Reboques = { new Veiculo { Placa = "REB1A23", Uf = "SP", Tara = 6000, CapacidadeKg = 30000, TipoCarroceria = "02" } },
         Condutor = new Motorista { Nome = "José da Silva", Cpf = "123.456.789-09" },
         Lacres = { "LAC-0001" }, ChavesCte = chavesCte.ToList(), ValorCarga = 85000m, PesoKg = 18000m, Rntrc = "12345678",
-        CodMunCarrega = "1501402", MunCarrega = "Belém", CodMunDescarga = "3550308", MunDescarga = "São Paulo",
+        CodMunCarrega = "3509502", MunCarrega = "Campinas", CodMunDescarga = "2927408", MunDescarga = "Salvador",
         NomeSeguradora = "Seguradora Boa Viagem", CnpjSeguradora = "11.222.333/0001-81", NumeroApolice = "AP-778899",
         NumeroAverbacao = "AV-1", ProdutoPredominante = "Carga geral",
     };
@@ -45,7 +38,8 @@ public class MdfeTests
     public void EmitirMdfe_AutorizaDamdfeMostraOsDadosEOsCtesFicamVinculados()
     {
         var (emit, cfg) = Ambiente();
-        string cte1 = ChaveCte(101), cte2 = ChaveCte(102);
+        var ctes = new CteEmissaoService(emit, cfg);
+        string cte1 = ctes.Emitir(FiscalTeste.Cte(101)).Chave, cte2 = ctes.Emitir(FiscalTeste.Cte(102)).Chave;
 
         var r = new MdfeEmissaoService(emit, cfg).Emitir(Manifesto(1, "ABC1D23", cte1, cte2));
 
@@ -73,7 +67,7 @@ public class MdfeTests
         var c = emissao.Emitir(Manifesto(3, "CCC3C33", ChaveCte(3)));
         var eventos = new MdfeEventoService(emit, cfg);
 
-        var enc = eventos.Encerrar(a.Chave, a.Protocolo, DateTime.Today, "SP", "3550308");
+        var enc = eventos.Encerrar(a.Chave, a.Protocolo, DateTime.Today, "BA", "2927408");
         Assert.True(enc.Sucesso, enc.Motivo);
         Assert.Contains("<procEventoMDFe", enc.XmlProc);
         Assert.True(eventos.IncluirCondutor(b.Chave, "Maria Souza", "98765432100").Sucesso);
@@ -105,7 +99,7 @@ public class MdfeTests
         Assert.Equal(611, mesmaPlaca.CStat);
         Assert.Equal((a.Chave, a.Protocolo), MdfeEventoService.ExtrairNaoEncerrado(mesmaPlaca.Motivo));
 
-        new MdfeEventoService(emit, cfg).Encerrar(a.Chave, a.Protocolo, DateTime.Today, "SP", "3550308");
+        new MdfeEventoService(emit, cfg).Encerrar(a.Chave, a.Protocolo, DateTime.Today, "BA", "2927408");
         Assert.True(emissao.Emitir(Manifesto(8, "ABC1D23", ChaveCte(3))).Autorizado);
     }
 
@@ -115,34 +109,32 @@ public class MdfeTests
         var (emit, cfg) = Ambiente();
         var a = new MdfeEmissaoService(emit, cfg).Emitir(Manifesto(1, "ABC1D23", ChaveCte(1)));
         var eventos = new MdfeEventoService(emit, cfg);
-        var primeiro = eventos.Encerrar(a.Chave, a.Protocolo, DateTime.Today, "SP", "3550308");
+        var primeiro = eventos.Encerrar(a.Chave, a.Protocolo, DateTime.Today, "BA", "2927408");
 
-        var segundo = eventos.Encerrar(a.Chave, a.Protocolo, DateTime.Today, "SP", "3550308");
+        var segundo = eventos.Encerrar(a.Chave, a.Protocolo, DateTime.Today, "BA", "2927408");
 
         Assert.False(segundo.Sucesso);
         Assert.Equal(631, segundo.CStat);
         Assert.Equal(primeiro.DataHora, MdfeEventoService.DataDoEventoDuplicado(segundo.Motivo)?.ToString("dd/MM/yyyy HH:mm:ss"));
     }
-}
 
-/// <summary>Certificado A1 de teste (openssl com 3DES, que o Mono lê), feito uma vez por execução.</summary>
-internal static class CertificadoA1
-{
-    private static readonly Lazy<string> _arquivo = new(() =>
+    [Fact]
+    public void CancelarCte_NumMdfeAutorizadoOuEncerrado_Recusado528_ENumCanceladoAceito()
     {
-        var dir = Path.Combine(Path.GetTempPath(), "calvanor-testes", "cert-" + Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(dir);
-        void Openssl(string args)
-        {
-            using var p = Process.Start(new ProcessStartInfo("openssl", args) { WorkingDirectory = dir, UseShellExecute = false, RedirectStandardError = true })!;
-            p.StandardError.ReadToEnd();
-            p.WaitForExit();
-            if (p.ExitCode != 0) throw new InvalidOperationException("openssl " + args);
-        }
-        Openssl("req -x509 -newkey rsa:2048 -nodes -keyout k.pem -out c.pem -days 30 -subj \"/CN=TRANSPORTES TESTE LTDA:12345678000195\"");
-        Openssl("pkcs12 -export -in c.pem -inkey k.pem -out teste.pfx -passout pass:1234 -certpbe PBE-SHA1-3DES -keypbe PBE-SHA1-3DES -macalg sha1");
-        return Path.Combine(dir, "teste.pfx");
-    });
+        var (emit, cfg) = Ambiente();
+        var cte = new CteEmissaoService(emit, cfg).Emitir(FiscalTeste.Cte(200));
+        var mdfe = new MdfeEmissaoService(emit, cfg).Emitir(Manifesto(1, "ABC1D23", cte.Chave));
+        var eventosMdfe = new MdfeEventoService(emit, cfg);
+        var eventosCte = new EventoService(emit, cfg);
+        const string just = "Cancelamento do conhecimento para teste";
 
-    public static string Arquivo => _arquivo.Value;
+        Assert.Equal(528, eventosCte.Cancelar(cte.Chave, cte.Protocolo, just).CStat);
+        eventosMdfe.Encerrar(mdfe.Chave, mdfe.Protocolo, DateTime.Today, "BA", "2927408");
+        Assert.Equal(528, eventosCte.Cancelar(cte.Chave, cte.Protocolo, just).CStat);
+
+        var cte2 = new CteEmissaoService(emit, cfg).Emitir(FiscalTeste.Cte(201));
+        var comCte2 = new MdfeEmissaoService(emit, cfg).Emitir(Manifesto(3, "KLM4K44", cte2.Chave));
+        Assert.True(eventosMdfe.Cancelar(comCte2.Chave, comCte2.Protocolo, "Manifesto emitido por engano").Sucesso);
+        Assert.True(eventosCte.Cancelar(cte2.Chave, cte2.Protocolo, just).Sucesso);
+    }
 }
