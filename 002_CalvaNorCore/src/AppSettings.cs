@@ -44,6 +44,10 @@ public sealed class AppSettings
     public string BannerUrl { get; set; } = "";
     public string BannerFechadoId { get; set; } = "";
 
+    // --- Consultas públicas de CEP e CNPJ ({0} = o número consultado) ---
+    public string CepUrl { get; set; } = "https://viacep.com.br/ws/{0}/json/";
+    public string CnpjUrl { get; set; } = "https://brasilapi.com.br/api/cnpj/v1/{0}";
+
     public ConfiguracaoEmail Email { get; set; } = new();
     public IbsCbsOpcoes IbsCbs { get; set; } = new();
 
@@ -89,8 +93,8 @@ public sealed class AppSettings
             CertificadoSenha = CertificadoSenha,
             CertificadoSerialOuThumbprint = CertificadoSerialOuThumbprint,
         };
-        // Só a sigla (ex.: "SP"); UF vazia ou inválida mantém o padrão de ConfiguracaoEmpresa.
-        if (Enum.TryParse((Empresa.Uf ?? "").Trim().ToUpperInvariant(), out UFBrasil uf) && !int.TryParse(Empresa.Uf, out _))
+        // UF vazia ou desconhecida mantém o padrão de ConfiguracaoEmpresa.
+        if (Enum.TryParse((Empresa.Uf ?? "").Trim().ToUpperInvariant(), out UFBrasil uf) && Enum.IsDefined(typeof(UFBrasil), uf))
             cfg.Uf = uf;
         return cfg;
     }
