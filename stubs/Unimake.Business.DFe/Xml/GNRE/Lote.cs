@@ -2,14 +2,13 @@
 // (namespace http://www.gnre.pe.gov.br), só os grupos que o CalvaNor monta.
 using System.Xml.Serialization;
 using Unimake.Business.DFe.Servicos;
+using Unimake.Business.DFe.Utility;
 
 namespace Unimake.Business.DFe.Xml.GNRE;
 
 internal static class Fmt
 {
     public const string Ns = "http://www.gnre.pe.gov.br";
-    /// <summary>A GNRE escreve a UF pela sigla.</summary>
-    public static UFBrasil Uf(string sigla) => (UFBrasil)Enum.Parse(typeof(UFBrasil), sigla);
 }
 
 [XmlRoot("TLote_GNRE", Namespace = Fmt.Ns)]
@@ -27,8 +26,7 @@ public class Guias
 public class TDadosGNRE
 {
     [XmlAttribute("versao")] public string Versao { get; set; } = "2.00";
-    [XmlIgnore] public UFBrasil UfFavorecida { get; set; }
-    [XmlElement("ufFavorecida")] public string UfFavorecidaField { get => UfFavorecida.ToString(); set => UfFavorecida = Fmt.Uf(value); }
+    [XmlElement("ufFavorecida"), Formato("G")] public UFBrasil UfFavorecida { get; set; }
     [XmlElement("tipoGnre")] public TipoGuiaGNRE TipoGNRE { get; set; }
     [XmlElement("contribuinteEmitente")] public ContribuinteEmitente ContribuinteEmitente { get; set; }
     [XmlElement("itensGNRE")] public ItensGNRE ItensGNRE { get; set; }
@@ -42,8 +40,7 @@ public class ContribuinteEmitente
     [XmlElement("razaoSocial")] public string? RazaoSocial { get; set; }
     [XmlElement("endereco")] public string? Endereco { get; set; }
     [XmlElement("municipio")] public string? Municipio { get; set; }
-    [XmlIgnore] public UFBrasil? UF { get; set; }
-    [XmlElement("uf")] public string? UFField { get => UF?.ToString(); set => UF = string.IsNullOrEmpty(value) ? null : Fmt.Uf(value!); }
+    [XmlElement("uf"), Formato("G")] public UFBrasil? UF { get; set; }
     [XmlElement("cep")] public string? CEP { get; set; }
     [XmlElement("telefone")] public string? Telefone { get; set; }
 }

@@ -2,6 +2,7 @@
 // consulta e resultado do lote, consulta da configuração da UF), só os campos que o CalvaNor usa.
 using System.Xml.Serialization;
 using Unimake.Business.DFe.Servicos;
+using Unimake.Business.DFe.Utility;
 
 namespace Unimake.Business.DFe.Xml.GNRE;
 
@@ -61,8 +62,7 @@ public class Resultado
 public class Guia
 {
     [XmlElement("situacaoGuia")] public SituacaoGuiaGNRE SituacaoGuia { get; set; }
-    [XmlIgnore] public UFBrasil UfFavorecida { get; set; }
-    [XmlElement("ufFavorecida")] public string UfFavorecidaField { get => UfFavorecida.ToString(); set => UfFavorecida = Fmt.Uf(value); }
+    [XmlElement("ufFavorecida"), Formato("G")] public UFBrasil UfFavorecida { get; set; }
     [XmlElement("tipoGnre")] public TipoGuiaGNRE TipoGNRE { get; set; }
     [XmlElement("contribuinteEmitente")] public ContribuinteEmitente? ContribuinteEmitente { get; set; }
     [XmlElement("itensGNRE")] public ItensGNRE? ItensGNRE { get; set; }
@@ -92,6 +92,5 @@ public class Motivo
 public class TConsultaConfigUf
 {
     [XmlElement("ambiente")] public TipoAmbiente Ambiente { get; set; }
-    [XmlIgnore] public UFBrasil UF { get; set; }
-    [XmlElement("uf")] public string UFField { get => UF.ToString(); set => UF = Fmt.Uf(value); }
+    [XmlElement("uf"), Formato("G")] public UFBrasil UF { get; set; }
 }

@@ -9,8 +9,6 @@ namespace Unimake.Business.DFe.Xml.MDFe;
 internal static class Fmt
 {
     public const string Ns = "http://www.portalfiscal.inf.br/mdfe";
-    /// <summary>O leiaute escreve a UF pela sigla fora dos campos de código (UFIni, UFPer, UF do veículo...).</summary>
-    public static UFBrasil Uf(string sigla) => (UFBrasil)Enum.Parse(typeof(UFBrasil), sigla);
 }
 
 [XmlRoot("MDFe", Namespace = Fmt.Ns)]
@@ -58,10 +56,8 @@ public class Ide
     [XmlElement("tpEmis")] public TipoEmissao TpEmis { get; set; } = TipoEmissao.Normal;
     [XmlElement("procEmi")] public ProcessoEmissao ProcEmi { get; set; }
     [XmlElement("verProc")] public string VerProc { get; set; } = "";
-    [XmlElement("UFIni")] public string UFIniField { get => UFIni.ToString(); set => UFIni = Fmt.Uf(value); }
-    [XmlElement("UFFim")] public string UFFimField { get => UFFim.ToString(); set => UFFim = Fmt.Uf(value); }
-    [XmlIgnore] public UFBrasil UFIni { get; set; }
-    [XmlIgnore] public UFBrasil UFFim { get; set; }
+    [XmlElement("UFIni"), Formato("G")] public UFBrasil UFIni { get; set; }
+    [XmlElement("UFFim"), Formato("G")] public UFBrasil UFFim { get; set; }
     [XmlElement("infMunCarrega")] public List<InfMunCarrega> InfMunCarrega { get; set; } = new();
     [XmlElement("infPercurso")] public List<InfPercurso>? InfPercurso { get; set; }
     [XmlElement("dhIniViagem")] public DateTimeOffset DhIniViagem { get; set; }
@@ -75,8 +71,7 @@ public class InfMunCarrega
 
 public class InfPercurso
 {
-    [XmlIgnore] public UFBrasil UFPer { get; set; }
-    [XmlElement("UFPer")] public string UFPerField { get => UFPer.ToString(); set => UFPer = Fmt.Uf(value); }
+    [XmlElement("UFPer"), Formato("G")] public UFBrasil UFPer { get; set; }
 }
 
 public class Emit
@@ -96,8 +91,7 @@ public class EnderEmit
     [XmlElement("cMun")] public long CMun { get; set; }
     [XmlElement("xMun")] public string XMun { get; set; } = "";
     [XmlElement("CEP")] public string? CEP { get; set; }
-    [XmlIgnore] public UFBrasil UF { get; set; }
-    [XmlElement("UF")] public string UFField { get => UF.ToString(); set => UF = Fmt.Uf(value); }
+    [XmlElement("UF"), Formato("G")] public UFBrasil UF { get; set; }
     [XmlElement("fone")] public string? Fone { get; set; }
     [XmlElement("email")] public string? Email { get; set; }
 }
@@ -194,8 +188,7 @@ public class VeicTracao
     [XmlElement("condutor")] public List<Condutor> Condutor { get; set; } = new();
     [XmlElement("tpRod")] public TipoRodado TpRod { get; set; }
     [XmlElement("tpCar")] public TipoCarroceriaMDFe TpCar { get; set; }
-    [XmlIgnore] public UFBrasil UF { get; set; }
-    [XmlElement("UF")] public string UFField { get => UF.ToString(); set => UF = Fmt.Uf(value); }
+    [XmlElement("UF"), Formato("G")] public UFBrasil UF { get; set; }
 }
 
 public class Condutor
@@ -212,8 +205,7 @@ public class VeicReboque
     [XmlElement("capKG")] public int CapKG { get; set; }
     [XmlElement("capM3")] public int? CapM3 { get; set; }
     [XmlElement("tpCar")] public TipoCarroceriaMDFe TpCar { get; set; }
-    [XmlIgnore] public UFBrasil UF { get; set; }
-    [XmlElement("UF")] public string UFField { get => UF.ToString(); set => UF = Fmt.Uf(value); }
+    [XmlElement("UF"), Formato("G")] public UFBrasil UF { get; set; }
 }
 
 public class LacRodo
