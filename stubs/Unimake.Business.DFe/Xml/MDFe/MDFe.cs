@@ -28,7 +28,6 @@ public class InfMDFe
     [XmlAttribute("versao")] public string Versao { get; set; } = "3.00";
     /// <summary>"MDFe" + chave de acesso; preenchido pelo serviço ao montar a chave.</summary>
     [XmlAttribute("Id")] public string Id { get; set; } = "";
-    [XmlIgnore] public string Chave => Id.Length > 4 ? Id.Substring(4) : "";
 
     [XmlElement("ide")] public Ide Ide { get; set; }
     [XmlElement("emit")] public Emit Emit { get; set; }
