@@ -7,7 +7,11 @@ pacotes=$(dotnet nuget locals global-packages -l | sed 's/^global-packages: //')
 runner="$pacotes/xunit.runner.console/2.9.3/tools/net472/xunit.console.exe"
 export HOME=$(mktemp -d)   # instalação nova: nenhum arquivo de licença ou configuração de outra execução
 tela=(); [ -z "${DISPLAY:-}" ] && tela=(xvfb-run -a)
-"${tela[@]}" mono "$runner" tests/CalvaNor.Tests/bin/Debug/CalvaNor.Tests.dll -parallel none "$@" | tee "$HOME/saida.txt"
+# initdb/pg_ctl recusam root: como root, os testes rodam com o usuário comum calvanor (criado por .ci/run)
+como=(); if [ "$(id -u)" = 0 ] && id calvanor >/dev/null 2>&1; then
+  cp -r "$(dirname "$runner")" "$HOME/xunit"; runner="$HOME/xunit/xunit.console.exe"
+  chown -R calvanor "$HOME"; como=(runuser -u calvanor -- env "HOME=$HOME"); fi
+"${como[@]}" "${tela[@]}" mono "$runner" tests/CalvaNor.Tests/bin/Debug/CalvaNor.Tests.dll -parallel none "$@" | tee "$HOME/saida.txt"
 rc=${PIPESTATUS[0]}
 linha=$(grep -E "Total: [0-9]+, Errors: [0-9]+, Failed: [0-9]+" "$HOME/saida.txt" | tail -1)
 total=$(sed -E 's/.*Total: ([0-9]+).*/\1/' <<<"$linha"); falhas=$(sed -E 's/.*Failed: ([0-9]+).*/\1/' <<<"$linha")

@@ -248,7 +248,7 @@ static class Program
             // server that this machine must not start.
             if (host is not ("" or "localhost" or "127.0.0.1" or "::1")) return;
             if (!PostgresEmbutido.DataInicializado) return;
-            PostgresEmbutido.GarantirServidorLocal(cfg.Porta, cfg.Senha, verificarLan: true);
+            PostgresEmbutido.GarantirServidorLocal(cfg.Porta, cfg.Senha, liberarRede: true);
         }
         catch
         {
@@ -269,7 +269,7 @@ static class Program
                     // A missing or non-numeric port becomes 5433.
                     int porta = args.Length > 2 && int.TryParse(args[2], out var p) ? p : 5433;
                     string senha = args.Length > 3 ? args[3] : SenhaPostgresPadrao;
-                    PostgresEmbutido.GarantirServidorLocal(porta, senha, verificarLan: true);
+                    PostgresEmbutido.GarantirServidorLocal(porta, senha, liberarRede: true);
                     PostgresEmbutido.GarantirBanco("localhost", porta, "postgres", senha, "calvanor");
                     new BancoConfig { Motor = MotorBanco.Postgresql, Host = "localhost",
                                       Porta = porta, Database = "calvanor", Usuario = "postgres",

@@ -28,31 +28,33 @@ public static class PostgresEmbutido
     public static bool DataInicializado => File.Exists(Path.Combine(DataDir, "PG_VERSION"));
 
     /// <summary>
-    /// Lookup order: explicit override, then the app folder, then system installs tried as versions
-    /// 16, 17, 15, 14; the first folder holding pg_ctl.exe wins.
+    /// Lookup order: explicit override, then the app folder, then system installs (Windows or
+    /// Debian layout) tried as versions 16, 17, 15, 14; the first folder holding pg_ctl wins.
     /// </summary>
     static string ResolverBin()
     {
         // 1) bin explícito (testes / instalação custom)
         if (!string.IsNullOrWhiteSpace(BinDirOverride)
-            && File.Exists(Path.Combine(BinDirOverride, "pg_ctl.exe")))
+            && File.Exists(Path.Combine(BinDirOverride, "pg_ctl" + Sufixo)))
             return BinDirOverride;
 
         // 2) junto do app (instalação portátil)
         var local = Path.Combine(AppContext.BaseDirectory, "pgsql", "bin");
-        if (File.Exists(Path.Combine(local, "pg_ctl.exe"))) return local;
+        if (File.Exists(Path.Combine(local, "pg_ctl" + Sufixo))) return local;
 
-        // 3) instalação padrão do Windows
+        // 3) instalação padrão do Windows (ou do pacote postgresql do Debian)
         foreach (var v in new[] { "16", "17", "15", "14" })
+        foreach (var pf in new[] { $@"C:\Program Files\PostgreSQL\{v}\bin", $"/usr/lib/postgresql/{v}/bin" })
         {
-            var pf = $@"C:\Program Files\PostgreSQL\{v}\bin";
-            if (File.Exists(Path.Combine(pf, "pg_ctl.exe"))) return pf;
+            if (File.Exists(Path.Combine(pf, "pg_ctl" + Sufixo))) return pf;
         }
         throw new InvalidOperationException(
             "Binários do PostgreSQL embutido não encontrados (esperado em <app>\\pgsql\\bin).");
     }
 
-    static string Exe(string nome) => Path.Combine(BinDir, nome + ".exe");
+    static readonly bool EhWindows = Environment.OSVersion.Platform == PlatformID.Win32NT;
+    static string Sufixo => EhWindows ? ".exe" : "";
+    static string Exe(string nome) => Path.Combine(BinDir, nome + Sufixo);
 
     static (int codigo, string saida) Rodar(string exe, params string[] args)
     {
@@ -84,7 +86,9 @@ public static class PostgresEmbutido
         {
             var (codigo, saida) = Rodar(Exe("initdb"),
                 new[] { "-D", DataDir, "-U", "postgres", "-A", "scram-sha-256",
-                        "--pwfile=" + pwfile, "-E", "UTF8" });
+                        "--pwfile=" + pwfile, "-E", "UTF8" }
+                    // fora do Windows: um locale que sempre existe (o do ambiente pode não estar gerado)
+                    .Concat(EhWindows ? [] : new[] { "--locale=C.UTF-8" }).ToArray());
             if (codigo != 0)
                 throw new InvalidOperationException("Falha no initdb do PostgreSQL embutido:\n" + saida);
         }
@@ -103,6 +107,8 @@ public static class PostgresEmbutido
         // The value keeps its single quotes because postgresql.conf needs quoted strings for
         // listen_addresses.
         txt = DefinirConf(txt, "listen_addresses", liberarRede ? "'*'" : "'localhost'");
+        // fora do Windows o socket padrão (/var/run/postgresql) não é gravável pelo usuário comum
+        if (!EhWindows) txt = DefinirConf(txt, "unix_socket_directories", $"'{DataDir}'");
         File.WriteAllText(conf, txt);
 
         if (liberarRede)
@@ -195,7 +201,7 @@ public static class PostgresEmbutido
         if (!DataInicializado) Inicializar(senhaPostgres);
         ConfigurarPortaERede(porta, liberarRede);
         if (!EstaRodando(porta)) Iniciar();
-        if (liberarRede) AbrirFirewall(porta);
+        if (liberarRede && EhWindows) AbrirFirewall(porta);
     }
 
     static void AbrirFirewall(int porta)
