@@ -10,7 +10,7 @@ tela=(); [ -z "${DISPLAY:-}" ] && tela=(xvfb-run -a)
 # initdb/pg_ctl recusam root: como root, os testes rodam com o usuário comum calvanor (criado por .ci/run)
 como=(); if [ "$(id -u)" = 0 ] && id calvanor >/dev/null 2>&1; then
   cp -r "$(dirname "$runner")" "$HOME/xunit"; runner="$HOME/xunit/xunit.console.exe"
-  chown -R calvanor "$HOME"; como=(runuser -u calvanor -- env "HOME=$HOME"); fi
+  chown -R calvanor "$HOME"; como=(runuser -u calvanor -- env "HOME=$HOME" "TMPDIR=$HOME"); fi
 "${como[@]}" "${tela[@]}" mono "$runner" tests/CalvaNor.Tests/bin/Debug/CalvaNor.Tests.dll -parallel none "$@" | tee "$HOME/saida.txt"
 rc=${PIPESTATUS[0]}
 linha=$(grep -E "Total: [0-9]+, Errors: [0-9]+, Failed: [0-9]+" "$HOME/saida.txt" | tail -1)
