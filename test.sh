@@ -11,7 +11,7 @@ tela=(); [ -z "${DISPLAY:-}" ] && tela=(xvfb-run -a)
 como=(); if [ "$(id -u)" = 0 ] && id calvanor >/dev/null 2>&1; then
   cp -r "$(dirname "$runner")" "$HOME/xunit"; runner="$HOME/xunit/xunit.console.exe"
   chown -R calvanor "$HOME"; como=(runuser -u calvanor -- env "HOME=$HOME" "TMPDIR=$HOME"); fi
-"${como[@]}" "${tela[@]}" mono "$runner" tests/CalvaNor.Tests/bin/Debug/CalvaNor.Tests.dll -parallel none "$@" | tee "$HOME/saida.txt"
+"${como[@]}" "${tela[@]}" mono "$runner" tests/CalvaNor.Tests/bin/Debug/CalvaNor.Tests.dll -noshadow -parallel none "$@" | tee "$HOME/saida.txt"
 rc=${PIPESTATUS[0]}
 linha=$(grep -E "Total: [0-9]+, Errors: [0-9]+, Failed: [0-9]+" "$HOME/saida.txt" | tail -1)
 total=$(sed -E 's/.*Total: ([0-9]+).*/\1/' <<<"$linha"); falhas=$(sed -E 's/.*Failed: ([0-9]+).*/\1/' <<<"$linha")
