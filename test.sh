@@ -13,7 +13,7 @@ como=(); if [ "$(id -u)" = 0 ] && id calvanor >/dev/null 2>&1; then
   # o clone pode estar numa pasta que só o root lê: o runner e os binários dos testes vão para o HOME novo
   cp -r "$(dirname "$runner")" "$HOME/xunit"; runner="$HOME/xunit/xunit.console.exe"
   cp -r "$testes" "$HOME/testes"; testes="$HOME/testes"
-  chown -R calvanor "$HOME"; como=(runuser -u calvanor -- env "HOME=$HOME" "TMPDIR=$HOME"); fi
+  chown -R calvanor "$HOME"; cd "$HOME"; como=(runuser -u calvanor -- env "HOME=$HOME" "TMPDIR=$HOME"); fi
 "${como[@]}" "${tela[@]}" mono "$runner" "$testes/CalvaNor.Tests.dll" -noshadow -parallel none "$@" | tee "$HOME/saida.txt"
 rc=${PIPESTATUS[0]}
 linha=$(grep -E "Total: [0-9]+, Errors: [0-9]+, Failed: [0-9]+" "$HOME/saida.txt" | tail -1)
