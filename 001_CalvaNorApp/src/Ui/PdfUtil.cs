@@ -15,6 +15,9 @@ internal static class PdfUtil
             try { File.WriteAllBytes(arquivo, pdf); break; }
             catch (IOException) when (n < 100) { arquivo = Path.Combine(pasta, $"{nomeBase} ({n}).pdf"); }
         }
-        System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(arquivo) { UseShellExecute = true });
+        // Sob o Mono, UseShellExecute num arquivo que não é executável só tenta executá-lo e falha: lá quem abre é o xdg-open.
+        System.Diagnostics.Process.Start(Environment.OSVersion.Platform == PlatformID.Unix
+            ? new System.Diagnostics.ProcessStartInfo("xdg-open", "\"" + arquivo + "\"") { UseShellExecute = false }
+            : new System.Diagnostics.ProcessStartInfo(arquivo) { UseShellExecute = true });
     }
 }
