@@ -287,8 +287,6 @@ public sealed class NovoMdfeForm : JanelaBase
         if (f.ShowDialog(this) != DialogResult.OK || f.VeiculoSelecionado is not { } v) return;
         _veiculo = v;
         MostrarVeiculo();
-        // RNTRC do veículo (TAC/terceiro) vale para a viagem.
-        if (!string.IsNullOrWhiteSpace(v.Rntrc)) _rntrc.Text = v.Rntrc;
     }
 
     private void MostrarVeiculo()
