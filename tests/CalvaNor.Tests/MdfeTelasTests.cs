@@ -5,6 +5,7 @@ using CalvaNor.Core;
 using CalvaNor.Core.Data;
 using CalvaNor.Core.Models;
 using UglyToad.PdfPig;
+using static CalvaNor.Tests.Tela;
 
 namespace CalvaNor.Tests;
 
@@ -46,9 +47,7 @@ public class MdfeTelasTests
 
     // ───────────── o usuário ─────────────
 
-    private static IEnumerable<Control> Todos(Control c) => c.Controls.Cast<Control>().SelectMany(x => Todos(x).Prepend(x));
-    private static T Campo<T>(Control raiz, string nome) where T : Control => raiz.Controls.Find(nome, true).OfType<T>().First();
-    private static Button Botao(Control raiz, string texto) => Todos(raiz).OfType<Button>().First(b => b.Text.Trim() == texto);
+    private static T PeloNome<T>(Control raiz, string nome) where T : Control => raiz.Controls.Find(nome, true).OfType<T>().First();
     private static string Texto(Control f) => string.Join("\n", new[] { f.Text }.Concat(Todos(f).OfType<Label>().Select(l => l.Text)));
 
     /// <summary>Abre a aba pelo título (só o que está na aba aberta se deixa clicar).</summary>
@@ -68,12 +67,12 @@ public class MdfeTelasTests
 
     private static void Linha(MdfesForm lista, int numero)
     {
-        var grid = Campo<DataGridView>(lista, "grid");
+        var grid = PeloNome<DataGridView>(lista, "grid");
         grid.CurrentCell = grid.Rows.Cast<DataGridViewRow>().First(r => ((MdfeArmazenado)r.DataBoundItem).Numero == numero).Cells[0];
     }
 
     private static string SituacaoNaLista(MdfesForm lista, int numero)
-        => Campo<DataGridView>(lista, "grid").Rows.Cast<DataGridViewRow>()
+        => PeloNome<DataGridView>(lista, "grid").Rows.Cast<DataGridViewRow>()
             .Select(r => (MdfeArmazenado)r.DataBoundItem).First(m => m.Numero == numero).Situacao;
 
     /// <summary>
@@ -125,23 +124,23 @@ public class MdfeTelasTests
     private static void Preencher(NovoMdfeForm f, string? placa, params string[] ctes)
     {
         if (placa != null) EscolherVeiculo(f, placa);
-        Campo<TextBox>(f, "condutorNome").Text = "José da Silva";
-        Campo<TextBox>(f, "condutorCpf").Text = "123.456.789-09";
-        Campo<ComboBox>(f, "ufFim").SelectedItem = "SP";
-        Campo<TextBox>(f, "munDescarga").Text = "São Paulo";
-        Campo<TextBox>(f, "codMunDescarga").Text = "3550308";
-        var lista = Campo<CheckedListBox>(f, "ctes");
+        PeloNome<TextBox>(f, "condutorNome").Text = "José da Silva";
+        PeloNome<TextBox>(f, "condutorCpf").Text = "123.456.789-09";
+        PeloNome<ComboBox>(f, "ufFim").SelectedItem = "SP";
+        PeloNome<TextBox>(f, "munDescarga").Text = "São Paulo";
+        PeloNome<TextBox>(f, "codMunDescarga").Text = "3550308";
+        var lista = PeloNome<CheckedListBox>(f, "ctes");
         for (int i = 0; i < lista.Items.Count; i++)
             if (ctes.Any(c => lista.Items[i].ToString()!.EndsWith(c))) lista.SetItemChecked(i, true);
-        Campo<TextBox>(f, "produto").Text = "Carga geral";
-        Campo<TextBox>(f, "valorCarga").Text = "85.000,00";
-        Campo<TextBox>(f, "peso").Text = "18000";
+        PeloNome<TextBox>(f, "produto").Text = "Carga geral";
+        PeloNome<TextBox>(f, "valorCarga").Text = "85.000,00";
+        PeloNome<TextBox>(f, "peso").Text = "18000";
     }
 
     private static void EscolherVeiculo(NovoMdfeForm f, string placa)
     {
         using (new Modais().Quando<VeiculosForm>(v => Escolher<Veiculo>(v, x => x.Placa == placa)))
-            Campo<Button>(f, "btnVeiculo").PerformClick();
+            PeloNome<Button>(f, "btnVeiculo").PerformClick();
     }
 
     /// <summary>O campo do diálogo que fica sob o rótulo (rótulo em cima, campo na moldura logo abaixo).</summary>
@@ -155,7 +154,7 @@ public class MdfeTelasTests
     private static string Transmitir(NovoMdfeForm f, Modais? modais = null)
     {
         using var m = modais ?? new Modais();
-        Campo<Button>(f, "btnTransmitir").PerformClick();
+        PeloNome<Button>(f, "btnTransmitir").PerformClick();
         return m.Tudo;
     }
 
@@ -201,9 +200,9 @@ public class MdfeTelasTests
         using var f = new NovoMdfeForm(s);
         f.Show();
         Preencher(f, "ABC1D23", cte1, cte2);
-        Campo<TextBox>(f, "condutorNome").Text = "";
+        PeloNome<TextBox>(f, "condutorNome").Text = "";
         using (new Modais().Quando<MotoristasForm>(m => Escolher<Motorista>(m, x => x.Nome == "José da Silva")))
-            Campo<Button>(f, "btnMotorista").PerformClick();
+            PeloNome<Button>(f, "btnMotorista").PerformClick();
         using (new Modais().Quando<PercursoDialog>(p =>
                {
                    foreach (var uf in new[] { "TO", "GO", "MG" })
@@ -213,7 +212,7 @@ public class MdfeTelasTests
                    }
                    Botao(p, "OK").PerformClick();
                }))
-            Campo<Button>(f, "btnPercurso").PerformClick();
+            PeloNome<Button>(f, "btnPercurso").PerformClick();
         using (new Modais()
                .Quando<ReboquesDialog>(r =>
                {
@@ -222,12 +221,12 @@ public class MdfeTelasTests
                    Botao(r, "OK").PerformClick();
                })
                .Quando<VeiculosForm>(v => Escolher<Veiculo>(v, x => x.Placa == "REB1A23")))
-            Campo<Button>(f, "btnReboques").PerformClick();
+            PeloNome<Button>(f, "btnReboques").PerformClick();
         Aba(f, "Carga e seguro");
         using (new Modais().Quando<SeguradorasForm>(g => Escolher<Seguradora>(g, x => x.Nome == "Seguradora Boa Viagem")))
-            Campo<Button>(f, "btnSeguradora").PerformClick();
-        Campo<TextBox>(f, "averbacao").Text = "AV-1";
-        Assert.Equal("PA › TO › GO › MG › SP", Campo<TextBox>(f, "percurso").Text);
+            PeloNome<Button>(f, "btnSeguradora").PerformClick();
+        PeloNome<TextBox>(f, "averbacao").Text = "AV-1";
+        Assert.Equal("PA › TO › GO › MG › SP", PeloNome<TextBox>(f, "percurso").Text);
 
         var aviso = Transmitir(f);
 
@@ -293,7 +292,7 @@ public class MdfeTelasTests
         Assert.Contains("<cMun>3550308</cMun>", new EventoRepositorio().ListarPorChave(a.Chave).First(e => e.TipoEvento == "Encerramento").XmlProc);
 
         Linha(lista, b.Numero);
-        using (new Modais().Quando<Form>(d => { Campo<TextBox>(d, "texto").Text = "Cliente desistiu da viagem"; Botao(d, "Confirmar").PerformClick(); }))
+        using (new Modais().Quando<Form>(d => { PeloNome<TextBox>(d, "texto").Text = "Cliente desistiu da viagem"; Botao(d, "Confirmar").PerformClick(); }))
             Botao(lista, "Cancelar").PerformClick();
         Assert.Equal("Cancelado", SituacaoNaLista(lista, b.Numero));
 
@@ -307,7 +306,7 @@ public class MdfeTelasTests
         }
 
         Linha(lista, a.Numero);
-        using (var m = new Modais().Quando<Form>(d => { Campo<TextBox>(d, "texto").Text = "Tentativa de cancelar o encerrado"; Botao(d, "Confirmar").PerformClick(); }))
+        using (var m = new Modais().Quando<Form>(d => { PeloNome<TextBox>(d, "texto").Text = "Tentativa de cancelar o encerrado"; Botao(d, "Confirmar").PerformClick(); }))
         {
             Botao(lista, "Cancelar").PerformClick();
             Assert.Contains("cStat 609 — Rejeição: MDF-e já está encerrado na base de dados da SEFAZ", m.Tudo);
@@ -326,12 +325,12 @@ public class MdfeTelasTests
             Preencher(f, null, cte);
             Assert.Contains("Informe o veículo de tração", Transmitir(f));
             EscolherVeiculo(f, "ABC1D23");
-            Campo<CheckedListBox>(f, "ctes").SetItemChecked(0, false);
+            PeloNome<CheckedListBox>(f, "ctes").SetItemChecked(0, false);
             Assert.Contains("Marque ao menos um CT-e (ou informe uma NF-e)", Transmitir(f));
             Assert.Empty(SefazSimulada.Sefaz.Registros("mdfe"));
             Assert.Empty(new MdfeRepositorio().Listar());
 
-            using (new Modais()) Campo<Button>(f, "btnRascunho").PerformClick();
+            using (new Modais()) PeloNome<Button>(f, "btnRascunho").PerformClick();
         }
         Assert.Equal("Em Digitação", Gravado(1).Situacao);
 
@@ -340,8 +339,8 @@ public class MdfeTelasTests
         Linha(lista, 1);
         using (new Modais().Quando<NovoMdfeForm>(f =>
                {
-                   Assert.Equal("ABC1D23 — PA — Cavalo", Campo<TextBox>(f, "placa").Text);
-                   Campo<CheckedListBox>(f, "ctes").SetItemChecked(0, true);
+                   Assert.Equal("ABC1D23 — PA — Cavalo", PeloNome<TextBox>(f, "placa").Text);
+                   PeloNome<CheckedListBox>(f, "ctes").SetItemChecked(0, true);
                    Transmitir(f);
                }))
             Botao(lista, "Corrigir / Reenviar").PerformClick();
@@ -370,18 +369,18 @@ public class MdfeTelasTests
                    PeloRotulo<TextBox>(d, "CPF").Text = "987.654.321-00";
                    Botao(d, "OK").PerformClick();
                }))
-            Campo<Button>(f, "btnAutonomo").PerformClick();
+            PeloNome<Button>(f, "btnAutonomo").PerformClick();
         using (new Modais().Quando<PagamentoFreteDialog>(d =>
                {
-                   Assert.Equal("85.000,00", Campo<TextBox>(d, "valorContrato").Text);   // sugere o valor da carga
-                   Campo<TextBox>(d, "valorContrato").Text = "3.000,00";
-                   Campo<RadioButton>(d, "aPrazo").Checked = true;
-                   Campo<TextBox>(d, "chavePix").Text = "pix@autonomo.com";
-                   Campo<NumericUpDown>(d, "qtdParcelas").Value = 3;
-                   Campo<DateTimePicker>(d, "primeiroVencimento").Value = new DateTime(2027, 1, 31);
+                   Assert.Equal("85.000,00", PeloNome<TextBox>(d, "valorContrato").Text);   // sugere o valor da carga
+                   PeloNome<TextBox>(d, "valorContrato").Text = "3.000,00";
+                   PeloNome<RadioButton>(d, "aPrazo").Checked = true;
+                   PeloNome<TextBox>(d, "chavePix").Text = "pix@autonomo.com";
+                   PeloNome<NumericUpDown>(d, "qtdParcelas").Value = 3;
+                   PeloNome<DateTimePicker>(d, "primeiroVencimento").Value = new DateTime(2027, 1, 31);
                    Botao(d, "OK").PerformClick();
                }))
-            Campo<Button>(f, "btnPagamento").PerformClick();
+            PeloNome<Button>(f, "btnPagamento").PerformClick();
 
         Assert.Contains("MDF-e autorizado", Transmitir(f));
 
