@@ -30,7 +30,7 @@ public class MdfeTelasTests
         new MotoristaRepositorio().Inserir(new Motorista { Nome = "José da Silva", Cpf = "12345678909" });
         new MotoristaRepositorio().Inserir(new Motorista { Nome = "Maria Souza", Cpf = "98765432100" });
         new SeguradoraRepositorio().Inserir(new Seguradora { Nome = "Seguradora Boa Viagem", Cnpj = "11222333000181", Apolice = "AP-778899" });
-        return new AppSettings { Empresa = emit, CertificadoArquivo = CertificadoA1.Arquivo, CertificadoSenha = "1234" };
+        return new AppSettings { Empresa = emit, CertificadoArquivo = FiscalTeste.Certificado(), CertificadoSenha = "1234" };
     }
 
     /// <summary>Um CT-e autorizado no banco (o que a lista de CT-e do Novo MDF-e mostra).</summary>
