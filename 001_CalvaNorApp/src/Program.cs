@@ -153,7 +153,7 @@ static class Program
     {
         // Only activated or trial licences are checked; other states are left for the activation
         // screen.
-        if (Licenca.Estado is not (EstadoLicenca.Ativado or EstadoLicenca.TrialAtivo)) return;
+        if (Licenca.Estado is not (EstadoLicenca.Ativado or EstadoLicenca.Trial)) return;
         if (string.IsNullOrWhiteSpace(Licenca.Email)) return;
 
         try
