@@ -64,8 +64,16 @@ public sealed class AtivacaoForm : JanelaBase
             _ativarSerial.Click += (_, _) => AtivarSerial();
             Controls.Add(_ativarSerial);
         }
+        else
+        {
+            // Without the serial field the result and the close button move up into its place.
+            ClientSize = new Size(544, 378);
+            _resultado.Top -= 108;
+            _fechar.Top -= 108;
+        }
         Controls.AddRange(new Control[] { _estado, copiar, _online, _resultado, _fechar });
         CancelButton = _fechar;
+        Shown += (_, _) => _email.Focus();
         MostrarEstado();
     }
 

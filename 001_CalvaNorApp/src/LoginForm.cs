@@ -12,7 +12,7 @@ public sealed class LoginForm : JanelaBase
     private readonly TextBox _senha = new() { Name = "txtSenha", UseSystemPasswordChar = true };
     private readonly Label _erro = new()
     {
-        Name = "lblErro", AutoSize = false, Bounds = new Rectangle(22, 178, 340, 22), ForeColor = Ui.UiTheme.Vermelho
+        Name = "lblErro", AutoSize = false, Bounds = new Rectangle(22, 234, 340, 22), ForeColor = Ui.UiTheme.Vermelho
     };
 
     public Usuario? Usuario { get; private set; }
@@ -24,9 +24,10 @@ public sealed class LoginForm : JanelaBase
         StartPosition = FormStartPosition.CenterScreen;
         MaximizeBox = MinimizeBox = false;
         AutoScaleMode = AutoScaleMode.None;
-        ClientSize = new Size(384, 262);
+        ClientSize = new Size(384, 318);
         BackColor = Color.White;
         Font = Ui.UiTheme.FonteBase;
+        Controls.Add(new Ui.CabecalhoForm("CalvaNor", "Informe seu usuário e senha"));
         void Rot(string t, int y) => Controls.Add(new Label
         {
             Text = t,
@@ -35,19 +36,19 @@ public sealed class LoginForm : JanelaBase
             Font = new Font("Segoe UI", 8.5f, FontStyle.Bold),
             ForeColor = Ui.UiTheme.TextoSec
         });
-        Rot("USUÁRIO", 22); Controls.Add(new Ui.CampoHost(_login, 340, 42) { Location = new Point(22, 44) });
-        Rot("SENHA", 100); Controls.Add(new Ui.CampoHost(_senha, 340, 42) { Location = new Point(22, 122) });
+        Rot("USUÁRIO", 78); Controls.Add(new Ui.CampoHost(_login, 340, 42) { Location = new Point(22, 100) });
+        Rot("SENHA", 156); Controls.Add(new Ui.CampoHost(_senha, 340, 42) { Location = new Point(22, 178) });
         Controls.Add(_erro);
         var entrar = new Button
         {
             Name = "btnEntrar",
             Text = "Entrar",
-            Bounds = new Rectangle(200, 210, 82, 34),
+            Bounds = new Rectangle(200, 266, 82, 34),
             BackColor = Ui.UiTheme.Accent,
             ForeColor = Color.White,
             FlatStyle = FlatStyle.Flat
         };
-        var cancelar = new Button { Name = "btnCancelar", Text = "Cancelar", DialogResult = DialogResult.Cancel, Bounds = new Rectangle(290, 210, 82, 34) };
+        var cancelar = new Button { Name = "btnCancelar", Text = "Cancelar", DialogResult = DialogResult.Cancel, Bounds = new Rectangle(290, 266, 82, 34) };
         // Entrar has no DialogResult of its own: the dialog closes only when the password checks.
         entrar.Click += (_, _) => Entrar();
         Controls.AddRange(new Control[] { entrar, cancelar });

@@ -24,12 +24,13 @@ public sealed class SplashForm : Form
             TextAlign = ContentAlignment.MiddleCenter, Font = new Font("Segoe UI", 8.5f, FontStyle.Italic) });
     }
 
-    /// <summary>Mostra o splash já pintado (sem Application.Run nenhuma mensagem de pintura seria tratada).</summary>
+    /// <summary>Mostra o splash já pintado: sem Application.Run, as mensagens de exibição e pintura
+    /// pendentes são tratadas aqui uma vez.</summary>
     public static SplashForm Exibir()
     {
         var splash = new SplashForm();
         splash.Show();
-        splash.Refresh();
+        Application.DoEvents();
         return splash;
     }
 }
