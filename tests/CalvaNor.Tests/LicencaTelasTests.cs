@@ -1,3 +1,4 @@
+using System.Windows.Forms;
 using System.Net;
 using System.Net.Sockets;
 using CalvaNor.App;

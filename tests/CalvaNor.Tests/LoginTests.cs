@@ -1,3 +1,4 @@
+using System.Windows.Forms;
 using CalvaNor.App;
 using CalvaNor.Core.Auth;
 using CalvaNor.Core.Data;
