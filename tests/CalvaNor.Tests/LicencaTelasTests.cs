@@ -20,8 +20,11 @@ public class LicencaTelasTests
         return porta;
     }
 
-    /// <summary>Clica em "Ativar online" e processa mensagens até o resultado aparecer (ou 20 s).</summary>
-    private static string AtivarOnline(string servidor)
+    /// <summary>
+    /// Clica em "Ativar online" e processa mensagens até o resultado aparecer (ou 20 s); depois verifica a
+    /// assinatura como o Program faz: bloqueando a thread da tela com Wait (6 s).
+    /// </summary>
+    private static (string Mensagem, ResultadoAtivacao Verificacao) AtivarOnline(string servidor)
     {
         var antes = Environment.GetEnvironmentVariable(AtivacaoOnline.VariavelServidor);
         Environment.SetEnvironmentVariable(AtivacaoOnline.VariavelServidor, servidor);
@@ -43,7 +46,16 @@ public class LicencaTelasTests
             Assert.Equal(dias, lic.DiasRestantes);
             Assert.Null(lic.Serial);
             Assert.Equal("Continuar avaliação", Achar<Button>(f, "btnFechar").Text);
-            return resultado.Text;
+
+            var contexto = SynchronizationContext.Current;
+            SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+            try
+            {
+                var tarefa = AtivacaoOnline.VerificarAsync(lic.CodigoInstalacao, "cliente@transportadora.com.br", 1);
+                Assert.True(tarefa.Wait(TimeSpan.FromSeconds(6)));
+                return (resultado.Text, tarefa.Result);
+            }
+            finally { SynchronizationContext.SetSynchronizationContext(contexto); }
         }
         finally { Environment.SetEnvironmentVariable(AtivacaoOnline.VariavelServidor, antes); }
     }
@@ -55,9 +67,11 @@ public class LicencaTelasTests
         var servidor = LicencaServidor.ServidorLicencas.Iniciar(porta);
         try
         {
-            string msg = AtivarOnline($"http://127.0.0.1:{porta}");
+            var (msg, verificacao) = AtivarOnline($"http://127.0.0.1:{porta}");
             Assert.StartsWith("Ativação recusada pelo servidor: Nenhuma assinatura ativa para cliente@transportadora.com.br", msg);
             Assert.Contains("A avaliação continua", msg);
+            Assert.True(verificacao.Conectou);
+            Assert.False(verificacao.Ok);
         }
         finally { servidor.Stop(); }
     }
@@ -65,8 +79,9 @@ public class LicencaTelasTests
     [Fact]
     public void ServidorForaDoArNaoContaComoRecusa()
     {
-        string msg = AtivarOnline($"http://127.0.0.1:{PortaLivre()}");
+        var (msg, verificacao) = AtivarOnline($"http://127.0.0.1:{PortaLivre()}");
         Assert.StartsWith("Não foi possível falar com o servidor de licenças", msg);
+        Assert.False(verificacao.Conectou);
     }
 
     [Fact]
