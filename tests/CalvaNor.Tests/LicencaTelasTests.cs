@@ -27,7 +27,10 @@ public class LicencaTelasTests
     private static (string Mensagem, ResultadoAtivacao Verificacao) AtivarOnline(string servidor)
     {
         var antes = Environment.GetEnvironmentVariable(AtivacaoOnline.VariavelServidor);
+        var contexto = SynchronizationContext.Current;
         Environment.SetEnvironmentVariable(AtivacaoOnline.VariavelServidor, servidor);
+        // The screen's await comes back through the context of this thread, as under Application.Run.
+        SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
         try
         {
             var lic = new LicencaManager();
@@ -47,17 +50,15 @@ public class LicencaTelasTests
             Assert.Null(lic.Serial);
             Assert.Equal("Continuar avaliação", Achar<Button>(f, "btnFechar").Text);
 
-            var contexto = SynchronizationContext.Current;
-            SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
-            try
-            {
-                var tarefa = AtivacaoOnline.VerificarAsync(lic.CodigoInstalacao, "cliente@transportadora.com.br", 1);
-                Assert.True(tarefa.Wait(TimeSpan.FromSeconds(6)));
-                return (resultado.Text, tarefa.Result);
-            }
-            finally { SynchronizationContext.SetSynchronizationContext(contexto); }
+            var tarefa = AtivacaoOnline.VerificarAsync(lic.CodigoInstalacao, "cliente@transportadora.com.br", 1);
+            Assert.True(tarefa.Wait(TimeSpan.FromSeconds(6)));
+            return (resultado.Text, tarefa.Result);
         }
-        finally { Environment.SetEnvironmentVariable(AtivacaoOnline.VariavelServidor, antes); }
+        finally
+        {
+            Environment.SetEnvironmentVariable(AtivacaoOnline.VariavelServidor, antes);
+            SynchronizationContext.SetSynchronizationContext(contexto);
+        }
     }
 
     [Fact]

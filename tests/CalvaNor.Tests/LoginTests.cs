@@ -1,7 +1,6 @@
 using System.Windows.Forms;
 using CalvaNor.App;
 using CalvaNor.Core.Auth;
-using CalvaNor.Core.Data;
 
 namespace CalvaNor.Tests;
 
@@ -12,8 +11,7 @@ public class LoginTests
 
     private static void BancoNovo()
     {
-        EmpresaContexto.Ativar(Path.Combine(Path.GetTempPath(), "calvanor-login-" + Guid.NewGuid().ToString("N")));
-        Db.Inicializar();
+        DadosIsolados.NovoBanco();
         UsuarioRepositorio.Inicializar();
     }
 
