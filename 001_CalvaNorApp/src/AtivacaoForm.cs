@@ -15,7 +15,7 @@ public sealed class AtivacaoForm : JanelaBase
     private readonly bool _bloqueado;
     private readonly Label _estado = new() { Name = "lblEstado", AutoSize = false, Bounds = new Rectangle(22, 68, 500, 40), Font = new Font("Segoe UI Semibold", 10f) };
     private readonly TextBox _email = new() { Name = "txtEmail" };
-    private readonly TextBox _serial = new() { Name = "txtSerial", Multiline = true, ScrollBars = ScrollBars.Vertical };
+    private readonly TextBox _serial = new() { Name = "txtSerial", Multiline = true, Height = 76, ScrollBars = ScrollBars.Vertical };
     private readonly Label _resultado = new() { Name = "lblResultado", AutoSize = false, Bounds = new Rectangle(22, 372, 500, 54) };
     private readonly Button _online = new() { Name = "btnAtivarOnline", Text = "Ativar online", Bounds = new Rectangle(392, 204, 130, 34) };
     private readonly Button _ativarSerial = new() { Name = "btnAtivarSerial", Text = "Ativar serial", Bounds = new Rectangle(392, 276, 130, 34) };
@@ -122,8 +122,8 @@ public sealed class AtivacaoForm : JanelaBase
             var r = await AtivacaoOnline.AtivarAsync(_lic.CodigoInstalacao, email, QtdEmpresas());
             if (IsDisposed) return;
             if (!r.Conectou)
-                Informar("Não foi possível falar com o servidor de licenças: " + r.Mensagem +
-                         " Verifique a conexão ou ative com o serial." + Continua(), false);
+                Informar("Não foi possível falar com o servidor de licenças: " + r.Mensagem.TrimEnd('.') +
+                         ". Verifique a conexão ou ative com o serial." + Continua(), false);
             else if (!r.Ok || string.IsNullOrEmpty(r.Serial))
                 Informar("Ativação recusada pelo servidor: " + r.Mensagem + Continua(), false);
             else if (_lic.Ativar(r.Serial!, r.ValidoAte, email, r.EmpresasPermitidas))
