@@ -54,7 +54,7 @@ public sealed class AtivacaoForm : JanelaBase
         _email.Text = lic.Email ?? "";
         Controls.Add(new Ui.CampoHost(_email, 360, 34) { Location = new Point(22, 204) });
         if (!bloqueado) _online.Text = "Renovar online";
-        _online.Click += async (_, _) => await AtivarOnline();
+        _online.Click += (_, _) => AtivarOnline();
 
         // A pasted serial only matters while the installation has no activated licence.
         if (bloqueado)
@@ -110,31 +110,39 @@ public sealed class AtivacaoForm : JanelaBase
         catch (Exception ex) { Informar("Não foi possível copiar: " + ex.Message + " Selecione o código e copie com Ctrl+C.", false); }
     }
 
-    private async Task AtivarOnline()
+    private void AtivarOnline()
     {
         string email = _email.Text.Trim();
         if (email.IndexOf('@') <= 0) { Informar("Informe o e-mail usado na assinatura.", false); return; }
         _online.Enabled = false;
         UseWaitCursor = true;
         Informar("Consultando o servidor de licenças…", true);
-        try
+        string codigo = _lic.CodigoInstalacao;
+        int qtd = QtdEmpresas();
+        // As in MainForm's background checks, the answer comes back to the screen through BeginInvoke;
+        // the form may close while the request is still running.
+        _ = Task.Run(async () =>
         {
-            var r = await AtivacaoOnline.AtivarAsync(_lic.CodigoInstalacao, email, QtdEmpresas());
-            if (IsDisposed) return;
-            if (!r.Conectou)
-                Informar("Não foi possível falar com o servidor de licenças: " + r.Mensagem.TrimEnd('.') +
-                         ". Verifique a conexão ou ative com o serial." + Continua(), false);
-            else if (!r.Ok || string.IsNullOrEmpty(r.Serial))
-                Informar("Ativação recusada pelo servidor: " + r.Mensagem + Continua(), false);
-            else if (_lic.Ativar(r.Serial!, r.ValidoAte, email, r.EmpresasPermitidas))
-                Concluir();
-            else
-                Recusado();
-        }
-        finally
-        {
-            if (!IsDisposed) { _online.Enabled = true; UseWaitCursor = false; MostrarEstado(); }
-        }
+            var r = await AtivacaoOnline.AtivarAsync(codigo, email, qtd);
+            try { if (!IsDisposed) BeginInvoke(new Action(() => Responder(r, email))); }
+            catch { }
+        });
+    }
+
+    private void Responder(ResultadoAtivacao r, string email)
+    {
+        _online.Enabled = true;
+        UseWaitCursor = false;
+        if (!r.Conectou)
+            Informar("Não foi possível falar com o servidor de licenças: " + r.Mensagem.TrimEnd('.') +
+                     ". Verifique a conexão ou ative com o serial." + Continua(), false);
+        else if (!r.Ok || string.IsNullOrEmpty(r.Serial))
+            Informar("Ativação recusada pelo servidor: " + r.Mensagem + Continua(), false);
+        else if (_lic.Ativar(r.Serial!, r.ValidoAte, email, r.EmpresasPermitidas))
+            Concluir();
+        else
+            Recusado();
+        MostrarEstado();
     }
 
     private void AtivarSerial()

@@ -29,8 +29,6 @@ public class LicencaTelasTests
         var antes = Environment.GetEnvironmentVariable(AtivacaoOnline.VariavelServidor);
         var contexto = SynchronizationContext.Current;
         Environment.SetEnvironmentVariable(AtivacaoOnline.VariavelServidor, servidor);
-        // The screen's await comes back through the context of this thread, as under Application.Run.
-        SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
         try
         {
             var lic = new LicencaManager();
@@ -50,6 +48,7 @@ public class LicencaTelasTests
             Assert.Null(lic.Serial);
             Assert.Equal("Continuar avaliação", Achar<Button>(f, "btnFechar").Text);
 
+            SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
             var tarefa = AtivacaoOnline.VerificarAsync(lic.CodigoInstalacao, "cliente@transportadora.com.br", 1);
             Assert.True(tarefa.Wait(TimeSpan.FromSeconds(6)));
             return (resultado.Text, tarefa.Result);
