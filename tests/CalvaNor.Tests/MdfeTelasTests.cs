@@ -22,6 +22,7 @@ public class MdfeTelasTests
     private static AppSettings Ambiente()
     {
         var (emit, _) = MdfeTests.Ambiente();
+        emit.Uf = "PA"; emit.Municipio = "Belém"; emit.CodigoMunicipio = "1501402";   // viagem que sai do Pará
         var veiculos = new VeiculoRepositorio();
         veiculos.Inserir(new Veiculo { Placa = "ABC1D23", Renavam = "12345678901", Uf = "PA", Tara = 8000, CapacidadeKg = 25000, TipoRodado = "03", TipoCarroceria = "02", Descricao = "Cavalo" });
         veiculos.Inserir(new Veiculo { Placa = "XYZ9Z99", Uf = "PA", Tara = 7000, CapacidadeKg = 20000, TipoRodado = "01", TipoCarroceria = "01", Descricao = "Truck" });
