@@ -232,6 +232,7 @@ public sealed class NovoConhecimentoForm : JanelaBase
         _tipoServ.SelectedIndex = Math.Clamp(e.TipoServico, 0, 4);
         _tomador.SelectedIndex = Math.Clamp(e.Tomador, 0, 4);
         _tomadorParty = e.TomadorOutros;
+        if (e.TomadorOutros is { } tom) _lblTomadorParty.Text = tom.RazaoSocial + "  (" + tom.DocumentoFormatado + ")";
         AtualizarTomadorOutros();
         _globalizado.Checked = e.Globalizado;
 
