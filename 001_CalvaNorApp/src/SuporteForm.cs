@@ -8,7 +8,7 @@ public sealed class SuporteForm : JanelaBase
 {
     // Endereços de exemplo: os do atendimento de verdade entram aqui.
     internal const string WhatsApp = "https://wa.me/5500000000000";
-    internal const string Site = "https://suporte.calvanor.example/";
+    internal const string SiteSuporte = "https://suporte.calvanor.example/";
 
     public SuporteForm()
     {
@@ -24,7 +24,7 @@ public sealed class SuporteForm : JanelaBase
         });
         var whats = UsuariosForm.Btn("WhatsApp", Glyph.Enviar, (_, _) => Abrir(WhatsApp), true);
         whats.Location = new Point(20, 130);
-        var site = UsuariosForm.Btn("Site do suporte", Glyph.Globo, (_, _) => Abrir(Site));
+        var site = UsuariosForm.Btn("Site do suporte", Glyph.Globo, (_, _) => Abrir(SiteSuporte));
         site.Location = new Point(180, 130);
         var fechar = new Button { Text = "Fechar", DialogResult = DialogResult.Cancel, Bounds = new Rectangle(334, 202, 86, 32) };
         Controls.AddRange([whats, site, fechar]);

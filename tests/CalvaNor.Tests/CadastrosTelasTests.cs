@@ -255,6 +255,11 @@ internal static class Tela
         var t = new Thread(() =>
         {
             Thread.CurrentThread.CurrentCulture = Thread.CurrentThread.CurrentUICulture = new CultureInfo("pt-BR");
+            // O WindowsFormsSynchronizationContext do Mono entrega as continuações (await) a um controle
+            // estático, criado na primeira thread de interface do processo; cada teste tem a sua thread.
+            var controle = new Control();
+            controle.CreateControl();
+            typeof(WindowsFormsSynchronizationContext).GetField("invoke_control", BindingFlags.NonPublic | BindingFlags.Static)?.SetValue(null, controle);
             try { corpo(); } catch (Exception ex) { erro = ex; }
         });
         t.SetApartmentState(ApartmentState.STA);
