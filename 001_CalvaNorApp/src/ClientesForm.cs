@@ -87,7 +87,7 @@ public sealed class ClienteEditForm : JanelaBase
     private readonly CampoCpfCnpj _doc = new() { Width = 170 };
     private readonly TextBox _ie = new() { Width = 150 };
     private readonly ComboBox _indIe = new() { Width = 170, DropDownStyle = ComboBoxStyle.DropDownList };
-    private readonly TextBox _nome = new() { Width = 520 };
+    private readonly TextBox _nome = new() { Width = 500 };
     private readonly TextBox _fantasia = new() { Width = 520 };
     private readonly TextBox _lgr = new() { Width = 340 };
     private readonly TextBox _nro = new() { Width = 80 };

@@ -196,7 +196,7 @@ public sealed class ConfiguracoesForm : JanelaBase
         p.Controls.Add(new Label
         {
             Text = "Opcional e desligado por padrão: ligue só quando o contador orientar e informar CST, cClassTrib e alíquotas.",
-            AutoSize = true, MaximumSize = new Size(620, 0), Location = new Point(16, l.Y + 4), ForeColor = UiTheme.TextoSec
+            Bounds = new Rectangle(16, l.Y + 4, 620, 40), ForeColor = UiTheme.TextoSec
         });
         return p;
     }

@@ -172,7 +172,7 @@ public sealed class EmpresasForm : JanelaBase
             Controls.Add(new Label
             {
                 Text = $"Remover \"{nomeEmpresa}\" da lista de empresas? Os arquivos dela ficam na pasta.",
-                AutoSize = true, MaximumSize = new Size(400, 0), Location = new Point(16, 14)
+                Bounds = new Rectangle(16, 14, 408, 40)
             });
             Controls.Add(_apagar);
             Controls.Add(new Label { Text = "Para apagar, digite o nome exato da empresa:", AutoSize = true, Location = new Point(16, 92), ForeColor = UiTheme.TextoSec });

@@ -22,13 +22,13 @@ public sealed class SobreForm : JanelaBase
         Controls.Add(new Label { Name = "versao", Text = "Versão " + AtualizacaoService.VersaoAtual.ToString(3), AutoSize = true, Location = new Point(102, 58), ForeColor = UiTheme.TextoSec });
         Controls.Add(new Label
         {
-            Text = "Emissor de CT-e, CT-e OS, MDF-e e GNRE para transportadoras.", AutoSize = true,
-            MaximumSize = new Size(330, 0), Location = new Point(102, 84), ForeColor = UiTheme.Texto
+            Text = "Emissor de CT-e, CT-e OS, MDF-e e GNRE para transportadoras.",
+            Bounds = new Rectangle(102, 84, 340, 40), ForeColor = UiTheme.Texto
         });
 
         // A licença lida dos arquivos da instalação, como na abertura do sistema.
         var lic = new LicencaManager();
-        Controls.Add(new Label { Name = "licenca", Text = SituacaoLicenca(lic), AutoSize = true, MaximumSize = new Size(420, 0), Location = new Point(20, 140), Font = new Font("Segoe UI Semibold", 10f), ForeColor = lic.PodeUsar ? UiTheme.Verde : UiTheme.Vermelho });
+        Controls.Add(new Label { Name = "licenca", Text = SituacaoLicenca(lic), Bounds = new Rectangle(20, 140, 420, 48), Font = new Font("Segoe UI Semibold", 10f), ForeColor = lic.PodeUsar ? UiTheme.Verde : UiTheme.Vermelho });
         Controls.Add(new Label { Text = "Código da instalação: " + lic.CodigoInstalacao, AutoSize = true, Location = new Point(20, 196), ForeColor = UiTheme.TextoSec });
 
         var ok = new Button { Text = "OK", DialogResult = DialogResult.OK, Bounds = new Rectangle(354, 252, 86, 32) };

@@ -8,7 +8,7 @@ public sealed class StatusSefazForm : JanelaBase
 {
     private readonly Func<StatusServicoResultado> _consulta;
     private readonly Label _situacao = new() { AutoSize = true, Location = new Point(20, 78), Font = new Font("Segoe UI Semibold", 13f) };
-    private readonly Label _detalhe = new() { AutoSize = true, Location = new Point(22, 112), MaximumSize = new Size(440, 0), ForeColor = UiTheme.Texto };
+    private readonly Label _detalhe = new() { Bounds = new Rectangle(22, 112, 440, 110), ForeColor = UiTheme.Texto };
     private readonly Button _consultar = new() { Text = "Consultar novamente", AutoSize = true, Height = 32 };
 
     public StatusSefazForm(string uf, bool producao, Func<StatusServicoResultado> consulta)

@@ -20,7 +20,7 @@ public sealed class SuporteForm : JanelaBase
         Controls.Add(new Label
         {
             Text = "Ao chamar o suporte, tenha em mãos o CNPJ da empresa e, se for um erro, o print da tela ou o XML: agiliza muito o atendimento.",
-            AutoSize = true, MaximumSize = new Size(400, 0), Location = new Point(20, 54), ForeColor = UiTheme.Texto
+            Bounds = new Rectangle(20, 54, 400, 60), ForeColor = UiTheme.Texto
         });
         var whats = UsuariosForm.Btn("WhatsApp", Glyph.Enviar, (_, _) => Abrir(WhatsApp), true);
         whats.Location = new Point(20, 130);
