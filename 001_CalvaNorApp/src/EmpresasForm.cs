@@ -83,6 +83,10 @@ public sealed class EmpresasForm : JanelaBase
     {
         if (Atual() is not { } p) return;
         if (p.Id == _registro.AtivaId) { ListaUi.Aviso(this, $"\"{p.Nome}\" já é a empresa ativa."); return; }
+        // A mesma regra da abertura do sistema: só se abre empresa coberta pelo plano (zero = ilimitado).
+        int limite = new Licenca.LicencaManager().EmpresasPermitidas;
+        if (limite > 0 && !_registro.IdsDentroDoPlano(limite).Contains(p.Id))
+        { ListaUi.Aviso(this, $"Seu plano cobre {limite} empresa(s) e \"{p.Nome}\" está além desse limite. Para usá-la, renove ou adicione empresa ao plano."); return; }
         TrocarPara = p;
         DialogResult = DialogResult.OK;
         Close();
