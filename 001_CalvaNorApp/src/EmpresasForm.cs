@@ -83,6 +83,10 @@ public sealed class EmpresasForm : JanelaBase
     {
         if (Atual() is not { } p) return;
         if (p.Id == _registro.AtivaId) { ListaUi.Aviso(this, $"\"{p.Nome}\" já é a empresa ativa."); return; }
+        // A mesma regra da abertura do sistema: só se abre empresa coberta pelo plano (zero = ilimitado).
+        int limite = new Licenca.LicencaManager().EmpresasPermitidas;
+        if (limite > 0 && !_registro.IdsDentroDoPlano(limite).Contains(p.Id))
+        { ListaUi.Aviso(this, $"Seu plano cobre {limite} empresa(s) e \"{p.Nome}\" está além desse limite. Para usá-la, renove ou adicione empresa ao plano."); return; }
         TrocarPara = p;
         DialogResult = DialogResult.OK;
         Close();
@@ -172,7 +176,7 @@ public sealed class EmpresasForm : JanelaBase
             Controls.Add(new Label
             {
                 Text = $"Remover \"{nomeEmpresa}\" da lista de empresas? Os arquivos dela ficam na pasta.",
-                AutoSize = true, MaximumSize = new Size(400, 0), Location = new Point(16, 14)
+                Bounds = new Rectangle(16, 14, 408, 40)
             });
             Controls.Add(_apagar);
             Controls.Add(new Label { Text = "Para apagar, digite o nome exato da empresa:", AutoSize = true, Location = new Point(16, 92), ForeColor = UiTheme.TextoSec });

@@ -8,7 +8,7 @@ public sealed class SuporteForm : JanelaBase
 {
     // Endereços de exemplo: os do atendimento de verdade entram aqui.
     internal const string WhatsApp = "https://wa.me/5500000000000";
-    internal const string Site = "https://suporte.calvanor.example/";
+    internal const string SiteSuporte = "https://suporte.calvanor.example/";
 
     public SuporteForm()
     {
@@ -20,11 +20,11 @@ public sealed class SuporteForm : JanelaBase
         Controls.Add(new Label
         {
             Text = "Ao chamar o suporte, tenha em mãos o CNPJ da empresa e, se for um erro, o print da tela ou o XML: agiliza muito o atendimento.",
-            AutoSize = true, MaximumSize = new Size(400, 0), Location = new Point(20, 54), ForeColor = UiTheme.Texto
+            Bounds = new Rectangle(20, 54, 400, 60), ForeColor = UiTheme.Texto
         });
         var whats = UsuariosForm.Btn("WhatsApp", Glyph.Enviar, (_, _) => Abrir(WhatsApp), true);
         whats.Location = new Point(20, 130);
-        var site = UsuariosForm.Btn("Site do suporte", Glyph.Globo, (_, _) => Abrir(Site));
+        var site = UsuariosForm.Btn("Site do suporte", Glyph.Globo, (_, _) => Abrir(SiteSuporte));
         site.Location = new Point(180, 130);
         var fechar = new Button { Text = "Fechar", DialogResult = DialogResult.Cancel, Bounds = new Rectangle(334, 202, 86, 32) };
         Controls.AddRange([whats, site, fechar]);
