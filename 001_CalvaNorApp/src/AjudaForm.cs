@@ -129,10 +129,9 @@ public sealed class AjudaForm : JanelaBase
     // Suporta **negrito** inline; •/!/> são tratados por quem chama.
     private void EscreverInline(string txt, Font baseF, Color cor)
     {
-        // The bold font is disposed when this method returns, even though the runs written with it
-        // stay in the box. The base font is reapplied before the final newline so the caret no
-        // longer points at it.
-        using var bold = new Font(baseF, baseF.Style | FontStyle.Bold);
+        // The bold font stays alive with the runs written with it. The base font is reapplied
+        // before the final newline so the caret no longer points at it.
+        var bold = new Font(baseF, baseF.Style | FontStyle.Bold);
         // Splitting on "**" puts bold text at odd indexes: "a **b** c" gives ["a ", "b", " c"], so
         // only "b" gets the bold font. An unmatched "**" leaves the rest of the line bold.
         var partes = txt.Split("**");

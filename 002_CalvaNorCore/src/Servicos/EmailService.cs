@@ -19,7 +19,7 @@ public sealed class EmailService
 
     /// <summary>
     /// <paramref name="para"/> aceita vários endereços separados por ";" ou ",". Um erro do servidor
-    /// (endereço recusado, autenticação, conexão) sobe como exceção com a resposta dele.
+    /// (endereço recusado, autenticação, conexão) sobe como exceção.
     /// </summary>
     public void Enviar(string para, string assunto, string corpo, IReadOnlyList<Anexo> anexos)
     {
@@ -37,6 +37,12 @@ public sealed class EmailService
         using var smtp = new SmtpClient(_cfg.Servidor, _cfg.Porta) { EnableSsl = _cfg.Ssl, Timeout = 60_000 };
         if (!string.IsNullOrWhiteSpace(_cfg.Usuario))
             smtp.Credentials = new NetworkCredential(_cfg.Usuario, _cfg.Senha);
-        smtp.Send(msg);
+        try { smtp.Send(msg); }
+        catch (SmtpFailedRecipientException ex)
+        {
+            // Diz ao usuário qual endereço o servidor recusou (o Mono não traz o texto do servidor).
+            var recusados = ex is SmtpFailedRecipientsException v ? v.InnerExceptions.Select(i => i.FailedRecipient) : [ex.FailedRecipient];
+            throw new SmtpException($"O servidor de e-mail recusou o destinatário {string.Join(", ", recusados)} ({ex.StatusCode}).", ex);
+        }
     }
 }

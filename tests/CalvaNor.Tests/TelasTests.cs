@@ -1,0 +1,550 @@
+using System.Globalization;
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
+using System.Windows.Forms;
+using Dapper;
+using CalvaNor.App;
+using CalvaNor.Core.Auth;
+using CalvaNor.Core.Data;
+using CalvaNor.Core.Fiscal;
+using CalvaNor.Core.Models;
+using CalvaNor.Core.Servicos;
+
+namespace CalvaNor.Tests;
+
+/// <summary>
+/// As telas do kit montadas de verdade (sob Xvfb) e usadas como um usuário: campos preenchidos,
+/// botões clicados. As janelas modais que abrem no meio (avisos, editores, seletores) são
+/// respondidas por um timer, que guarda o título e o texto de cada uma.
+/// </summary>
+public class TelasTests
+{
+    private const string ChaveNfe = "35240112345678000195550010000012341123456789";
+
+    [Fact]
+    public void CentralDeAjuda_ArvoreBuscaEArtigo()
+    {
+        NaTela(() =>
+        {
+            using var f = new AjudaForm();
+            Abrir(f);
+            var arvore = Campo<TreeView>(f, "_arvore");
+            var texto = Campo<RichTextBox>(f, "_texto");
+            int total = Artigos(arvore).Count;
+            Assert.True(total > 20);
+            Assert.StartsWith("Bem-vindo ao CalvaNor", texto.Text.TrimStart());
+
+            Campo<TextBox>(f, "_busca").Text = "gnre";
+            var achados = Artigos(arvore);
+            Assert.InRange(achados.Count, 2, total - 1);
+            Assert.Same(achados[0], arvore.SelectedNode);
+            arvore.SelectedNode = achados[1];
+            Assert.StartsWith(achados[1].Text, texto.Text.TrimStart());
+            Assert.Contains("GNRE", texto.Text, StringComparison.OrdinalIgnoreCase);
+        });
+    }
+
+    [Fact]
+    public void FreteMinimo_DistanciaVezesCcdMaisCcVezesOperacoes()
+    {
+        NaTela(() =>
+        {
+            using var f = new FreteForm();
+            Abrir(f);
+            Campo<ComboBox>(f, "_eixos").SelectedItem = 5;
+            Campo<TextBox>(f, "_distancia").Text = "100";
+            Campo<NumericUpDown>(f, "_nOper").Value = 2;
+            var resultado = Campo<Label>(f, "_resultado");
+            Assert.Equal((100 * 5.0728m + 517.20m * 2).ToString("C2"), resultado.Text);
+            Campo<CheckBox>(f, "_soVeiculo").Checked = true;
+            Assert.Equal((100 * 5.0728m).ToString("C2"), resultado.Text);
+        });
+    }
+
+    [Fact]
+    public void Motoristas_IncluiBuscaAlteraExcluiERecusaSemNome()
+    {
+        DadosIsolados.NovoBanco();
+        var repo = new MotoristaRepositorio();
+        repo.Inserir(new Motorista { Nome = "Ana Souza", Cpf = "11122233344" });
+        NaTela(() =>
+        {
+            using var f = new MotoristasForm();
+            Abrir(f);
+            var grid = Todos(f).OfType<DataGridView>().Single();
+            Assert.Equal(1, grid.Rows.Count);
+
+            var janelas = Respondendo(() => Botao(f, "Novo").PerformClick(), j =>
+            {
+                if (j is not MotoristaEditForm e) return;
+                Botao(e, "Gravar").PerformClick();
+                Campo<TextBox>(e, "_nome").Text = "Bruno Lima";
+                Campo<TextBox>(e, "_cpf").Text = "555.666.777-88";
+                Botao(e, "Gravar").PerformClick();
+            });
+            Assert.Contains(janelas, j => j.Contains("Informe o nome."));
+            Assert.Equal(new[] { "Ana Souza", "Bruno Lima" }, repo.Listar().Select(m => m.Nome));
+            Assert.Equal("55566677788", repo.Listar("Bruno").Single().Cpf);
+
+            Campo<TextBox>(f, "_busca").Text = "bru";
+            Assert.Equal("Bruno Lima", Assert.Single(Linhas<Motorista>(grid)).Nome);
+            grid.CurrentCell = grid.Rows[0].Cells[0];
+            Respondendo(() => Botao(f, "Alterar").PerformClick(), j =>
+            {
+                if (j is not MotoristaEditForm e) return;
+                Campo<TextBox>(e, "_telefone").Text = "(91) 98888-7777";
+                Botao(e, "Gravar").PerformClick();
+            });
+            Assert.Equal("(91) 98888-7777", repo.Listar("Bruno").Single().Telefone);
+
+            Respondendo(() => Botao(f, "Excluir").PerformClick(), j => j.DialogResult = DialogResult.Yes);
+            Assert.Equal("Ana Souza", Assert.Single(repo.Listar()).Nome);
+            Assert.Empty(Linhas<Motorista>(grid));
+        });
+    }
+
+    [Fact]
+    public void Veiculos_IncluiBuscaAlteraExcluiERecusaSemPlaca()
+    {
+        DadosIsolados.NovoBanco();
+        var repo = new VeiculoRepositorio();
+        repo.Inserir(new Veiculo { Placa = "AAA1A11", Uf = "PA", Descricao = "Cavalo" });
+        NaTela(() =>
+        {
+            using var f = new VeiculosForm();
+            Abrir(f);
+            var grid = Todos(f).OfType<DataGridView>().Single();
+            Assert.Equal(1, grid.Rows.Count);
+
+            var janelas = Respondendo(() => Botao(f, "Novo").PerformClick(), j =>
+            {
+                if (j is not VeiculoEditForm e) return;
+                Botao(e, "Gravar").PerformClick();
+                Campo<TextBox>(e, "_placa").Text = "bbb-2b22";
+                Campo<ComboBox>(e, "_uf").SelectedItem = "MG";
+                Campo<ComboBox>(e, "_carroceria").SelectedIndex = 2;
+                Campo<TextBox>(e, "_tara").Text = "7500";
+                Campo<TextBox>(e, "_capKg").Text = "30000";
+                Botao(e, "Gravar").PerformClick();
+            });
+            Assert.Contains(janelas, j => j.Contains("Informe a placa."));
+            var novo = repo.Listar("BBB").Single();
+            Assert.Equal(("BBB2B22", "MG", "02", 7500, 30000), (novo.Placa, novo.Uf, novo.TipoCarroceria, novo.Tara, novo.CapacidadeKg));
+
+            Campo<TextBox>(f, "_busca").Text = "bbb";
+            Assert.Equal("BBB2B22", Assert.Single(Linhas<Veiculo>(grid)).Placa);
+            grid.CurrentCell = grid.Rows[0].Cells[0];
+            Respondendo(() => Botao(f, "Alterar").PerformClick(), j =>
+            {
+                if (j is not VeiculoEditForm e) return;
+                Campo<TextBox>(e, "_descricao").Text = "Carreta baú";
+                Botao(e, "Gravar").PerformClick();
+            });
+            Assert.Equal(("Carreta baú", 7500), (repo.ObterPorId(novo.Id)!.Descricao, repo.ObterPorId(novo.Id)!.Tara));
+
+            Respondendo(() => Botao(f, "Excluir").PerformClick(), j => j.DialogResult = DialogResult.Yes);
+            Assert.Equal("AAA1A11", Assert.Single(repo.Listar()).Placa);
+        });
+    }
+
+    [Fact]
+    public void Usuarios_CriaTrocaSenhaInativaEExclui()
+    {
+        DadosIsolados.NovoBanco();
+        UsuarioRepositorio.Inicializar();
+        NaTela(() =>
+        {
+            using var f = new UsuariosForm();
+            Abrir(f);
+            var grid = Todos(f).OfType<DataGridView>().Single();
+            int antes = grid.Rows.Count;
+
+            Respondendo(() => Botao(f, "Novo").PerformClick(), j =>
+            {
+                if (j.Text != "Novo usuário") return;
+                Campo<TextBox>(j, "_login").Text = "joana";
+                Campo<TextBox>(j, "_nome").Text = "Joana Prado";
+                Campo<TextBox>(j, "_senha").Text = "abc123";
+                Botao(j, "Salvar").PerformClick();
+            });
+            Assert.Equal(antes + 1, grid.Rows.Count);
+            Assert.NotNull(UsuarioRepositorio.Autenticar("joana", "abc123"));
+
+            grid.CurrentCell = Linha(grid, "joana").Cells[0];
+            Respondendo(() => Botao(f, "Trocar senha").PerformClick(), j =>
+            {
+                if (!j.Text.StartsWith("Trocar senha")) return;
+                Campo<TextBox>(j, "_senha").Text = "nova456";
+                Botao(j, "Salvar").PerformClick();
+            });
+            Assert.NotNull(UsuarioRepositorio.Autenticar("joana", "nova456"));
+
+            Botao(f, "Ativar/Inativar").PerformClick();
+            Assert.Equal("Inativo", Valor(Linha(grid, "joana"), "Situacao"));
+            Assert.Null(UsuarioRepositorio.Autenticar("joana", "nova456"));
+
+            grid.CurrentCell = Linha(grid, "joana").Cells[0];
+            Respondendo(() => Botao(f, "Excluir").PerformClick(), j => j.DialogResult = DialogResult.Yes);
+            Assert.Equal(antes, grid.Rows.Count);
+            Assert.DoesNotContain(UsuarioRepositorio.Listar(), u => u.Login == "joana");
+        });
+    }
+
+    [Fact]
+    public void Cidades_DigitarParteDoNomeListaAsDaUfEDevolveAEscolhida()
+    {
+        DadosIsolados.NovoBanco();
+        using (var cn = Db.Abrir())
+            cn.Execute("INSERT INTO Municipios (CodIbge, Nome, Uf) VALUES (@c, @n, @u)", new[]
+            {
+                new { c = "1501402", n = "Belém", u = "PA" }, new { c = "1501451", n = "Belterra", u = "PA" },
+                new { c = "1500800", n = "Ananindeua", u = "PA" }, new { c = "3106200", n = "Belo Horizonte", u = "MG" },
+            });
+        NaTela(() =>
+        {
+            using var f = new MunicipioPickerForm(true, "PA");
+            Abrir(f);
+            var grid = Todos(f).OfType<DataGridView>().Single();
+            Assert.Equal(3, grid.Rows.Count);
+            Campo<TextBox>(f, "_busca").Text = "bel";
+            Assert.Equal(new[] { "Belém", "Belterra" }, Linhas<Municipio>(grid).Select(m => m.Nome));
+
+            grid.CurrentCell = grid.Rows[0].Cells[0];
+            Botao(f, "Selecionar").PerformClick();
+            Assert.Equal(DialogResult.OK, f.DialogResult);
+            Assert.Equal(("Belém", "1501402"), (f.Selecionado!.Nome, f.Selecionado.CodIbge));
+        });
+    }
+
+    [Fact]
+    public void DocumentoReferenciado_TiposChavePreencheSerieNumeroEChaveInvalidaRecusada()
+    {
+        NaTela(() =>
+        {
+            using var f = new DocumentoReferenciadoForm();
+            Abrir(f);
+            var tipo = Campo<ComboBox>(f, "_cboTipo");
+            var dados = Campo<GroupBox>(f, "_grpDados");
+            var abas = Campo<TabControl>(f, "_tabs");
+            var avulsa = Campo<TabPage>(f, "_tabAvulsa");
+            var visiveis = new List<string>();
+            for (int i = 0; i < tipo.Items.Count; i++)
+            {
+                tipo.SelectedIndex = i;
+                visiveis.Add(string.Join(",", new[]
+                {
+                    dados.Visible ? "dados" : null, abas.TabPages.Contains(avulsa) && abas.Visible ? "avulsa" : null,
+                    abas.Visible ? abas.SelectedTab!.Text : null,
+                    Campo<GroupBox>(f, "_grpCompl").Visible ? "compl" : null, Campo<GroupBox>(f, "_grpSubst").Visible ? "subst" : null,
+                }.Where(s => s != null)));
+            }
+            Assert.Equal(new[]
+            {
+                "dados,avulsa,NF-e/CT-e", "dados,avulsa,NF-e/CT-e", "dados,avulsa,NF-e/CT-e",
+                "dados,Transporte Anterior", "dados,Transporte Anterior", "compl", "subst"
+            }, visiveis);
+
+            tipo.SelectedIndex = 0;
+            var chave = Campo<TextBox>(f, "_chave");
+            chave.Text = "3524 0112 3456";
+            var janelas = Respondendo(() => Botao(f, "Gravar").PerformClick());
+            Assert.Contains(janelas, j => j.Contains("A chave de acesso da NF-e deve ter 44 dígitos."));
+            Assert.Null(f.Resultado);
+
+            chave.Text = ChaveNfe;
+            Assert.Equal(("1", "1234"), (Campo<TextBox>(f, "_serie").Text, Campo<TextBox>(f, "_num").Text));
+            Botao(f, "Gravar").PerformClick();
+            Assert.Equal((TipoDocRef.NFe, ChaveNfe, "1234"), (f.Resultado!.Tipo, f.Resultado.Chave, f.Resultado.Numero));
+        });
+    }
+
+    [Fact]
+    public void Complementar_ExigeValorMaiorQueZero()
+    {
+        NaTela(() =>
+        {
+            using var f = new ComplementarForm(new CteArmazenado { Numero = 10, Serie = 1, Chave = ChaveNfe });
+            Abrir(f);
+            var janelas = Respondendo(() => Botao(f, "Emitir Complementar").PerformClick());
+            Assert.Contains(janelas, j => j.Contains("Informe um valor complementar maior que zero."));
+            Assert.Equal(DialogResult.None, f.DialogResult);
+
+            var valor = Todos(f).OfType<TextBox>().First(t => t.GetType().Name == "CampoMoeda");
+            valor.Text = "1.250,5";
+            Botao(f, "Emitir Complementar").PerformClick();
+            Assert.Equal((DialogResult.OK, 1250.5m), (f.DialogResult, f.Valor));
+        });
+    }
+
+    [Fact]
+    public void FreteAutonomo_CiotExigeResponsavelMotoristaEValePedagioCompleto()
+    {
+        NaTela(() =>
+        {
+            using var f = new FreteAutonomoDialog(new FreteAutonomoDialog.Dados());
+            Abrir(f);
+            Campo<TextBox>(f, "_ciot").Text = "123456789012";
+            var janelas = Respondendo(() => Botao(f, "OK").PerformClick());
+            Assert.Contains(janelas, j => j.Contains("Informe o CPF/CNPJ do responsável pelo CIOT."));
+
+            Campo<TextBox>(f, "_respCiot").Text = "12.345.678/0001-95";
+            Campo<TextBox>(f, "_prestCpf").Text = "111.222.333-44";
+            Campo<TextBox>(f, "_forn").Text = "98.765.432/0001-10";
+            janelas = Respondendo(() => Botao(f, "OK").PerformClick());
+            Assert.Contains(janelas, j => j.Contains("Complete o vale-pedágio"));
+            Assert.Equal(DialogResult.None, f.DialogResult);
+
+            Campo<TextBox>(f, "_valor").Text = "85,40";
+            Botao(f, "OK").PerformClick();
+            var r = f.Resultado;
+            Assert.Equal(DialogResult.OK, f.DialogResult);
+            Assert.Equal(("12345678000195", "11122233344", "98765432000110", 85.40m),
+                (r.DocRespCiot, r.PrestadorCpf, r.ValePedForn, r.ValePedValor));
+        });
+    }
+
+    [Fact]
+    public void ReboquesELacres_ReboquesDoCadastroSemPlacaRepetidaELacresEmLista()
+    {
+        DadosIsolados.NovoBanco();
+        var repo = new VeiculoRepositorio();
+        foreach (var p in new[] { "AAA1A11", "BBB2B22", "CCC3C33" }) repo.Inserir(new Veiculo { Placa = p, Uf = "SP" });
+        NaTela(() =>
+        {
+            using var f = new ReboquesDialog([], ["L9"]);
+            Abrir(f);
+            Action<Form> escolher(string placa) => j =>
+            {
+                if (j is not VeiculosForm v) return;
+                var g = Todos(v).OfType<DataGridView>().Single();
+                g.CurrentCell = Linha(g, placa).Cells[0];
+                Botao(v, "Selecionar").PerformClick();
+            };
+            Respondendo(() => Botao(f, "Adicionar reboque…").PerformClick(), escolher("BBB2B22"));
+            var janelas = Respondendo(() => Botao(f, "Adicionar reboque…").PerformClick(), escolher("BBB2B22"));
+            Assert.Contains(janelas, j => j.Contains("Esse reboque já foi adicionado."));
+            Respondendo(() => Botao(f, "Adicionar reboque…").PerformClick(), escolher("CCC3C33"));
+
+            Campo<TextBox>(f, "_lacres").Text = "L1, L2;L3  L2";
+            Botao(f, "OK").PerformClick();
+            Assert.Equal(DialogResult.OK, f.DialogResult);
+            Assert.Equal(new[] { "BBB2B22", "CCC3C33" }, f.Reboques.Select(r => r.Placa));
+            Assert.Equal(new[] { "L1", "L2", "L3" }, f.Lacres);
+        });
+    }
+
+    [Fact]
+    public void CartaCorrecao_HistoricoENovaCartaComDuasCorrecoesVaiParaATransmissao()
+    {
+        DadosIsolados.NovoBanco();
+        var eventos = new EventoRepositorio();
+        Evento(eventos, 1);
+        var transmitidas = new List<(IReadOnlyList<Correcao> Correcoes, int NSeq)>();
+        NaTela(() =>
+        {
+            var cte = new CteArmazenado { Numero = 77, Serie = 1, Chave = ChaveNfe, Protocolo = "135240000000001" };
+            using var f = new CartaCorrecaoForm(cte, eventos, (correcoes, nSeq) =>
+            {
+                transmitidas.Add((correcoes, nSeq));
+                Evento(eventos, nSeq);
+                return true;
+            });
+            Abrir(f);
+            var historico = Campo<DataGridView>(f, "_historico");
+            Assert.Equal(1, historico.Rows.Count);
+
+            Respondendo(() => Botao(f, "Novo").PerformClick(), j =>
+            {
+                if (j is not NovaCorrecaoForm n) return;
+                var grupo = Campo<ComboBox>(n, "_grupo");
+                grupo.SelectedItem = grupo.Items.Cast<object>().First(g => g.ToString() == "Endereço do Destinatário");
+                Campo<ComboBox>(n, "_campo").SelectedItem = "Logradouro";
+                Campo<TextBox>(n, "_valor").Text = "Rua das Palmeiras";
+                Botao(n, "Adicionar").PerformClick();
+                grupo.SelectedItem = grupo.Items.Cast<object>().First(g => g.ToString() == "Informações Complementares");
+                Campo<ComboBox>(n, "_campo").SelectedItem = "Observações Gerais";
+                Campo<TextBox>(n, "_valor").Text = "Entrega no período da manhã";
+                Botao(n, "Adicionar").PerformClick();
+                Botao(n, "Gravar e Transmitir").PerformClick();
+            });
+            var (correcoes, seq) = Assert.Single(transmitidas);
+            Assert.Equal(2, seq);
+            Assert.Equal(new[] { "Endereço do Destinatário|Logradouro|Rua das Palmeiras", "Informações Complementares|Observações Gerais|Entrega no período da manhã" },
+                correcoes.Select(c => $"{c.Grupo}|{c.Campo}|{c.Valor}"));
+            Assert.Equal(2, historico.Rows.Count);
+        });
+    }
+
+    [Fact]
+    public void Email_EnviaComAnexosPeloSmtpEMostraARecusaDoServidor()
+    {
+        using var smtp = new SmtpLocal();
+        var cfg = new ConfiguracaoEmail { Servidor = "127.0.0.1", Porta = smtp.Porta, Ssl = false, Remetente = "cte@transportadora.com.br" };
+        var anexos = new[] { new EmailService.Anexo("CTe-77.xml", "<cteProc/>"u8.ToArray()), new EmailService.Anexo("DACTE-77.pdf", [0x25, 0x50, 0x44, 0x46]) };
+        NaTela(() =>
+        {
+            using var f = new EnviarEmailForm(cfg, "naoexiste@cliente.com.br", "CT-e nº 77", anexos);
+            Abrir(f);
+            var janelas = Respondendo(() => Botao(f, "Enviar").PerformClick());
+            Assert.Contains(janelas, j => j.StartsWith("Enviar E-mail") && j.Contains("recusou o destinatário naoexiste@cliente.com.br"));
+            Assert.Equal(DialogResult.None, f.DialogResult);
+
+            Campo<TextBox>(f, "_para").Text = "financeiro@cliente.com.br; compras@cliente.com.br";
+            janelas = Respondendo(() => Botao(f, "Enviar").PerformClick());
+            Assert.Contains(janelas, j => j.Contains("E-mail enviado com sucesso!"));
+            Assert.Equal(DialogResult.OK, f.DialogResult);
+        });
+        var msg = Assert.Single(smtp.Mensagens);
+        Assert.Equal(new[] { "financeiro@cliente.com.br", "compras@cliente.com.br" }, msg.Para);
+        Assert.Contains("CT-e", msg.Dados);
+        Assert.Contains("CTe-77.xml", msg.Dados);
+        Assert.Contains("DACTE-77.pdf", msg.Dados);
+        Assert.Contains("Segue em anexo o XML e o DACTE", msg.Dados);
+    }
+
+    // ---------------------------------------------------------------------------------------
+
+    private static void Evento(EventoRepositorio repo, int nSeq) => repo.Inserir(new EventoArmazenado
+    {
+        ChaveCte = ChaveNfe, TipoEvento = "Carta de Correção", NSeq = nSeq, Protocolo = "13524000000000" + nSeq,
+        DataHora = "2024-01-10T10:00:00-03:00", CStat = 135, Motivo = "Evento registrado e vinculado a CT-e"
+    });
+
+    private static T Campo<T>(object form, string nome)
+        => (T)form.GetType().GetField(nome, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(form)!;
+
+    private static IEnumerable<Control> Todos(Control c) => c.Controls.Cast<Control>().SelectMany(x => Todos(x).Prepend(x));
+
+    private static Button Botao(Control raiz, string texto) => Todos(raiz).OfType<Button>().First(b => b.Text.Trim() == texto);
+
+    private static List<T> Linhas<T>(DataGridView g) => g.Rows.Cast<DataGridViewRow>().Select(r => (T)r.DataBoundItem).ToList();
+
+    /// <summary>A linha cujo item ligado tem uma propriedade com esse valor (no Mono, Cell.Value de grade ligada vem vazio).</summary>
+    private static DataGridViewRow Linha(DataGridView g, string valor)
+        => g.Rows.Cast<DataGridViewRow>().First(r => r.DataBoundItem.GetType().GetProperties().Any(p => Equals(p.GetValue(r.DataBoundItem), valor)));
+
+    private static object? Valor(DataGridViewRow r, string propriedade) => r.DataBoundItem.GetType().GetProperty(propriedade)!.GetValue(r.DataBoundItem);
+
+    private static List<TreeNode> Artigos(TreeView arvore)
+        => arvore.Nodes.Cast<TreeNode>().SelectMany(n => n.Nodes.Cast<TreeNode>()).ToList();
+
+    private static void Abrir(Form f)
+    {
+        f.Show();
+        for (int i = 0; i < 5; i++) Application.DoEvents();
+    }
+
+    /// <summary>
+    /// Roda a ação; cada janela que abrir enquanto isso vai ao <paramref name="responder"/> e, se
+    /// continuar aberta, é fechada. Devolve "título: texto" de cada uma; uma falha do responder
+    /// sobe depois da ação.
+    /// </summary>
+    private static List<string> Respondendo(Action acao, Action<Form>? responder = null)
+    {
+        var antes = Application.OpenForms.Cast<Form>().ToList();
+        var vistas = new HashSet<Form>();
+        var janelas = new List<string>();
+        Exception? falha = null;
+        using var timer = new System.Windows.Forms.Timer { Interval = 30 };
+        timer.Tick += (_, _) =>
+        {
+            foreach (var j in Application.OpenForms.Cast<Form>().Except(antes).Where(j => j.Visible && vistas.Add(j)).ToList())
+            {
+                // A MessageBox do Mono desenha o texto (campo msgbox_text); as nossas janelas usam Labels.
+                var msg = j.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance)?.GetValue(j);
+                janelas.Add(j.Text + ": " + string.Join(" ", Todos(j).OfType<Label>().Select(l => l.Text).Prepend(msg as string)));
+                // Fora do Tick: o timer do Mono não dispara de novo enquanto o Tick roda, e o
+                // responder pode abrir outra janela modal.
+                j.BeginInvoke(new Action(() =>
+                {
+                    try { responder?.Invoke(j); }
+                    catch (Exception ex) { falha ??= ex; }
+                    if (!j.IsDisposed && j.Visible) j.Close();
+                }));
+            }
+        };
+        timer.Start();
+        acao();
+        timer.Stop();
+        if (falha != null) System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(falha).Throw();
+        return janelas;
+    }
+
+    /// <summary>Roda o corpo numa thread STA de interface, em pt-BR, e devolve a falha dele.</summary>
+    private static void NaTela(Action corpo)
+    {
+        Exception? erro = null;
+        var t = new Thread(() =>
+        {
+            Thread.CurrentThread.CurrentCulture = Thread.CurrentThread.CurrentUICulture = new CultureInfo("pt-BR");
+            try { corpo(); } catch (Exception ex) { erro = ex; }
+        });
+        t.SetApartmentState(ApartmentState.STA);
+        t.Start();
+        t.Join();
+        if (erro != null) System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(erro).Throw();
+    }
+
+    /// <summary>
+    /// Servidor SMTP mínimo em 127.0.0.1 (porta livre): guarda as mensagens recebidas e recusa
+    /// com 550 o destinatário cujo endereço começa com "naoexiste".
+    /// </summary>
+    private sealed class SmtpLocal : IDisposable
+    {
+        public sealed record Mensagem(List<string> Para, string Dados);
+
+        private readonly TcpListener _escuta = new(IPAddress.Loopback, 0);
+        public List<Mensagem> Mensagens { get; } = new();
+        public int Porta => ((IPEndPoint)_escuta.LocalEndpoint).Port;
+
+        public SmtpLocal()
+        {
+            _escuta.Start();
+            new Thread(Atender) { IsBackground = true }.Start();
+        }
+
+        private void Atender()
+        {
+            try
+            {
+                while (true)
+                {
+                    using var cliente = _escuta.AcceptTcpClient();
+                    using var s = cliente.GetStream();
+                    var ler = new StreamReader(s);
+                    var escrever = new StreamWriter(s) { AutoFlush = true, NewLine = "\r\n" };
+                    var para = new List<string>();
+                    escrever.WriteLine("220 smtp.local pronto");
+                    for (string? linha; (linha = ler.ReadLine()) != null;)
+                    {
+                        var cmd = linha.ToUpperInvariant();
+                        if (cmd.StartsWith("EHLO") || cmd.StartsWith("HELO")) escrever.WriteLine("250 smtp.local");
+                        else if (cmd.StartsWith("MAIL FROM")) escrever.WriteLine("250 2.1.0 Ok");
+                        else if (cmd.StartsWith("RCPT TO"))
+                        {
+                            var end = linha.Substring(linha.IndexOf(':') + 1).Trim(' ', '<', '>');
+                            if (end.StartsWith("naoexiste")) { escrever.WriteLine("550 5.1.1 Caixa postal inexistente"); continue; }
+                            para.Add(end);
+                            escrever.WriteLine("250 2.1.5 Ok");
+                        }
+                        else if (cmd == "DATA")
+                        {
+                            escrever.WriteLine("354 Termine com <CRLF>.<CRLF>");
+                            var dados = new System.Text.StringBuilder();
+                            for (string? d; (d = ler.ReadLine()) != null && d != ".";) dados.AppendLine(d);
+                            lock (Mensagens) Mensagens.Add(new Mensagem(para, dados.ToString()));
+                            escrever.WriteLine("250 2.0.0 Ok: aceita");
+                        }
+                        else if (cmd == "QUIT") { escrever.WriteLine("221 2.0.0 Tchau"); break; }
+                        else if (cmd == "RSET") { para = new List<string>(); escrever.WriteLine("250 Ok"); }
+                        else escrever.WriteLine("502 Comando não implementado");
+                    }
+                }
+            }
+            catch (Exception) { /* escuta encerrada */ }
+        }
+
+        public void Dispose() => _escuta.Stop();
+    }
+}
