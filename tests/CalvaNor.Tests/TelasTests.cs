@@ -196,6 +196,8 @@ public class TelasTests
     {
         DadosIsolados.NovoBanco();
         using (var cn = Db.Abrir())
+            cn.Execute("DELETE FROM Municipios");   // só os municípios do teste, sem os semeados
+        using (var cn = Db.Abrir())
             cn.Execute("INSERT INTO Municipios (CodIbge, Nome, Uf) VALUES (@c, @n, @u)", new[]
             {
                 new { c = "1501402", n = "Belém", u = "PA" }, new { c = "1501451", n = "Belterra", u = "PA" },
