@@ -1475,10 +1475,12 @@ public sealed class NovoConhecimentoForm : JanelaBase
     /// <summary>Esconde o cursor de texto do controle (e de seus filhos) ao receber foco ou clique.</summary>
     static void SemCaret(Control c)
     {
-        c.GotFocus += (_, _) => { if (c.IsHandleCreated) HideCaret(c.Handle); };
-        c.MouseDown += (_, _) => { if (c.IsHandleCreated) HideCaret(c.Handle); };
-        c.MouseUp += (_, _) => { if (c.IsHandleCreated) HideCaret(c.Handle); };
-        c.Click += (_, _) => { if (c.IsHandleCreated) HideCaret(c.Handle); };
+        // sem o user32 (Mono, fora do Windows) o cursor só fica visível
+        void Esconder() { try { if (c.IsHandleCreated) HideCaret(c.Handle); } catch (Exception e) when (e is DllNotFoundException or EntryPointNotFoundException) { } }
+        c.GotFocus += (_, _) => Esconder();
+        c.MouseDown += (_, _) => Esconder();
+        c.MouseUp += (_, _) => Esconder();
+        c.Click += (_, _) => Esconder();
         foreach (Control filho in c.Controls) SemCaret(filho);
     }
 

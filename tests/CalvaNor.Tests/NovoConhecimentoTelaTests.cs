@@ -112,6 +112,9 @@ public class NovoConhecimentoTelaTests
             Abrir(f);
             Escolher(Todos(f).OfType<GroupBox>().First(g => g.Text.Trim() == "Remetente"), "Industria Alfa SA");
             Escolher(Todos(f).OfType<GroupBox>().First(g => g.Text.Trim() == "Destinatário"), "Comercio Beta Ltda");
+            // o clique no número travado esconde o cursor pelo user32, que não existe aqui: a tela segue
+            typeof(Control).GetMethod("OnMouseDown", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!
+                .Invoke(Campo<NumericUpDown>(f, "_numero"), new object[] { new MouseEventArgs(MouseButtons.Left, 1, 5, 5, 0) });
             var janelas = Respondendo(() => Botao(f, "Transmitir à SEFAZ").PerformClick());
             var aviso = Assert.Single(janelas);
             Assert.StartsWith("Faltam alguns campos", aviso);
