@@ -86,8 +86,8 @@ static class Program
             Form? form = args[0].ToLowerInvariant() switch
             {
                 "clientes" => new ClientesForm(selecionarParaLancamento: false),
-                "veiculos" => new VeiculosForm(selecionando: false),
-                "motoristas" => new MotoristasForm(selecionando: false),
+                "veiculos" => new VeiculosForm(modoSeletor: false),
+                "motoristas" => new MotoristasForm(modoSeletor: false),
                 "novo" => new NovoConhecimentoForm(AppSettings.Carregar()),
                 "cteos" => new NovoCteOsForm(AppSettings.Carregar()),
                 "listacteos" => new CteOsForm(AppSettings.Carregar()),
@@ -98,7 +98,7 @@ static class Program
                 "novagnre" => new NovaGnreForm(AppSettings.Carregar()),
                 "cadastro" => new ConsultaCadastroForm(AppSettings.Carregar()),
                 "distribuicao" => new DistribuicaoForm(AppSettings.Carregar()),
-                "cidades" => new MunicipioPickerForm(selecionando: false),
+                "cidades" => new MunicipioPickerForm(seletor: false),
                 "cfop" => new ReferenciasForm(ReferenciasForm.Tipo.Cfop),
                 "frete" => new FreteForm(),
                 "usuarios" => new UsuariosForm(),
