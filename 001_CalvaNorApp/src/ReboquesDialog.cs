@@ -42,7 +42,7 @@ public sealed class ReboquesDialog : Form
         });
         _lista = Add(new ListBox { Location = new System.Drawing.Point(20, 70), Size = new System.Drawing.Size(280, 170) });
         _lista.KeyDown += (_, ev) => { if (ev.KeyCode == Keys.Delete) { Remover(); ev.Handled = true; } };
-        var bAdd = Add(new Button { Text = "Adicionar reboque…", Location = new System.Drawing.Point(312, 70), Size = new System.Drawing.Size(128, 34), FlatStyle = FlatStyle.Flat });
+        var bAdd = Add(new Button { Text = "Adicionar", Location = new System.Drawing.Point(312, 70), Size = new System.Drawing.Size(128, 34), FlatStyle = FlatStyle.Flat });
         bAdd.Click += (_, _) => Adicionar();
         var bDel = Add(new Button { Text = "Remover", Location = new System.Drawing.Point(312, 112), Size = new System.Drawing.Size(128, 34), FlatStyle = FlatStyle.Flat });
         bDel.Click += (_, _) => Remover();

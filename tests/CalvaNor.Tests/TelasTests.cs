@@ -73,7 +73,7 @@ public class TelasTests
             using var f = new MotoristasForm();
             Abrir(f);
             var grid = Todos(f).OfType<DataGridView>().Single();
-            Assert.Equal(1, grid.Rows.Count);
+            Assert.Equal(new[] { "Ana Souza" }, Celulas(grid, "Nome"));
 
             var janelas = Respondendo(() => Botao(f, "Novo").PerformClick(), j =>
             {
@@ -88,7 +88,7 @@ public class TelasTests
             Assert.Equal("55566677788", repo.Listar("Bruno").Single().Cpf);
 
             Campo<TextBox>(f, "_busca").Text = "bru";
-            Assert.Equal("Bruno Lima", Assert.Single(Linhas<Motorista>(grid)).Nome);
+            Assert.Equal(new[] { "Bruno Lima" }, Celulas(grid, "Nome"));
             grid.CurrentCell = grid.Rows[0].Cells[0];
             Respondendo(() => Botao(f, "Alterar").PerformClick(), j =>
             {
@@ -100,7 +100,7 @@ public class TelasTests
 
             Respondendo(() => Botao(f, "Excluir").PerformClick(), j => j.DialogResult = DialogResult.Yes);
             Assert.Equal("Ana Souza", Assert.Single(repo.Listar()).Nome);
-            Assert.Empty(Linhas<Motorista>(grid));
+            Assert.Empty(Celulas(grid, "Nome"));
         });
     }
 
@@ -115,7 +115,7 @@ public class TelasTests
             using var f = new VeiculosForm();
             Abrir(f);
             var grid = Todos(f).OfType<DataGridView>().Single();
-            Assert.Equal(1, grid.Rows.Count);
+            Assert.Equal(new[] { "AAA1A11" }, Celulas(grid, "Placa"));
 
             var janelas = Respondendo(() => Botao(f, "Novo").PerformClick(), j =>
             {
@@ -133,7 +133,7 @@ public class TelasTests
             Assert.Equal(("BBB2B22", "MG", "02", 7500, 30000), (novo.Placa, novo.Uf, novo.TipoCarroceria, novo.Tara, novo.CapacidadeKg));
 
             Campo<TextBox>(f, "_busca").Text = "bbb";
-            Assert.Equal("BBB2B22", Assert.Single(Linhas<Veiculo>(grid)).Placa);
+            Assert.Equal(new[] { "BBB2B22" }, Celulas(grid, "Placa"));
             grid.CurrentCell = grid.Rows[0].Cells[0];
             Respondendo(() => Botao(f, "Alterar").PerformClick(), j =>
             {
@@ -181,7 +181,7 @@ public class TelasTests
             Assert.NotNull(UsuarioRepositorio.Autenticar("joana", "nova456"));
 
             Botao(f, "Ativar/Inativar").PerformClick();
-            Assert.Equal("Inativo", Valor(Linha(grid, "joana"), "Situacao"));
+            Assert.Equal("Inativo", Linha(grid, "joana").Cells["Situacao"].Value);
             Assert.Null(UsuarioRepositorio.Autenticar("joana", "nova456"));
 
             grid.CurrentCell = Linha(grid, "joana").Cells[0];
@@ -208,7 +208,7 @@ public class TelasTests
             var grid = Todos(f).OfType<DataGridView>().Single();
             Assert.Equal(3, grid.Rows.Count);
             Campo<TextBox>(f, "_busca").Text = "bel";
-            Assert.Equal(new[] { "Belém", "Belterra" }, Linhas<Municipio>(grid).Select(m => m.Nome));
+            Assert.Equal(new[] { "Belém", "Belterra" }, Celulas(grid, "Nome"));
 
             grid.CurrentCell = grid.Rows[0].Cells[0];
             Botao(f, "Selecionar").PerformClick();
@@ -321,10 +321,10 @@ public class TelasTests
                 g.CurrentCell = Linha(g, placa).Cells[0];
                 Botao(v, "Selecionar").PerformClick();
             };
-            Respondendo(() => Botao(f, "Adicionar reboque…").PerformClick(), escolher("BBB2B22"));
-            var janelas = Respondendo(() => Botao(f, "Adicionar reboque…").PerformClick(), escolher("BBB2B22"));
+            Respondendo(() => Botao(f, "Adicionar").PerformClick(), escolher("BBB2B22"));
+            var janelas = Respondendo(() => Botao(f, "Adicionar").PerformClick(), escolher("BBB2B22"));
             Assert.Contains(janelas, j => j.Contains("Esse reboque já foi adicionado."));
-            Respondendo(() => Botao(f, "Adicionar reboque…").PerformClick(), escolher("CCC3C33"));
+            Respondendo(() => Botao(f, "Adicionar").PerformClick(), escolher("CCC3C33"));
 
             Campo<TextBox>(f, "_lacres").Text = "L1, L2;L3  L2";
             Botao(f, "OK").PerformClick();
@@ -418,13 +418,12 @@ public class TelasTests
 
     private static Button Botao(Control raiz, string texto) => Todos(raiz).OfType<Button>().First(b => b.Text.Trim() == texto);
 
-    private static List<T> Linhas<T>(DataGridView g) => g.Rows.Cast<DataGridViewRow>().Select(r => (T)r.DataBoundItem).ToList();
+    /// <summary>O que a coluna mostra, linha a linha.</summary>
+    private static List<object> Celulas(DataGridView g, string coluna) => g.Rows.Cast<DataGridViewRow>().Select(r => r.Cells[coluna].Value).ToList();
 
-    /// <summary>A linha cujo item ligado tem uma propriedade com esse valor (no Mono, Cell.Value de grade ligada vem vazio).</summary>
-    private static DataGridViewRow Linha(DataGridView g, string valor)
-        => g.Rows.Cast<DataGridViewRow>().First(r => r.DataBoundItem.GetType().GetProperties().Any(p => Equals(p.GetValue(r.DataBoundItem), valor)));
-
-    private static object? Valor(DataGridViewRow r, string propriedade) => r.DataBoundItem.GetType().GetProperty(propriedade)!.GetValue(r.DataBoundItem);
+    /// <summary>A linha que mostra esse texto numa das células.</summary>
+    private static DataGridViewRow Linha(DataGridView g, string texto)
+        => g.Rows.Cast<DataGridViewRow>().First(r => r.Cells.Cast<DataGridViewCell>().Any(c => Equals(c.Value, texto)));
 
     private static List<TreeNode> Artigos(TreeView arvore)
         => arvore.Nodes.Cast<TreeNode>().SelectMany(n => n.Nodes.Cast<TreeNode>()).ToList();
