@@ -85,7 +85,7 @@ static class Program
             // An unknown first argument falls through to the main window instead of failing.
             Form? form = args[0].ToLowerInvariant() switch
             {
-                "clientes" => new ClientesForm(selecionando: false),
+                "clientes" => new ClientesForm(selecionarParaLancamento: false),
                 "veiculos" => new VeiculosForm(selecionando: false),
                 "motoristas" => new MotoristasForm(selecionando: false),
                 "novo" => new NovoConhecimentoForm(AppSettings.Carregar()),
@@ -154,7 +154,7 @@ static class Program
     {
         // Only activated or trial licences are checked; other states are left for the activation
         // screen.
-        if (Licenca.Estado is not (EstadoLicenca.Ativado or EstadoLicenca.TrialAtivo)) return;
+        if (Licenca.Estado is not (EstadoLicenca.Ativado or EstadoLicenca.Trial)) return;
         if (string.IsNullOrWhiteSpace(Licenca.Email)) return;
 
         try
