@@ -40,11 +40,11 @@ public sealed class ReboquesDialog : Form
             Text = "Os reboques vêm do cadastro de Veículos.", AutoSize = true,
             Location = new System.Drawing.Point(20, 44), ForeColor = Ui.UiTheme.TextoSec,
         });
-        _lista = Add(new ListBox { Location = new System.Drawing.Point(20, 70), Size = new System.Drawing.Size(280, 170) });
+        _lista = Add(new ListBox { Location = new System.Drawing.Point(20, 70), Size = new System.Drawing.Size(250, 170) });
         _lista.KeyDown += (_, ev) => { if (ev.KeyCode == Keys.Delete) { Remover(); ev.Handled = true; } };
-        var bAdd = Add(new Button { Text = "Adicionar", Location = new System.Drawing.Point(312, 70), Size = new System.Drawing.Size(128, 34), FlatStyle = FlatStyle.Flat });
+        var bAdd = Add(new Button { Text = "Adicionar reboque…", Location = new System.Drawing.Point(282, 70), Size = new System.Drawing.Size(158, 34), FlatStyle = FlatStyle.Flat });
         bAdd.Click += (_, _) => Adicionar();
-        var bDel = Add(new Button { Text = "Remover", Location = new System.Drawing.Point(312, 112), Size = new System.Drawing.Size(128, 34), FlatStyle = FlatStyle.Flat });
+        var bDel = Add(new Button { Text = "Remover", Location = new System.Drawing.Point(282, 112), Size = new System.Drawing.Size(158, 34), FlatStyle = FlatStyle.Flat });
         bDel.Click += (_, _) => Remover();
 
         Add(new Label

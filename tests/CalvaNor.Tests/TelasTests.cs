@@ -3,8 +3,8 @@ using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
 using System.Windows.Forms;
-using Dapper;
 using CalvaNor.App;
+using CalvaNor.Core;
 using CalvaNor.Core.Auth;
 using CalvaNor.Core.Data;
 using CalvaNor.Core.Fiscal;
@@ -194,21 +194,18 @@ public class TelasTests
     [Fact]
     public void Cidades_DigitarParteDoNomeListaAsDaUfEDevolveAEscolhida()
     {
-        DadosIsolados.NovoBanco();
-        using (var cn = Db.Abrir())
-            cn.Execute("INSERT INTO Municipios (CodIbge, Nome, Uf) VALUES (@c, @n, @u)", new[]
-            {
-                new { c = "1501402", n = "Belém", u = "PA" }, new { c = "1501451", n = "Belterra", u = "PA" },
-                new { c = "1500800", n = "Ananindeua", u = "PA" }, new { c = "3106200", n = "Belo Horizonte", u = "MG" },
-            });
+        DadosIsolados.NovoBanco();   // com as referências que o programa leva (Data/referencias.db)
         NaTela(() =>
         {
             using var f = new MunicipioPickerForm(true, "PA");
             Abrir(f);
             var grid = Todos(f).OfType<DataGridView>().Single();
-            Assert.Equal(3, grid.Rows.Count);
+            var uf = Campo<ComboBox>(f, "_uf");
             Campo<TextBox>(f, "_busca").Text = "bel";
-            Assert.Equal(new[] { "Belém", "Belterra" }, Celulas(grid, "Nome"));
+            Assert.Equal(new[] { "Belém" }, Celulas(grid, "Nome"));
+            uf.SelectedItem = "(todas)";
+            Assert.Equal(new[] { "Belém", "Belo Horizonte" }, Celulas(grid, "Nome"));
+            uf.SelectedItem = "PA";
 
             grid.CurrentCell = grid.Rows[0].Cells[0];
             Botao(f, "Selecionar").PerformClick();
@@ -278,6 +275,26 @@ public class TelasTests
     }
 
     [Fact]
+    public void Percurso_SugereAsUfsEntreAsPontasEDevolveNaOrdemDaViagem()
+    {
+        NaTela(() =>
+        {
+            using var f = new PercursoDialog("pa", "SP", []);
+            Abrir(f);
+            var lista = Todos(f).OfType<ListBox>().Single();
+            Botao(f, "↻  Sugerir rota").PerformClick();
+            Assert.Equal(new[] { "MT", "MS" }, lista.Items.Cast<string>());
+            Todos(f).OfType<ComboBox>().Single().SelectedItem = "GO";
+            Botao(f, "Adicionar").PerformClick();
+            Botao(f, "↑  Subir").PerformClick();
+            var janelas = Respondendo(() => Botao(f, "Adicionar").PerformClick());
+            Assert.Contains(janelas, j => j.Contains("O estado GO já está no percurso."));
+            Botao(f, "OK").PerformClick();
+            Assert.Equal(new[] { "MT", "GO", "MS" }, f.Resultado);
+        });
+    }
+
+    [Fact]
     public void FreteAutonomo_CiotExigeResponsavelMotoristaEValePedagioCompleto()
     {
         NaTela(() =>
@@ -321,10 +338,10 @@ public class TelasTests
                 g.CurrentCell = Linha(g, placa).Cells[0];
                 Botao(v, "Selecionar").PerformClick();
             };
-            Respondendo(() => Botao(f, "Adicionar").PerformClick(), escolher("BBB2B22"));
-            var janelas = Respondendo(() => Botao(f, "Adicionar").PerformClick(), escolher("BBB2B22"));
+            Respondendo(() => Botao(f, "Adicionar reboque…").PerformClick(), escolher("BBB2B22"));
+            var janelas = Respondendo(() => Botao(f, "Adicionar reboque…").PerformClick(), escolher("BBB2B22"));
             Assert.Contains(janelas, j => j.Contains("Esse reboque já foi adicionado."));
-            Respondendo(() => Botao(f, "Adicionar").PerformClick(), escolher("CCC3C33"));
+            Respondendo(() => Botao(f, "Adicionar reboque…").PerformClick(), escolher("CCC3C33"));
 
             Campo<TextBox>(f, "_lacres").Text = "L1, L2;L3  L2";
             Botao(f, "OK").PerformClick();
@@ -403,7 +420,79 @@ public class TelasTests
         Assert.Contains("Segue em anexo o XML e o DACTE", msg.Dados);
     }
 
+    [Fact]
+    public void ConsultaCadastro_MostraOContribuinteQueASefazConhece()
+    {
+        var settings = Fiscal();
+        Assert.True(new CteEmissaoService(settings.Empresa, settings.ParaConfiguracaoEmpresa()).Emitir(FiscalTeste.Cte(41)).Autorizado);
+        NaTela(() =>
+        {
+            using var f = new ConsultaCadastroForm(settings);
+            Abrir(f);
+            Campo<ComboBox>(f, "_uf").SelectedItem = "MG";
+            Campo<TextBox>(f, "_cnpj").Text = "33.444.555/0001-63";
+            Respondendo(() => Botao(f, "Consultar").PerformClick());
+            var resultado = Campo<Label>(f, "_resultado").Text;
+            Assert.Contains("Comercio Beta Ltda", resultado);
+            Assert.Contains("0623456789", resultado);
+        });
+    }
+
+    [Fact]
+    public void Distribuicao_BaixaOCteEmQueSomosTomador()
+    {
+        DadosIsolados.NovoBanco();
+        var settings = Fiscal();
+        var outra = FiscalTeste.Emitente();
+        outra.Cnpj = "44555666000154"; outra.RazaoSocial = "Outra Transportadora SA";
+        var cte = FiscalTeste.Cte(900);
+        var nos = settings.Empresa;
+        cte.Destinatario = FiscalTeste.Cliente(nos.RazaoSocial, nos.Cnpj, nos.InscricaoEstadual, nos.Municipio, nos.CodigoMunicipio, "SP");
+        var recebido = new CteEmissaoService(outra, settings.ParaConfiguracaoEmpresa()).Emitir(cte);
+        NaTela(() =>
+        {
+            using var f = new DistribuicaoForm(settings);
+            Abrir(f);
+            var janelas = Respondendo(() => Botao(f, "Baixar novos").PerformClick());
+            Assert.Contains(janelas, j => j.Contains("1 documento(s) novo(s) baixado(s)."));
+            var grid = Todos(f).OfType<DataGridView>().Single();
+            Assert.Equal(new[] { recebido.Chave }, Celulas(grid, "Chave"));
+            Assert.Equal(new[] { "Outra Transportadora SA" }, Celulas(grid, "Emitente"));
+        });
+    }
+
+    [Fact]
+    public void EventoCte_DesacordoCurtoRecusadoECompletoRegistrado()
+    {
+        var settings = Fiscal();
+        var cte = new CteEmissaoService(settings.Empresa, settings.ParaConfiguracaoEmpresa()).Emitir(FiscalTeste.Cte(55));
+        NaTela(() =>
+        {
+            using var f = new EventoCteForm(settings, new CteArmazenado { Numero = 55, Chave = cte.Chave, Protocolo = cte.Protocolo });
+            Abrir(f);
+            var obs = Campo<TextBox>(f, "_obs");
+            obs.Text = "Valor errado";
+            var janelas = Respondendo(() => Botao(f, "Registrar evento").PerformClick());
+            Assert.Contains(janelas, j => j.Contains("Descreva o desacordo (mín. 15 caracteres)."));
+            obs.Text = "Valor do frete diverge do contratado";
+            janelas = Respondendo(() => Botao(f, "Registrar evento").PerformClick());
+            Assert.Contains(janelas, j => j.Contains("Evento REGISTRADO."));
+            Assert.Equal(DialogResult.OK, f.DialogResult);
+        });
+    }
+
     // ---------------------------------------------------------------------------------------
+
+    /// <summary>A empresa de teste com o certificado A1 de teste, diante da SEFAZ simulada numa pasta nova.</summary>
+    private static AppSettings Fiscal()
+    {
+        FiscalTeste.Configurar();
+        return new AppSettings
+        {
+            Empresa = FiscalTeste.Emitente(), Ambiente = Unimake.Business.DFe.Servicos.TipoAmbiente.Producao,
+            CertificadoArquivo = FiscalTeste.Certificado(), CertificadoSenha = "1234"
+        };
+    }
 
     private static void Evento(EventoRepositorio repo, int nSeq) => repo.Inserir(new EventoArmazenado
     {
