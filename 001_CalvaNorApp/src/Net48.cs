@@ -45,7 +45,8 @@ internal static class Net48Extensoes
         var der = Convert.FromBase64String(base64);
         int i = 0;
         Entrar(der, ref i, 0x30);                       // SubjectPublicKeyInfo
-        i += Tamanho(der, ref i, 0x30);                 // AlgorithmIdentifier (pula)
+        int algoritmo = Tamanho(der, ref i, 0x30);      // AlgorithmIdentifier (pula)
+        i += algoritmo;
         Entrar(der, ref i, 0x03); i++;                  // BIT STRING + bits não usados
         Entrar(der, ref i, 0x30);                       // RSAPublicKey
         var modulo = Inteiro(der, ref i);

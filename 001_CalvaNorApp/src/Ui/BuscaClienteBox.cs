@@ -9,7 +9,7 @@ namespace CalvaNor.App.Ui;
 /// </summary>
 internal sealed class BuscaClienteBox : TextBox
 {
-    private readonly ListBox _lista = new() { Visible = false, IntegralHeight = false, Height = 150 };
+    private readonly ListBox _lista = new() { Visible = false, IntegralHeight = false };
     private List<Cliente> _achados = new();
 
     public event Action<Cliente>? Escolhido;
@@ -54,7 +54,7 @@ internal sealed class BuscaClienteBox : TextBox
         var moldura = Parent ?? this;
         if (_lista.Parent != janela) janela.Controls.Add(_lista);
         var canto = janela.PointToClient(moldura.PointToScreen(new Point(0, moldura.Height)));
-        _lista.SetBounds(canto.X, canto.Y + 2, Math.Max(moldura.Width, 360), _lista.Height);
+        _lista.SetBounds(canto.X, canto.Y + 2, Math.Max(moldura.Width, 360), Math.Min(_achados.Count, 8) * _lista.ItemHeight + 6);
         _lista.SelectedIndex = 0;
         _lista.Visible = true;
         _lista.BringToFront();
