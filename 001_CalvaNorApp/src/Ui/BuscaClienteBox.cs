@@ -4,68 +4,64 @@ using CalvaNor.Core.Models;
 namespace CalvaNor.App.Ui;
 
 /// <summary>
-/// Busca de cliente enquanto se digita (nome, CNPJ/CPF ou cidade): a lista abre embaixo da
-/// caixa; ↓ entra nela, Enter ou clique escolhe, Esc fecha.
+/// Busca de cliente enquanto se digita (nome, CNPJ/CPF ou cidade): ↓ abre a lista, Enter ou o clique
+/// escolhe e dispara <see cref="Escolhido"/>.
 /// </summary>
-internal sealed class BuscaClienteBox : TextBox
+internal sealed class BuscaClienteBox : ComboBox
 {
-    private readonly ListBox _lista = new() { Visible = false, IntegralHeight = false };
-    private List<Cliente> _achados = new();
+    private readonly ClienteRepositorio _repo = new();
+    private bool _preenchendo;
 
     public event Action<Cliente>? Escolhido;
 
     public BuscaClienteBox()
     {
-        this.PlaceholderText = "Digite parte do nome, do CNPJ/CPF ou da cidade…";
-        TextChanged += (_, _) => Buscar();
+        DropDownStyle = ComboBoxStyle.DropDown;
+        TextChanged += (_, _) => Listar();
+        SelectionChangeCommitted += (_, _) => Escolher(SelectedItem as Item);
         KeyDown += (_, e) =>
         {
-            if (e.KeyCode == Keys.Down && _lista.Visible) { _lista.Focus(); e.Handled = true; }
-            else if (e.KeyCode == Keys.Enter && _achados.Count > 0) { Escolher(_lista.SelectedIndex < 0 ? 0 : _lista.SelectedIndex); e.SuppressKeyPress = true; }
-            else if (e.KeyCode == Keys.Escape) _lista.Visible = false;
+            if (e.KeyCode == Keys.Down && !DroppedDown && Items.Count > 0) DroppedDown = true;
+            else if (e.KeyCode == Keys.Enter)
+            {
+                Escolher(SelectedItem as Item ?? (Items.Count == 1 ? (Item)Items[0] : null));
+                e.Handled = e.SuppressKeyPress = true;
+            }
         };
-        _lista.KeyDown += (_, e) =>
-        {
-            if (e.KeyCode == Keys.Enter) { Escolher(_lista.SelectedIndex); e.SuppressKeyPress = true; }
-            else if (e.KeyCode == Keys.Escape) { _lista.Visible = false; Focus(); }
-        };
-        _lista.MouseClick += (_, _) => Escolher(_lista.SelectedIndex);
-        // Conferido depois que o foco chega ao destino: indo para a lista, ela continua aberta.
-        Leave += (_, _) => BeginInvoke(new Action(() => { if (!_lista.Focused) _lista.Visible = false; }));
-        _lista.Leave += (_, _) => _lista.Visible = false;
     }
 
-    /// <summary>Apaga o texto e fecha a lista.</summary>
     public void Limpar()
     {
-        Clear();
-        _lista.Visible = false;
+        _preenchendo = true;
+        Items.Clear();
+        Text = "";
+        _preenchendo = false;
     }
 
-    private void Buscar()
+    private void Listar()
     {
-        var termo = Text.Trim();
-        _achados = termo.Length < 2 ? new() : new ClienteRepositorio().Buscar(termo, 12).ToList();
-        _lista.Items.Clear();
-        foreach (var c in _achados) _lista.Items.Add($"{c.RazaoSocial}   ·   {c.DocumentoFormatado}   ·   {c.CidadeUf}");
-        var janela = FindForm();
-        if (_achados.Count == 0 || janela is null) { _lista.Visible = false; return; }
-        // A lista fica na própria janela, logo abaixo da moldura da caixa, por cima dos outros campos.
-        var moldura = Parent ?? this;
-        if (_lista.Parent != janela) janela.Controls.Add(_lista);
-        var canto = janela.PointToClient(moldura.PointToScreen(new Point(0, moldura.Height)));
-        _lista.SetBounds(canto.X, canto.Y + 2, Math.Max(moldura.Width, 360), Math.Min(_achados.Count, 8) * _lista.ItemHeight + 6);
-        _lista.SelectedIndex = 0;
-        _lista.Visible = true;
-        _lista.BringToFront();
+        if (_preenchendo) return;
+        string termo = Text;
+        _preenchendo = true;
+        Items.Clear();
+        if (termo.Trim().Length >= 2)
+            foreach (var c in _repo.Buscar(termo, 30)) Items.Add(new Item(c));
+        Text = termo;
+        SelectionStart = termo.Length;
+        _preenchendo = false;
     }
 
-    private void Escolher(int i)
+    private void Escolher(Item? item)
     {
-        if (i < 0 || i >= _achados.Count) return;
-        var c = _achados[i];
-        _lista.Visible = false;
-        Focus();
-        Escolhido?.Invoke(c);
+        if (item is null) return;
+        _preenchendo = true;
+        Text = item.Cliente.RazaoSocial;
+        _preenchendo = false;
+        Escolhido?.Invoke(item.Cliente);
+    }
+
+    private sealed record Item(Cliente Cliente)
+    {
+        public override string ToString() => $"{Cliente.RazaoSocial}  —  {Cliente.DocumentoFormatado}  —  {Cliente.CidadeUf}";
     }
 }
