@@ -3,8 +3,8 @@ using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
 using System.Windows.Forms;
-using Dapper;
 using CalvaNor.App;
+using CalvaNor.Core;
 using CalvaNor.Core.Auth;
 using CalvaNor.Core.Data;
 using CalvaNor.Core.Fiscal;
@@ -73,7 +73,7 @@ public class TelasTests
             using var f = new MotoristasForm();
             Abrir(f);
             var grid = Todos(f).OfType<DataGridView>().Single();
-            Assert.Equal(1, grid.Rows.Count);
+            Assert.Equal(new[] { "Ana Souza" }, Celulas(grid, "Nome"));
 
             var janelas = Respondendo(() => Botao(f, "Novo").PerformClick(), j =>
             {
@@ -88,7 +88,7 @@ public class TelasTests
             Assert.Equal("55566677788", repo.Listar("Bruno").Single().Cpf);
 
             Campo<TextBox>(f, "_busca").Text = "bru";
-            Assert.Equal("Bruno Lima", Assert.Single(Linhas<Motorista>(grid)).Nome);
+            Assert.Equal(new[] { "Bruno Lima" }, Celulas(grid, "Nome"));
             grid.CurrentCell = grid.Rows[0].Cells[0];
             Respondendo(() => Botao(f, "Alterar").PerformClick(), j =>
             {
@@ -100,7 +100,7 @@ public class TelasTests
 
             Respondendo(() => Botao(f, "Excluir").PerformClick(), j => j.DialogResult = DialogResult.Yes);
             Assert.Equal("Ana Souza", Assert.Single(repo.Listar()).Nome);
-            Assert.Empty(Linhas<Motorista>(grid));
+            Assert.Empty(Celulas(grid, "Nome"));
         });
     }
 
@@ -115,7 +115,7 @@ public class TelasTests
             using var f = new VeiculosForm();
             Abrir(f);
             var grid = Todos(f).OfType<DataGridView>().Single();
-            Assert.Equal(1, grid.Rows.Count);
+            Assert.Equal(new[] { "AAA1A11" }, Celulas(grid, "Placa"));
 
             var janelas = Respondendo(() => Botao(f, "Novo").PerformClick(), j =>
             {
@@ -133,7 +133,7 @@ public class TelasTests
             Assert.Equal(("BBB2B22", "MG", "02", 7500, 30000), (novo.Placa, novo.Uf, novo.TipoCarroceria, novo.Tara, novo.CapacidadeKg));
 
             Campo<TextBox>(f, "_busca").Text = "bbb";
-            Assert.Equal("BBB2B22", Assert.Single(Linhas<Veiculo>(grid)).Placa);
+            Assert.Equal(new[] { "BBB2B22" }, Celulas(grid, "Placa"));
             grid.CurrentCell = grid.Rows[0].Cells[0];
             Respondendo(() => Botao(f, "Alterar").PerformClick(), j =>
             {
@@ -181,7 +181,7 @@ public class TelasTests
             Assert.NotNull(UsuarioRepositorio.Autenticar("joana", "nova456"));
 
             Botao(f, "Ativar/Inativar").PerformClick();
-            Assert.Equal("Inativo", Valor(Linha(grid, "joana"), "Situacao"));
+            Assert.Equal("Inativo", Linha(grid, "joana").Cells["Situacao"].Value);
             Assert.Null(UsuarioRepositorio.Autenticar("joana", "nova456"));
 
             grid.CurrentCell = Linha(grid, "joana").Cells[0];
@@ -194,23 +194,18 @@ public class TelasTests
     [Fact]
     public void Cidades_DigitarParteDoNomeListaAsDaUfEDevolveAEscolhida()
     {
-        DadosIsolados.NovoBanco();
-        using (var cn = Db.Abrir())
-            cn.Execute("DELETE FROM Municipios");   // só os municípios do teste, sem os semeados
-        using (var cn = Db.Abrir())
-            cn.Execute("INSERT INTO Municipios (CodIbge, Nome, Uf) VALUES (@c, @n, @u)", new[]
-            {
-                new { c = "1501402", n = "Belém", u = "PA" }, new { c = "1501451", n = "Belterra", u = "PA" },
-                new { c = "1500800", n = "Ananindeua", u = "PA" }, new { c = "3106200", n = "Belo Horizonte", u = "MG" },
-            });
+        DadosIsolados.NovoBanco();   // com as referências que o programa leva (Data/referencias.db)
         NaTela(() =>
         {
             using var f = new MunicipioPickerForm(true, "PA");
             Abrir(f);
             var grid = Todos(f).OfType<DataGridView>().Single();
-            Assert.Equal(3, grid.Rows.Count);
+            var uf = Campo<ComboBox>(f, "_uf");
             Campo<TextBox>(f, "_busca").Text = "bel";
-            Assert.Equal(new[] { "Belém", "Belterra" }, Linhas<Municipio>(grid).Select(m => m.Nome));
+            Assert.Equal(new[] { "Belém" }, Celulas(grid, "Nome"));
+            uf.SelectedItem = "(todas)";
+            Assert.Equal(new[] { "Belém", "Belo Horizonte" }, Celulas(grid, "Nome"));
+            uf.SelectedItem = "PA";
 
             grid.CurrentCell = grid.Rows[0].Cells[0];
             Botao(f, "Selecionar").PerformClick();
@@ -276,6 +271,26 @@ public class TelasTests
             valor.Text = "1.250,5";
             Botao(f, "Emitir Complementar").PerformClick();
             Assert.Equal((DialogResult.OK, 1250.5m), (f.DialogResult, f.Valor));
+        });
+    }
+
+    [Fact]
+    public void Percurso_SugereAsUfsEntreAsPontasEDevolveNaOrdemDaViagem()
+    {
+        NaTela(() =>
+        {
+            using var f = new PercursoDialog("pa", "SP", []);
+            Abrir(f);
+            var lista = Todos(f).OfType<ListBox>().Single();
+            Botao(f, "↻  Sugerir rota").PerformClick();
+            Assert.Equal(new[] { "MT", "MS" }, lista.Items.Cast<string>());
+            Todos(f).OfType<ComboBox>().Single().SelectedItem = "GO";
+            Botao(f, "Adicionar").PerformClick();
+            Botao(f, "↑  Subir").PerformClick();
+            var janelas = Respondendo(() => Botao(f, "Adicionar").PerformClick());
+            Assert.Contains(janelas, j => j.Contains("O estado GO já está no percurso."));
+            Botao(f, "OK").PerformClick();
+            Assert.Equal(new[] { "MT", "GO", "MS" }, f.Resultado);
         });
     }
 
@@ -405,7 +420,79 @@ public class TelasTests
         Assert.Contains("Segue em anexo o XML e o DACTE", msg.Dados);
     }
 
+    [Fact]
+    public void ConsultaCadastro_MostraOContribuinteQueASefazConhece()
+    {
+        var settings = Fiscal();
+        Assert.True(new CteEmissaoService(settings.Empresa, settings.ParaConfiguracaoEmpresa()).Emitir(FiscalTeste.Cte(41)).Autorizado);
+        NaTela(() =>
+        {
+            using var f = new ConsultaCadastroForm(settings);
+            Abrir(f);
+            Campo<ComboBox>(f, "_uf").SelectedItem = "MG";
+            Campo<TextBox>(f, "_cnpj").Text = "33.444.555/0001-63";
+            Respondendo(() => Botao(f, "Consultar").PerformClick());
+            var resultado = Campo<Label>(f, "_resultado").Text;
+            Assert.Contains("Comercio Beta Ltda", resultado);
+            Assert.Contains("0623456789", resultado);
+        });
+    }
+
+    [Fact]
+    public void Distribuicao_BaixaOCteEmQueSomosTomador()
+    {
+        DadosIsolados.NovoBanco();
+        var settings = Fiscal();
+        var outra = FiscalTeste.Emitente();
+        outra.Cnpj = "44555666000154"; outra.RazaoSocial = "Outra Transportadora SA";
+        var cte = FiscalTeste.Cte(900);
+        var nos = settings.Empresa;
+        cte.Destinatario = FiscalTeste.Cliente(nos.RazaoSocial, nos.Cnpj, nos.InscricaoEstadual, nos.Municipio, nos.CodigoMunicipio, "SP");
+        var recebido = new CteEmissaoService(outra, settings.ParaConfiguracaoEmpresa()).Emitir(cte);
+        NaTela(() =>
+        {
+            using var f = new DistribuicaoForm(settings);
+            Abrir(f);
+            var janelas = Respondendo(() => Botao(f, "Baixar novos").PerformClick());
+            Assert.Contains(janelas, j => j.Contains("1 documento(s) novo(s) baixado(s)."));
+            var grid = Todos(f).OfType<DataGridView>().Single();
+            Assert.Equal(new[] { recebido.Chave }, Celulas(grid, "Chave"));
+            Assert.Equal(new[] { "Outra Transportadora SA" }, Celulas(grid, "Emitente"));
+        });
+    }
+
+    [Fact]
+    public void EventoCte_DesacordoCurtoRecusadoECompletoRegistrado()
+    {
+        var settings = Fiscal();
+        var cte = new CteEmissaoService(settings.Empresa, settings.ParaConfiguracaoEmpresa()).Emitir(FiscalTeste.Cte(55));
+        NaTela(() =>
+        {
+            using var f = new EventoCteForm(settings, new CteArmazenado { Numero = 55, Chave = cte.Chave, Protocolo = cte.Protocolo });
+            Abrir(f);
+            var obs = Campo<TextBox>(f, "_obs");
+            obs.Text = "Valor errado";
+            var janelas = Respondendo(() => Botao(f, "Registrar evento").PerformClick());
+            Assert.Contains(janelas, j => j.Contains("Descreva o desacordo (mín. 15 caracteres)."));
+            obs.Text = "Valor do frete diverge do contratado";
+            janelas = Respondendo(() => Botao(f, "Registrar evento").PerformClick());
+            Assert.Contains(janelas, j => j.Contains("Evento REGISTRADO."));
+            Assert.Equal(DialogResult.OK, f.DialogResult);
+        });
+    }
+
     // ---------------------------------------------------------------------------------------
+
+    /// <summary>A empresa de teste com o certificado A1 de teste, diante da SEFAZ simulada numa pasta nova.</summary>
+    private static AppSettings Fiscal()
+    {
+        FiscalTeste.Configurar();
+        return new AppSettings
+        {
+            Empresa = FiscalTeste.Emitente(), Ambiente = Unimake.Business.DFe.Servicos.TipoAmbiente.Producao,
+            CertificadoArquivo = FiscalTeste.Certificado(), CertificadoSenha = "1234"
+        };
+    }
 
     private static void Evento(EventoRepositorio repo, int nSeq) => repo.Inserir(new EventoArmazenado
     {
@@ -420,13 +507,12 @@ public class TelasTests
 
     private static Button Botao(Control raiz, string texto) => Todos(raiz).OfType<Button>().First(b => b.Text.Trim() == texto);
 
-    private static List<T> Linhas<T>(DataGridView g) => g.Rows.Cast<DataGridViewRow>().Select(r => (T)r.DataBoundItem).ToList();
+    /// <summary>O que a coluna mostra, linha a linha.</summary>
+    private static List<object> Celulas(DataGridView g, string coluna) => g.Rows.Cast<DataGridViewRow>().Select(r => r.Cells[coluna].Value).ToList();
 
-    /// <summary>A linha cujo item ligado tem uma propriedade com esse valor (no Mono, Cell.Value de grade ligada vem vazio).</summary>
-    private static DataGridViewRow Linha(DataGridView g, string valor)
-        => g.Rows.Cast<DataGridViewRow>().First(r => r.DataBoundItem.GetType().GetProperties().Any(p => Equals(p.GetValue(r.DataBoundItem), valor)));
-
-    private static object? Valor(DataGridViewRow r, string propriedade) => r.DataBoundItem.GetType().GetProperty(propriedade)!.GetValue(r.DataBoundItem);
+    /// <summary>A linha que mostra esse texto numa das células.</summary>
+    private static DataGridViewRow Linha(DataGridView g, string texto)
+        => g.Rows.Cast<DataGridViewRow>().First(r => r.Cells.Cast<DataGridViewCell>().Any(c => Equals(c.Value, texto)));
 
     private static List<TreeNode> Artigos(TreeView arvore)
         => arvore.Nodes.Cast<TreeNode>().SelectMany(n => n.Nodes.Cast<TreeNode>()).ToList();
