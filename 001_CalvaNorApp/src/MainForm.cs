@@ -801,7 +801,7 @@ public sealed class MainForm : JanelaBase
         {
             File.WriteAllBytes(sfd.FileName, DactePdf.Gerar(DacteExtractor.DeConteudo(conteudo)));
             if (MessageBox.Show(this, "PDF salvo. Deseja abri-lo agora?", "Salvar PDF", MessageBoxButtons.YesNo, MessageBoxIcon.Information) == DialogResult.Yes)
-                System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(sfd.FileName) { UseShellExecute = true });
+                Ui.PdfUtil.Abrir(sfd.FileName);
         }
         catch (Exception ex) { Ui.Erros.Excecao(this, "Salvar PDF", ex); }
     }
@@ -1660,7 +1660,7 @@ public sealed class MainForm : JanelaBase
             Directory.CreateDirectory(pasta);
             string caminho = Path.Combine(pasta, $"{nomeBase}-{DateTime.Now:yyyyMMdd-HHmmss}.pdf");
             File.WriteAllBytes(caminho, pdf);
-            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(caminho) { UseShellExecute = true });
+            Ui.PdfUtil.Abrir(caminho);
         }
         catch (Exception ex) { Ui.Erros.Excecao(this, "Relatório", ex); }
     }

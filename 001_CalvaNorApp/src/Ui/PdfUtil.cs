@@ -15,6 +15,12 @@ internal static class PdfUtil
             try { File.WriteAllBytes(arquivo, pdf); break; }
             catch (IOException) when (n < 100) { arquivo = Path.Combine(pasta, $"{nomeBase} ({n}).pdf"); }
         }
+        Abrir(arquivo);
+    }
+
+    /// <summary>Abre o arquivo no programa padrão do sistema (o leitor de PDF).</summary>
+    public static void Abrir(string arquivo)
+    {
         // Sob o Mono, UseShellExecute num arquivo que não é executável só tenta executá-lo e falha: lá quem abre é o xdg-open.
         System.Diagnostics.Process.Start(Environment.OSVersion.Platform == PlatformID.Unix
             ? new System.Diagnostics.ProcessStartInfo("xdg-open", "\"" + arquivo + "\"") { UseShellExecute = false }
