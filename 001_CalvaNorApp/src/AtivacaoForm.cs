@@ -118,7 +118,7 @@ public sealed class AtivacaoForm : JanelaBase
         UseWaitCursor = true;
         Informar("Consultando o servidor de licenças…", true);
         string codigo = _lic.CodigoInstalacao;
-        int qtd = QtdEmpresas();
+        int qtd = Program.QtdEmpresas();
         // As in MainForm's background checks, the answer comes back to the screen through BeginInvoke;
         // the form may close while the request is still running.
         _ = Task.Run(async () =>
@@ -168,12 +168,5 @@ public sealed class AtivacaoForm : JanelaBase
         MessageBox.Show(this, "Licença ativada. " + _estado.Text, "Licença do CalvaNor",
             MessageBoxButtons.OK, MessageBoxIcon.Information);
         DialogResult = DialogResult.OK;
-    }
-
-    /// <summary>Empresas desta estação (a assinatura é por quantidade de empresas).</summary>
-    private static int QtdEmpresas()
-    {
-        try { return Core.Data.RegistroEmpresas.Carregar().Empresas.Count; }
-        catch { return 0; }
     }
 }

@@ -14,7 +14,7 @@ public sealed class CteOsForm : JanelaBase
     private AppSettings _settings;
     private readonly CteRepositorio _repo = new();
     private readonly EventoRepositorio _eventos = new();
-    private readonly BindingSource _fonte = new();
+    private readonly BindingSource _fonte = new() { DataSource = typeof(CteArmazenado) };
     private TextBox _busca = null!;
     private DataGridView _grid = null!;
     private Label _resumo = null!;

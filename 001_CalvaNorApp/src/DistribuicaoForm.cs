@@ -11,7 +11,7 @@ public sealed class DistribuicaoForm : JanelaBase
 {
     private readonly AppSettings _settings;
     private readonly DistribuicaoRepositorio _repo = new();
-    private readonly BindingSource _fonte = new();
+    private readonly BindingSource _fonte = new() { DataSource = typeof(DistribuicaoDoc) };
     private TextBox _busca = null!;
     private DataGridView _grid = null!;
     private ComboBox _filtro = null!;

@@ -8,7 +8,7 @@ namespace CalvaNor.App;
 public sealed class UsuariosForm : JanelaBase
 {
     private DataGridView _grid = null!;
-    private readonly BindingSource _fonte = new();
+    private readonly BindingSource _fonte = new() { DataSource = typeof(UsuarioLinha) };
 
     public UsuariosForm()
     {
@@ -298,7 +298,7 @@ public sealed class VeiculosForm : JanelaBase
 {
     private readonly bool _modoSeletor;
     private readonly CalvaNor.Core.Data.VeiculoRepositorio _repo = new();
-    private readonly BindingSource _fonte = new();
+    private readonly BindingSource _fonte = new() { DataSource = typeof(CalvaNor.Core.Models.Veiculo) };
     private TextBox _busca = null!;
     private DataGridView _grid = null!;
 

@@ -13,7 +13,7 @@ public sealed class MainForm : JanelaBase
     private AppSettings _settings = AppSettings.Carregar();
     private readonly Core.Data.CteRepositorio _cteRepo = new();
     private readonly Core.Data.EventoRepositorio _eventoRepo = new();
-    private readonly BindingSource _conhecimentos = new();
+    private readonly BindingSource _conhecimentos = new() { DataSource = typeof(CteArmazenado) };
 
     private string _empresaNome = "";
     private string _empresaCnpj = "";
@@ -799,7 +799,7 @@ public sealed class MainForm : JanelaBase
         if (sfd.ShowDialog(this) != DialogResult.OK) return;
         try
         {
-            File.WriteAllBytes(sfd.FileName, DactePdf.Gerar(DacteExtractor.DeConteudo(conteudo)));
+            File.WriteAllBytes(sfd.FileName, DacteOsPdf.EhCteOs(conteudo) ? DacteOsPdf.Gerar(conteudo) : DactePdf.Gerar(DacteExtractor.DeConteudo(conteudo)));
             if (MessageBox.Show(this, "PDF salvo. Deseja abri-lo agora?", "Salvar PDF", MessageBoxButtons.YesNo, MessageBoxIcon.Information) == DialogResult.Yes)
                 Ui.PdfUtil.Abrir(sfd.FileName);
         }
@@ -1226,11 +1226,12 @@ public sealed class MainForm : JanelaBase
         if (string.IsNullOrWhiteSpace(xml)) { Ui.ListaUi.Aviso(this, "Este CT-e não possui XML disponível."); return; }
         try
         {
-            var dados = DacteExtractor.DeConteudo(xml);
+            bool os = DacteOsPdf.EhCteOs(xml);   // CT-e OS: o DACTE OS, e o destinatário o usuário informa
+            var dados = os ? new DacteDados() : DacteExtractor.DeConteudo(xml);
             var anexos = new List<EmailService.Anexo>
             {
                 new($"CTe-{linha.Numero}-{linha.Chave}.xml", System.Text.Encoding.UTF8.GetBytes(xml)),
-                new($"DACTE-{linha.Numero}.pdf", DactePdf.Gerar(dados))
+                new($"DACTE-{linha.Numero}.pdf", os ? DacteOsPdf.Gerar(xml) : DactePdf.Gerar(dados))
             };
             // The tomador's e-mail is preferred, then the destinatário's. If neither is set, the
             // recipient is left blank for the user to fill in.

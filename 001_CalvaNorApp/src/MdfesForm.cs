@@ -14,7 +14,7 @@ public sealed class MdfesForm : JanelaBase
     private readonly AppSettings _settings;
     private readonly MdfeRepositorio _repo = new();
     private readonly EventoRepositorio _eventos = new();
-    private readonly BindingSource _fonte = new();
+    private readonly BindingSource _fonte = new() { DataSource = typeof(MdfeArmazenado) };
     private TextBox _busca = null!;
     private DataGridView _grid = null!;
     private Label _resumo = null!;

@@ -15,7 +15,7 @@ public sealed class MotoristasForm : JanelaBase
 {
     private readonly MotoristaRepositorio _repo = new();
     private readonly bool _modoSeletor;
-    private readonly BindingSource _fonte = new();
+    private readonly BindingSource _fonte = new() { DataSource = typeof(Motorista) };
     private TextBox _busca = null!;
     private DataGridView _grid = null!;
 

@@ -15,7 +15,7 @@ namespace CalvaNor.App;
 public sealed class MunicipioPickerForm : JanelaBase
 {
     private readonly ReferenciaRepositorio _repo = new();
-    private readonly BindingSource _fonte = new();
+    private readonly BindingSource _fonte = new() { DataSource = typeof(Municipio) };
     private readonly bool _seletor;
     private TextBox _busca = null!;
     private ComboBox _uf = null!;
@@ -147,7 +147,7 @@ public sealed class MunicipioPickerForm : JanelaBase
 public sealed class NcmPickerForm : JanelaBase
 {
     private readonly ReferenciaRepositorio _repo = new();
-    private readonly BindingSource _fonte = new();
+    private readonly BindingSource _fonte = new() { DataSource = typeof(Ncm) };
     private TextBox _busca = null!;
     private DataGridView _grid = null!;
     public Ncm? Selecionado { get; private set; }

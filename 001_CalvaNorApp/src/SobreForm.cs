@@ -26,8 +26,8 @@ public sealed class SobreForm : JanelaBase
             Bounds = new Rectangle(102, 84, 340, 40), ForeColor = UiTheme.Texto
         });
 
-        // A licença lida dos arquivos da instalação, como na abertura do sistema.
-        var lic = new LicencaManager();
+        // A licença carregada na abertura do sistema.
+        var lic = Program.Licenca;
         Controls.Add(new Label { Name = "licenca", Text = SituacaoLicenca(lic), Bounds = new Rectangle(20, 140, 420, 48), Font = new Font("Segoe UI Semibold", 10f), ForeColor = lic.PodeUsar ? UiTheme.Verde : UiTheme.Vermelho });
         Controls.Add(new Label { Text = "Código da instalação: " + lic.CodigoInstalacao, AutoSize = true, Location = new Point(20, 196), ForeColor = UiTheme.TextoSec });
 

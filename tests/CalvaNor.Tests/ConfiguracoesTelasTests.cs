@@ -135,6 +135,7 @@ public class ConfiguracoesTelasTests : IClassFixture<ConsultasWebTests.Substitut
     {
         Tela.Rodar(() =>
         {
+            MainFormTests.LicencaDaInstalacao();
             using var f = new SobreForm();
             Tela.Abrir(f);
             string Texto(string nome) => Tela.Todos(f).OfType<Label>().Single(l => l.Name == nome).Text;

@@ -125,7 +125,7 @@ public class CteOsTelasTests
         });
     }
 
-    private static void Preencher(NovoCteOsForm f)
+    internal static void Preencher(NovoCteOsForm f)
     {
         Campo<ComboBox>(f, "_tpServ").SelectedIndex = 2;   // Transporte de Valores
         Campo<TextBox>(f, "_tomDoc").Text = "22333444000172";

@@ -242,6 +242,35 @@ public class MainFormTests
     }
 
     [Fact]
+    public void CteOs_DaFaixaParaAGrade_PdfSalvoEEmailLevamODacteOs()
+    {
+        Configurada(s => { s.Email.Servidor = "127.0.0.1"; s.Email.Remetente = "cte@transportesteste.com.br"; });
+        var pdf = Path.Combine(Path.GetTempPath(), "calvanor-testes", Guid.NewGuid().ToString("N") + ".pdf");
+        var abertos = LeitorDePdf();
+        Rodar(() =>
+        {
+            using var f = Principal();
+            Respondendo(NaFaixa(f, "Cadastros", "Novo CT-e OS\n(modelo 67)").PerformClick, j =>
+            {
+                if (j is NovoCteOsForm os) { CteOsTelasTests.Preencher(os); Botao(os, "Transmitir à SEFAZ").PerformClick(); }
+            });
+            Assert.Equal(("CT-e OS — Transporte de Valores", "Autorizada"), (Celula(f, 1, "RemetenteNome"), Celula(f, 1, "Situacao")));
+
+            var janelas = NoMenu(f, 1, "Salvar / Exportar o arquivo em PDF", j => { if (j.Text == "Salvar PDF") j.DialogResult = DialogResult.Yes; else EscolherArquivo(j, pdf); });
+            Assert.Contains(janelas, t => t.StartsWith("Salvar PDF: PDF salvo."));
+            Assert.Contains("DACTE OSDocumento Auxiliar do CT-e para Outros Serviços", TextoPdf(pdf));
+            Esperar(() => File.Exists(abertos));
+            Assert.Equal(pdf, File.ReadAllText(abertos).Trim());
+
+            IReadOnlyList<CalvaNor.Core.Servicos.EmailService.Anexo> anexos = [];
+            NoMenu(f, 1, "Enviar E-mail", j => { if (j is EnviarEmailForm e) anexos = Campo<IReadOnlyList<CalvaNor.Core.Servicos.EmailService.Anexo>>(e, "_anexos"); });
+            Assert.Equal(["CTe-1-" + new CteRepositorio().Listar(null, 1).Single().Chave + ".xml", "DACTE-1.pdf"], anexos.Select(a => a.Nome));
+            File.WriteAllBytes(pdf, anexos[1].Conteudo);
+            Assert.Contains("DACTE OS", TextoPdf(pdf));
+        });
+    }
+
+    [Fact]
     public void Contingencia_LigadaEDesligadaPeloMenu()
     {
         Configurada();

@@ -51,18 +51,6 @@ internal static class GridStyler
         // Set equal to the base colour so that only the status tint tells rows apart.
         g.AlternatingRowsDefaultCellStyle.BackColor = UiTheme.Card;
 
-        // O DataGridView do Mono liga as colunas às propriedades só quando recebe a fonte: ligado a
-        // uma BindingSource ainda sem lista, mostraria células vazias. Religa quando a lista chega.
-        EventHandler religar = (s, e) =>
-        {
-            if (g.DataSource is BindingSource bs && g.Columns.Cast<DataGridViewColumn>().Any(c => c.DataPropertyName.Length > 0 && !c.IsDataBound))
-            { g.DataSource = null; g.DataSource = bs; }
-        };
-        g.DataSourceChanged += (s, e) =>
-        {
-            if (g.DataSource is BindingSource bs) { bs.DataSourceChanged -= religar; bs.DataSourceChanged += religar; }
-        };
-
         // Pinta a coluna de situação como pill + fundo da linha.
         if (colunaSituacao != null)
         {
