@@ -84,13 +84,15 @@ public class MainFormTests
 
     private static void Clicar(Control c) => typeof(Control).GetMethod("OnClick", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(c, [EventArgs.Empty]);
 
-    /// <summary>Clica na aba da faixa de comandos e devolve o botão dela.</summary>
+    /// <summary>Clica na aba da faixa de comandos e devolve o botão dela, que tem de estar à vista na janela.</summary>
     private static Button NaFaixa(MainForm f, string aba, string texto)
     {
         var abas = Campo<List<(Label Aba, Control Conteudo)>>(Campo<Control>(f, "_ribbon"), "_abas");
         var (rotulo, conteudo) = abas.Single(a => a.Aba.Text == aba);
         Clicar(rotulo);
-        return Botao(conteudo, texto);
+        var b = Botao(conteudo, texto);
+        Assert.True(f.ClientRectangle.Contains(f.RectangleToClient(b.RectangleToScreen(b.ClientRectangle))), texto + ": fora da janela");
+        return b;
     }
 
     /// <summary>Clica em "Menu" e devolve o item do menu principal que abriu.</summary>

@@ -11,9 +11,10 @@ internal static class RibbonFactory
     /// <summary>Itens lado a lado com o título embaixo e um filete à direita separando do próximo grupo.</summary>
     public static Control Grupo(string titulo, params Control[] itens)
     {
-        var grupo = new TableLayoutPanel
+        // Coluna de cima para baixo (não TableLayoutPanel: no Mono, numa faixa de FlowLayoutPanel, o primeiro se estica à faixa toda).
+        var grupo = new FlowLayoutPanel
         {
-            AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink, ColumnCount = 1, RowCount = 2,
+            AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink, FlowDirection = FlowDirection.TopDown, WrapContents = false,
             BackColor = UiTheme.RibbonFundo, Margin = new Padding(0, 0, 6, 0), Padding = new Padding(4, 2, 8, 0)
         };
         var linha = new FlowLayoutPanel
@@ -22,12 +23,12 @@ internal static class RibbonFactory
             BackColor = UiTheme.RibbonFundo, Margin = new Padding(0)
         };
         linha.Controls.AddRange(itens);
-        grupo.Controls.Add(linha, 0, 0);
+        grupo.Controls.Add(linha);
         grupo.Controls.Add(new Label
         {
             Text = titulo, Dock = DockStyle.Fill, Height = 20, TextAlign = ContentAlignment.MiddleCenter,
             ForeColor = UiTheme.TextoSec, Font = new Font("Segoe UI", 8f), Margin = new Padding(0)
-        }, 0, 1);
+        });
         grupo.Paint += (_, e) =>
         {
             using var pen = new Pen(UiTheme.Borda);
