@@ -20,5 +20,7 @@ linha=$(grep -E "Total: [0-9]+, Errors: [0-9]+, Failed: [0-9]+" "$HOME/saida.txt
 total=$(sed -E 's/.*Total: ([0-9]+).*/\1/' <<<"$linha"); falhas=$(sed -E 's/.*Failed: ([0-9]+).*/\1/' <<<"$linha")
 erros=$(sed -E 's/.*Errors: ([0-9]+).*/\1/' <<<"$linha"); pulados=$(sed -E 's/.*Skipped: ([0-9]+).*/\1/' <<<"$linha")
 echo "$(( ${total:-0} - ${falhas:-0} - ${pulados:-0} )) passed, $(( ${falhas:-0} + ${erros:-0} )) failed"
+# servidores PostgreSQL que um teste interrompido deixou no ar (1ª linha do postmaster.pid: o processo do servidor)
+for f in $(find "$HOME" -name postmaster.pid 2>/dev/null); do kill -INT "$(head -1 "$f")" 2>/dev/null; done
 rm -rf "$HOME"
 exit $rc

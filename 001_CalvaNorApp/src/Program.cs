@@ -317,6 +317,8 @@ static class Program
                     ex.ToString());
             }
             catch { }
+            // o aviso promete abrir no modo local: a configuração que falhou não fica valendo
+            try { new BancoConfig { Motor = MotorBanco.Sqlite }.Salvar(); } catch { }
             MessageBox.Show(
                 "Não foi possível configurar o banco de dados:\n\n" + ex.Message +
                 "\n\nO sistema vai abrir no modo local (1 computador). Você pode reconfigurar depois.",

@@ -14,10 +14,16 @@ internal static class DadosIsolados
     {
         var raiz = Path.Combine(Path.GetTempPath(), "calvanor-testes", Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(raiz);
+        Usar(raiz);
+        return raiz;
+    }
+
+    /// <summary>Volta a uma raiz já criada (com a empresa principal ativa).</summary>
+    public static void Usar(string raiz)
+    {
         typeof(EmpresaContexto).GetField("_raiz", BindingFlags.NonPublic | BindingFlags.Static)!.SetValue(null, raiz);
         Db.RecarregarConfig();
         EmpresaContexto.Ativar(raiz);
-        return raiz;
     }
 
     /// <summary>Raiz nova com o banco da empresa principal já criado.</summary>

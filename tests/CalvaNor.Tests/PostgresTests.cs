@@ -42,7 +42,9 @@ public sealed class ServidorPostgres : IDisposable
 
     public void Dispose()
     {
-        if (Raiz != "") PostgresEmbutido.Parar();
+        if (Raiz == "") return;
+        DadosIsolados.Usar(Raiz);   // o cluster fica na pasta pg desta raiz; outro teste pode ter trocado a raiz
+        PostgresEmbutido.Parar();
     }
 }
 
