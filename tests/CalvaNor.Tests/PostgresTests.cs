@@ -45,6 +45,7 @@ public sealed class ServidorPostgres : IDisposable
         if (Raiz == "") return;
         DadosIsolados.Usar(Raiz);   // o cluster fica na pasta pg desta raiz; outro teste pode ter trocado a raiz
         PostgresEmbutido.Parar();
+        Npgsql.NpgsqlConnection.ClearAllPools();   // o próximo servidor nesta porta não recebe conexões mortas
     }
 }
 
