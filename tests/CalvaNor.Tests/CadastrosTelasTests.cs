@@ -217,7 +217,8 @@ internal static class Tela
 
     /// <summary>
     /// Roda a ação; cada janela que abrir enquanto isso vai ao <paramref name="responder"/> e, se
-    /// continuar aberta, é fechada. Devolve "título: textos" de cada uma. O timer só acha a janela:
+    /// continuar aberta, é fechada. Devolve "título: textos" de cada uma; uma falha do responder sobe
+    /// depois da ação. O timer só acha a janela:
     /// a resposta vai como mensagem à parte, para o timer seguir achando as que ela abrir (o do Mono
     /// não dispara enquanto o próprio Tick está em andamento).
     /// </summary>
@@ -226,6 +227,7 @@ internal static class Tela
         var antes = Application.OpenForms.Cast<Form>().ToList();
         var vistas = new HashSet<Form>();
         var janelas = new List<string>();
+        Exception? falha = null;
         using var timer = new System.Windows.Forms.Timer { Interval = 30 };
         timer.Tick += (_, _) =>
         {
@@ -237,7 +239,7 @@ internal static class Tela
                 j.BeginInvoke(new Action(() =>
                 {
                     try { responder?.Invoke(j); }
-                    catch (Exception ex) { janelas.Add("falha no responder: " + ex); }
+                    catch (Exception ex) { falha ??= ex; }
                     if (!j.IsDisposed && j.Visible) j.Close();
                 }));
             }
@@ -245,6 +247,7 @@ internal static class Tela
         timer.Start();
         acao();
         timer.Stop();
+        if (falha != null) System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(falha).Throw();
         return janelas;
     }
 

@@ -97,7 +97,7 @@ public class EmpresasTelasTests
             Selecionar(f, "Filial Norte");
             var janelas = Tela.Respondendo(() => Tela.Botao(f, "Excluir").PerformClick(), j =>
             {
-                if (j.Text != "Excluir empresa") return;
+                if (j.Text != "Excluir empresa" || !Tela.Todos(j).OfType<CheckBox>().Any()) return;   // não o aviso de mesmo título
                 Tela.Campo<CheckBox>(j, "_apagar").Checked = true;
                 Tela.Campo<TextBox>(j, "_nome").Text = "Filial";
                 Tela.Botao(j, "Excluir").PerformClick();
@@ -110,7 +110,7 @@ public class EmpresasTelasTests
             Selecionar(f, "Filial Leste");
             Tela.Respondendo(() => Tela.Botao(f, "Excluir").PerformClick(), j =>
             {
-                if (j.Text == "Excluir empresa") Tela.Botao(j, "Excluir").PerformClick();
+                if (j.Text == "Excluir empresa" && Tela.Todos(j).OfType<CheckBox>().Any()) Tela.Botao(j, "Excluir").PerformClick();
             });
         });
 

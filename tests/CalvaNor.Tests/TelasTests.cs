@@ -11,6 +11,8 @@ using CalvaNor.Core.Fiscal;
 using CalvaNor.Core.Models;
 using CalvaNor.Core.Servicos;
 
+using static CalvaNor.Tests.Tela;
+
 namespace CalvaNor.Tests;
 
 /// <summary>
@@ -25,7 +27,7 @@ public class TelasTests
     [Fact]
     public void CentralDeAjuda_ArvoreBuscaEArtigo()
     {
-        NaTela(() =>
+        Rodar(() =>
         {
             using var f = new AjudaForm();
             Abrir(f);
@@ -48,7 +50,7 @@ public class TelasTests
     [Fact]
     public void FreteMinimo_DistanciaVezesCcdMaisCcVezesOperacoes()
     {
-        NaTela(() =>
+        Rodar(() =>
         {
             using var f = new FreteForm();
             Abrir(f);
@@ -68,7 +70,7 @@ public class TelasTests
         DadosIsolados.NovoBanco();
         var repo = new MotoristaRepositorio();
         repo.Inserir(new Motorista { Nome = "Ana Souza", Cpf = "11122233344" });
-        NaTela(() =>
+        Rodar(() =>
         {
             using var f = new MotoristasForm();
             Abrir(f);
@@ -110,7 +112,7 @@ public class TelasTests
         DadosIsolados.NovoBanco();
         var repo = new VeiculoRepositorio();
         repo.Inserir(new Veiculo { Placa = "AAA1A11", Uf = "PA", Descricao = "Cavalo" });
-        NaTela(() =>
+        Rodar(() =>
         {
             using var f = new VeiculosForm();
             Abrir(f);
@@ -153,7 +155,7 @@ public class TelasTests
     {
         DadosIsolados.NovoBanco();
         UsuarioRepositorio.Inicializar();
-        NaTela(() =>
+        Rodar(() =>
         {
             using var f = new UsuariosForm();
             Abrir(f);
@@ -195,7 +197,7 @@ public class TelasTests
     public void Cidades_DigitarParteDoNomeListaAsDaUfEDevolveAEscolhida()
     {
         DadosIsolados.NovoBanco();   // com as referências que o programa leva (Data/referencias.db)
-        NaTela(() =>
+        Rodar(() =>
         {
             using var f = new MunicipioPickerForm(true, "PA");
             Abrir(f);
@@ -217,7 +219,7 @@ public class TelasTests
     [Fact]
     public void DocumentoReferenciado_TiposChavePreencheSerieNumeroEChaveInvalidaRecusada()
     {
-        NaTela(() =>
+        Rodar(() =>
         {
             using var f = new DocumentoReferenciadoForm();
             Abrir(f);
@@ -259,7 +261,7 @@ public class TelasTests
     [Fact]
     public void Complementar_ExigeValorMaiorQueZero()
     {
-        NaTela(() =>
+        Rodar(() =>
         {
             using var f = new ComplementarForm(new CteArmazenado { Numero = 10, Serie = 1, Chave = ChaveNfe });
             Abrir(f);
@@ -277,7 +279,7 @@ public class TelasTests
     [Fact]
     public void Percurso_SugereAsUfsEntreAsPontasEDevolveNaOrdemDaViagem()
     {
-        NaTela(() =>
+        Rodar(() =>
         {
             using var f = new PercursoDialog("pa", "SP", []);
             Abrir(f);
@@ -297,7 +299,7 @@ public class TelasTests
     [Fact]
     public void FreteAutonomo_CiotExigeResponsavelMotoristaEValePedagioCompleto()
     {
-        NaTela(() =>
+        Rodar(() =>
         {
             using var f = new FreteAutonomoDialog(new FreteAutonomoDialog.Dados());
             Abrir(f);
@@ -327,7 +329,7 @@ public class TelasTests
         DadosIsolados.NovoBanco();
         var repo = new VeiculoRepositorio();
         foreach (var p in new[] { "AAA1A11", "BBB2B22", "CCC3C33" }) repo.Inserir(new Veiculo { Placa = p, Uf = "SP" });
-        NaTela(() =>
+        Rodar(() =>
         {
             using var f = new ReboquesDialog([], ["L9"]);
             Abrir(f);
@@ -358,7 +360,7 @@ public class TelasTests
         var eventos = new EventoRepositorio();
         Evento(eventos, 1);
         var transmitidas = new List<(IReadOnlyList<Correcao> Correcoes, int NSeq)>();
-        NaTela(() =>
+        Rodar(() =>
         {
             var cte = new CteArmazenado { Numero = 77, Serie = 1, Chave = ChaveNfe, Protocolo = "135240000000001" };
             using var f = new CartaCorrecaoForm(cte, eventos, (correcoes, nSeq) =>
@@ -399,7 +401,7 @@ public class TelasTests
         using var smtp = new SmtpLocal();
         var cfg = new ConfiguracaoEmail { Servidor = "127.0.0.1", Porta = smtp.Porta, Ssl = false, Remetente = "cte@transportadora.com.br" };
         var anexos = new[] { new EmailService.Anexo("CTe-77.xml", "<cteProc/>"u8.ToArray()), new EmailService.Anexo("DACTE-77.pdf", [0x25, 0x50, 0x44, 0x46]) };
-        NaTela(() =>
+        Rodar(() =>
         {
             using var f = new EnviarEmailForm(cfg, "naoexiste@cliente.com.br", "CT-e nº 77", anexos);
             Abrir(f);
@@ -425,7 +427,7 @@ public class TelasTests
     {
         var settings = Fiscal();
         Assert.True(new CteEmissaoService(settings.Empresa, settings.ParaConfiguracaoEmpresa()).Emitir(FiscalTeste.Cte(41)).Autorizado);
-        NaTela(() =>
+        Rodar(() =>
         {
             using var f = new ConsultaCadastroForm(settings);
             Abrir(f);
@@ -449,7 +451,7 @@ public class TelasTests
         var nos = settings.Empresa;
         cte.Destinatario = FiscalTeste.Cliente(nos.RazaoSocial, nos.Cnpj, nos.InscricaoEstadual, nos.Municipio, nos.CodigoMunicipio, "SP");
         var recebido = new CteEmissaoService(outra, settings.ParaConfiguracaoEmpresa()).Emitir(cte);
-        NaTela(() =>
+        Rodar(() =>
         {
             using var f = new DistribuicaoForm(settings);
             Abrir(f);
@@ -466,7 +468,7 @@ public class TelasTests
     {
         var settings = Fiscal();
         var cte = new CteEmissaoService(settings.Empresa, settings.ParaConfiguracaoEmpresa()).Emitir(FiscalTeste.Cte(55));
-        NaTela(() =>
+        Rodar(() =>
         {
             using var f = new EventoCteForm(settings, new CteArmazenado { Numero = 55, Chave = cte.Chave, Protocolo = cte.Protocolo });
             Abrir(f);
@@ -500,79 +502,11 @@ public class TelasTests
         DataHora = "2024-01-10T10:00:00-03:00", CStat = 135, Motivo = "Evento registrado e vinculado a CT-e"
     });
 
-    private static T Campo<T>(object form, string nome)
-        => (T)form.GetType().GetField(nome, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(form)!;
-
-    private static IEnumerable<Control> Todos(Control c) => c.Controls.Cast<Control>().SelectMany(x => Todos(x).Prepend(x));
-
-    private static Button Botao(Control raiz, string texto) => Todos(raiz).OfType<Button>().First(b => b.Text.Trim() == texto);
-
     /// <summary>O que a coluna mostra, linha a linha.</summary>
     private static List<object> Celulas(DataGridView g, string coluna) => g.Rows.Cast<DataGridViewRow>().Select(r => r.Cells[coluna].Value).ToList();
 
-    /// <summary>A linha que mostra esse texto numa das células.</summary>
-    private static DataGridViewRow Linha(DataGridView g, string texto)
-        => g.Rows.Cast<DataGridViewRow>().First(r => r.Cells.Cast<DataGridViewCell>().Any(c => Equals(c.Value, texto)));
-
     private static List<TreeNode> Artigos(TreeView arvore)
         => arvore.Nodes.Cast<TreeNode>().SelectMany(n => n.Nodes.Cast<TreeNode>()).ToList();
-
-    private static void Abrir(Form f)
-    {
-        f.Show();
-        for (int i = 0; i < 5; i++) Application.DoEvents();
-    }
-
-    /// <summary>
-    /// Roda a ação; cada janela que abrir enquanto isso vai ao <paramref name="responder"/> e, se
-    /// continuar aberta, é fechada. Devolve "título: texto" de cada uma; uma falha do responder
-    /// sobe depois da ação.
-    /// </summary>
-    private static List<string> Respondendo(Action acao, Action<Form>? responder = null)
-    {
-        var antes = Application.OpenForms.Cast<Form>().ToList();
-        var vistas = new HashSet<Form>();
-        var janelas = new List<string>();
-        Exception? falha = null;
-        using var timer = new System.Windows.Forms.Timer { Interval = 30 };
-        timer.Tick += (_, _) =>
-        {
-            foreach (var j in Application.OpenForms.Cast<Form>().Except(antes).Where(j => j.Visible && vistas.Add(j)).ToList())
-            {
-                // A MessageBox do Mono desenha o texto (campo msgbox_text); as nossas janelas usam Labels.
-                var msg = j.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance)?.GetValue(j);
-                janelas.Add(j.Text + ": " + string.Join(" ", Todos(j).OfType<Label>().Select(l => l.Text).Prepend(msg as string)));
-                // Fora do Tick: o timer do Mono não dispara de novo enquanto o Tick roda, e o
-                // responder pode abrir outra janela modal.
-                j.BeginInvoke(new Action(() =>
-                {
-                    try { responder?.Invoke(j); }
-                    catch (Exception ex) { falha ??= ex; }
-                    if (!j.IsDisposed && j.Visible) j.Close();
-                }));
-            }
-        };
-        timer.Start();
-        acao();
-        timer.Stop();
-        if (falha != null) System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(falha).Throw();
-        return janelas;
-    }
-
-    /// <summary>Roda o corpo numa thread STA de interface, em pt-BR, e devolve a falha dele.</summary>
-    private static void NaTela(Action corpo)
-    {
-        Exception? erro = null;
-        var t = new Thread(() =>
-        {
-            Thread.CurrentThread.CurrentCulture = Thread.CurrentThread.CurrentUICulture = new CultureInfo("pt-BR");
-            try { corpo(); } catch (Exception ex) { erro = ex; }
-        });
-        t.SetApartmentState(ApartmentState.STA);
-        t.Start();
-        t.Join();
-        if (erro != null) System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(erro).Throw();
-    }
 
     /// <summary>
     /// Servidor SMTP mínimo em 127.0.0.1 (porta livre): guarda as mensagens recebidas e recusa
