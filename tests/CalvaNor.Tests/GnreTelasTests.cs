@@ -26,17 +26,6 @@ public class GnreTelasTests
         };
     }
 
-    /// <summary>Roda o corpo numa thread STA (a das telas) e devolve a falha dela, se houver.</summary>
-    private static void NaTela(Action corpo)
-    {
-        Exception? erro = null;
-        var t = new Thread(() => { try { corpo(); } catch (Exception ex) { erro = ex; } });
-        t.SetApartmentState(ApartmentState.STA);
-        t.Start();
-        t.Join();
-        if (erro != null) throw new Xunit.Sdk.XunitException("Na tela: " + erro);
-    }
-
     /// <summary>Responde às janelas modais que abrirem enquanto existir: <see cref="Responder"/> ou OK.</summary>
     private sealed class Modais : IDisposable
     {
@@ -52,7 +41,7 @@ public class GnreTelasTests
                 foreach (var f in Application.OpenForms.Cast<Form>().ToList())
                     if (f.Modal && f.Visible && _vistas.Add(f))
                     {
-                        _textos.Add(f.Text + "\n" + string.Join("\n", Todos(f).OfType<Label>().Select(l => l.Text)));
+                        _textos.Add(f.Text + "\n" + string.Join("\n", Tela.Todos(f).OfType<Label>().Select(l => l.Text)));
                         if (Responder?.Invoke(f) != true) f.DialogResult = DialogResult.OK;
                     }
             };
@@ -63,9 +52,8 @@ public class GnreTelasTests
         public void Dispose() { _timer.Stop(); _timer.Dispose(); }
     }
 
-    private static IEnumerable<Control> Todos(Control c) => c.Controls.Cast<Control>().SelectMany(f => Todos(f).Prepend(f));
-    private static T Campo<T>(Control f, string nome) where T : Control => Todos(f).OfType<T>().Single(c => c.Name == nome);
-    private static Button Botao(Control f, string texto) => Todos(f).OfType<Button>().Single(b => b.Text.Trim() == texto);
+    private static T Campo<T>(Control f, string nome) where T : Control => Tela.Todos(f).OfType<T>().Single(c => c.Name == nome);
+    private static Button Botao(Control f, string texto) => Tela.Todos(f).OfType<Button>().Single(b => b.Text.Trim() == texto);
 
     private static string Clicar(Button b, Func<Form, bool>? responder = null)
     {
@@ -88,7 +76,7 @@ public class GnreTelasTests
 
     private static DataGridViewRow Linha(GnresForm lista, int id)
     {
-        var grid = Todos(lista).OfType<DataGridView>().Single();
+        var grid = Tela.Todos(lista).OfType<DataGridView>().Single();
         var linha = grid.Rows.Cast<DataGridViewRow>().Single(r => ((GnreArmazenado)r.DataBoundItem).Id == id);
         grid.CurrentCell = linha.Cells[0];
         return linha;
@@ -102,7 +90,7 @@ public class GnreTelasTests
         string chave = MdfeTests.ChaveCte(77);
         int idCte = ctes.Inserir(new CteArmazenado { Numero = 77, Chave = chave, UfFim = "GO", MunicipioFim = "Goiania", Situacao = "Autorizada", Ambiente = 2 });
         var repo = new GnreRepositorio();
-        NaTela(() =>
+        Tela.Rodar(() =>
         {
             string aviso;
             using (var f = new NovaGnreForm(s, ctes.ObterCompleto(idCte)!))
@@ -138,7 +126,7 @@ public class GnreTelasTests
     {
         var s = Ambiente();
         var repo = new GnreRepositorio();
-        NaTela(() =>
+        Tela.Rodar(() =>
         {
             string aviso;
             using (var f = new NovaGnreForm(s))
@@ -180,7 +168,7 @@ public class GnreTelasTests
         });
         var repo = new GnreRepositorio();
         int id = repo.Inserir(new GnreArmazenado { UfFavorecida = "GO", Receita = "100099", Valor = 42, Situacao = "Em processamento", Recibo = r.Recibo, Ambiente = 2 });
-        NaTela(() =>
+        Tela.Rodar(() =>
         {
             using var lista = new GnresForm(s);
             lista.Show();
@@ -210,7 +198,7 @@ public class GnreTelasTests
             f.DialogResult = DialogResult.OK;
             return true;
         };
-        NaTela(() =>
+        Tela.Rodar(() =>
         {
             using var lista = new GnresForm(s);
             lista.Show();
