@@ -76,10 +76,8 @@ public class MainFormTests
         var menu = g.ContextMenuStrip!;
         menu.Show(g, new Point(40, 60));
         var it = menu.Items.OfType<ToolStripMenuItem>().Single(i => i.Text == item);
-        bool habilitado = it.Enabled;
-        menu.Close();
-        Assert.True(habilitado, item);
-        return Respondendo(it.PerformClick, responder);
+        Assert.True(it.Enabled, item);
+        return Respondendo(it.PerformClick, responder);   // o clique fecha o menu
     }
 
     private static void Clicar(Control c) => typeof(Control).GetMethod("OnClick", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(c, [EventArgs.Empty]);
@@ -371,17 +369,15 @@ public class MainFormTests
     {
         Configurada();
         Rascunho(9);
+        var abertos = LeitorDePdf();
         Rodar(() =>
         {
             using var f = Principal();
-            string Primeira(Action acao)
-            {
-                var janelas = new List<Form>();
-                Respondendo(acao, j => janelas.Add(j));
-                if (janelas.Count == 0) return "(nenhuma)";
-                var tipo = janelas[0].GetType().Name;
-                return tipo is "Form" or "MessageBoxForm" ? janelas[0].Text : tipo;
-            }
+            // a primeira janela que abriu: o tipo da tela, ou o título de uma mensagem ou diálogo de arquivo
+            string Nome(List<Form> js) => js.Count == 0 ? "(nenhuma)"
+                : js[0].GetType().Name is "Form" or "MessageBoxForm" or "DialogForm" ? js[0].Text : js[0].GetType().Name;
+            string Primeira(Action acao) { var js = new List<Form>(); Respondendo(acao, js.Add); return Nome(js); }
+            string NaGrade(string item) { var js = new List<Form>(); NoMenu(f, 9, item, js.Add); return Nome(js); }
 
             var faixa = new (string Aba, string Botao, string Janela)[]
             {
@@ -418,9 +414,28 @@ public class MainFormTests
             foreach (var (teclas, janela) in atalhos)
                 Assert.Equal((teclas, janela), (teclas, Primeira(() => Tecla(f, teclas))));
 
-            // menu da grade num rascunho
-            Assert.Equal("NovoConhecimentoForm", Primeira(() => NoMenu(f, 9, "Editar / Corrigir")));
+            // menu da grade num rascunho e, depois de enviado, no autorizado
+            Assert.Equal("NovoConhecimentoForm", NaGrade("Editar / Corrigir"));
             Assert.Equal("NovaGnreForm", Primeira(() => NaFaixa(f, "Cadastros", "GNRE\ndo CT-e").PerformClick()));
+            Selecionar(f, 9);
+            Respondendo(NaFaixa(f, "Cadastros", "Enviar\nCT-e").PerformClick);
+            var grade = new (string Item, string Janela)[]
+            {
+                ("Novo Conhecimento", "NovoConhecimentoForm"), ("Carta de Correção - CCe", "CartaCorrecaoForm"),
+                ("Qual documento usar? (ajuda)", "Qual documento usar?"), ("Eventos (Entrega / Desacordo…)", "EventoCteForm"),
+                ("Enviar E-mail", "Enviar E-mail"), ("Salvar / Exportar o arquivo XML", "Save As"),
+                ("Exportar Grade para Excel", "Save As"),
+            };
+            foreach (var (item, janela) in grade)
+                Assert.Equal((item, janela), (item, NaGrade(item)));
+            Assert.Equal("Autorizada", Celula(f, 9, "Situacao"));
+
+            var dacte = Path.Combine(AppSettings.PastaDados, "DACTE", "DACTE-9-1.pdf");
+            Assert.Equal("(nenhuma)", NaGrade("Visualizar Conhecimento"));
+            Assert.Equal("(nenhuma)", Primeira(() => Tecla(f, Keys.Control | Keys.D)));
+            Esperar(() => File.Exists(abertos) && File.ReadAllLines(abertos).Length == 2);
+            Assert.Equal([dacte, dacte], File.ReadAllLines(abertos));
+            Assert.Contains("Comercio Beta Ltda", TextoPdf(dacte));
         });
     }
 
