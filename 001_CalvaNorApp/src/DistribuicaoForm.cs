@@ -159,8 +159,8 @@ public sealed class DistribuicaoForm : JanelaBase
             var nome = string.IsNullOrWhiteSpace(completo.Chave) ? completo.Nsu : completo.Chave;
             var arq = Path.Combine(pasta, nome + ".xml");
             File.WriteAllText(arq, completo.Xml!);
-            // UseShellExecute opens the file in the program Windows associates with .xml.
-            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(arq) { UseShellExecute = true });
+            // Opens the file in the program the system associates with .xml.
+            PdfUtil.Abrir(arq);
         }
         catch (Exception ex) { Erros.Excecao(this, "Abrir XML", ex); }
     }

@@ -18,7 +18,7 @@ internal static class PdfUtil
         Abrir(arquivo);
     }
 
-    /// <summary>Abre o arquivo no programa padrão do sistema (o leitor de PDF).</summary>
+    /// <summary>Abre o arquivo no programa padrão do sistema (o leitor de PDF, o de XML...).</summary>
     public static void Abrir(string arquivo)
     {
         // Sob o Mono, UseShellExecute num arquivo que não é executável só tenta executá-lo e falha: lá quem abre é o xdg-open.
