@@ -151,4 +151,26 @@ public class CteOsTelasTests
         var g = Campo<DataGridView>(lista, "_grid");
         g.CurrentCell = g.Rows.Cast<DataGridViewRow>().First(r => ((CteArmazenado)r.DataBoundItem).Id == c.Id).Cells[0];
     }
+    [Fact]
+    public void NovoCteOs_CepDoTomadorPeloSubstituto_CepDesconhecidoAvisado()
+    {
+        var s = Empresa();
+        using var sub = new ConsultasWebTests.Substituto();
+        s.CepUrl = sub.Url + "ws/{0}/json/";
+        s.Salvar();
+        Rodar(() =>
+        {
+            using var f = new NovoCteOsForm(s);
+            Abrir(f);
+            var cep = Campo<TextBox>(f, "_tomCep");
+            cep.Text = "01001000";
+            Respondendo(() => { Campo<Button>(f, "_btnCep").PerformClick(); Esperar(() => Campo<TextBox>(f, "_tomMun").Text != ""); });
+            Assert.Equal(("Praça da Sé", "Sé", "São Paulo", "3550308"),
+                (Campo<TextBox>(f, "_tomLgr").Text, Campo<TextBox>(f, "_tomBairro").Text, Campo<TextBox>(f, "_tomMun").Text, Campo<TextBox>(f, "_tomCodMun").Text));
+
+            cep.Text = "99999999";
+            var janelas = Respondendo(() => { Campo<Button>(f, "_btnCep").PerformClick(); Esperar(() => Campo<Button>(f, "_btnCep").Enabled); });
+            Assert.Contains(janelas, j => j.Contains("Não foi possível consultar o CEP: CEP não encontrado."));
+        });
+    }
 }
