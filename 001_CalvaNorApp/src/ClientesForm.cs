@@ -47,8 +47,8 @@ public sealed class ClientesForm : JanelaBase
     private Cliente? Atual() => _grid.CurrentRow?.DataBoundItem as Cliente;
 
     /// <summary>Busca por nome, fantasia, cidade ou documento (com ou sem máscara); vazia lista todos.</summary>
-    private void Recarregar() => _fonte.DataSource = new List<Cliente>(string.IsNullOrWhiteSpace(_busca.Text)
-        ? _repo.Listar() : _repo.Buscar(_busca.Text, 500));
+    private void Recarregar() => ListaUi.TrocarLista(_fonte, new List<Cliente>(string.IsNullOrWhiteSpace(_busca.Text)
+        ? _repo.Listar() : _repo.Buscar(_busca.Text, 500)));
 
     private void Novo()
     {

@@ -150,7 +150,7 @@ public sealed class CteOsForm : JanelaBase
         // The list is filtered by the configured environment and model 67, so documents from
         // another environment or model never appear here.
         var lista = _repo.Listar(_busca.Text, (int)_settings.Ambiente, 67).ToList();
-        _fonte.DataSource = lista;
+        ListaUi.TrocarLista(_fonte, lista);
         // Rejected and draft documents are counted together because both can be corrected and
         // retransmitted.
         int rej = lista.Count(c => c.Situacao is "Rejeitada" or "Em Digitação");

@@ -96,7 +96,7 @@ public sealed class DistribuicaoForm : JanelaBase
             _ => lista.AsEnumerable()
         };
         // A new list is bound each time so the grid sees the filtered result as a fresh source.
-        _fonte.DataSource = new List<DistribuicaoDoc>(filtrado);
+        ListaUi.TrocarLista(_fonte, new List<DistribuicaoDoc>(filtrado));
     }
 
     private DistribuicaoDoc? Atual() => _grid.CurrentRow?.DataBoundItem as DistribuicaoDoc;

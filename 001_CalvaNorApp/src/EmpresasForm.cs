@@ -67,7 +67,7 @@ public sealed class EmpresasForm : JanelaBase
     private void Recarregar(string? selecionarId = null)
     {
         _registro = RegistroEmpresas.Carregar();
-        _fonte.DataSource = _registro.Empresas.Select(p => new Linha(p, p.Id == _registro.AtivaId)).ToList();
+        ListaUi.TrocarLista(_fonte, _registro.Empresas.Select(p => new Linha(p, p.Id == _registro.AtivaId)).ToList());
         foreach (DataGridViewRow r in _grid.Rows)
             if ((r.DataBoundItem as Linha)?.Perfil.Id == selecionarId) _grid.CurrentCell = r.Cells[0];
     }

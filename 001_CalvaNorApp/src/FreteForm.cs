@@ -103,9 +103,8 @@ namespace CalvaNor.App
             btnTabela.Click += (_, _) =>
             {
                 // Abre a pesquisa da tabela no navegador.
-                try { Process.Start(new ProcessStartInfo(
-                    "https://www.google.com/search?q=tabela+ANTT+piso+m%C3%ADnimo+de+frete+atualizada")
-                { UseShellExecute = true }); } catch { /* sem navegador: silêncio */ }
+                try { Ui.PdfUtil.Abrir(
+                    "https://www.google.com/search?q=tabela+ANTT+piso+m%C3%ADnimo+de+frete+atualizada"); } catch { /* sem navegador: silêncio */ }
             };
             Controls.Add(btnTabela);
 

@@ -113,9 +113,9 @@ public sealed class UsuariosForm : JanelaBase
         var idSel = Selecionado()?.Id;
         // Situacao is display text, and AlternarAtivo reads it back, so "Ativo" here must match
         // the comparison there.
-        _fonte.DataSource = CalvaNor.Core.Auth.UsuarioRepositorio.Listar()
+        CalvaNor.App.Ui.ListaUi.TrocarLista(_fonte, CalvaNor.Core.Auth.UsuarioRepositorio.Listar()
             .Select(u => new UsuarioLinha { Id = u.Id, Login = u.Login, Nome = u.Nome, Situacao = u.Ativo ? "Ativo" : "Inativo" })
-            .ToList();
+            .ToList());
         // Rows are matched by Id, not position, so the same user stays selected after a create,
         // toggle or delete reorders the list. If the user is gone, nothing is selected.
         if (idSel.HasValue)
@@ -350,7 +350,7 @@ public sealed class VeiculosForm : JanelaBase
     /// binding source.
     /// </summary>
     private void Recarregar()
-        => _fonte.DataSource = new List<CalvaNor.Core.Models.Veiculo>(_repo.Listar(_busca.Text));
+        => CalvaNor.App.Ui.ListaUi.TrocarLista(_fonte, new List<CalvaNor.Core.Models.Veiculo>(_repo.Listar(_busca.Text)));
 
     private void Novo()
     {

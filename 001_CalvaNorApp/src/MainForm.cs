@@ -200,7 +200,7 @@ public sealed class MainForm : JanelaBase
                              "Deseja abrir a página de download?";
                 if (MessageBox.Show(this, msg, "Atualização disponível", MessageBoxButtons.YesNo, MessageBoxIcon.Information) == DialogResult.Yes
                     && !string.IsNullOrWhiteSpace(info.Url))
-                    System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(info.Url) { UseShellExecute = true });
+                    Ui.PdfUtil.Abrir(info.Url);
             }));
         });
     }
@@ -853,7 +853,7 @@ public sealed class MainForm : JanelaBase
         // The list is always limited to the current environment (production or homologation), so
         // switching Ambiente changes which rows are shown.
         var itens = _cteRepo.Listar(filtro, (int)_settings.Ambiente);
-        _conhecimentos.DataSource = new List<CteArmazenado>(itens);
+        Ui.ListaUi.TrocarLista(_conhecimentos, new List<CteArmazenado>(itens));
         AtualizarIndicadores();
     }
 
@@ -1256,7 +1256,7 @@ public sealed class MainForm : JanelaBase
         string url = SintegraUrls.Para(uf);
         if (MessageBox.Show(this, $"Abrir a consulta pública de contribuintes (Sintegra/Cadastro) da SEFAZ-{uf} no navegador?\n\n{url}",
                 "Consultar Sintegra", MessageBoxButtons.YesNo, MessageBoxIcon.Question) == DialogResult.Yes)
-            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(url) { UseShellExecute = true });
+            Ui.PdfUtil.Abrir(url);
     }
 
     /// <summary>CT-e completo da linha selecionada (necessário pra montar complementar/substituição/eventos). Avisa e

@@ -128,7 +128,7 @@ public sealed class MdfesForm : JanelaBase
     {
         int? sel = Atual()?.Id;
         var lista = _repo.Listar(_busca.Text, (int)_settings.Ambiente).ToList();
-        _fonte.DataSource = lista;
+        ListaUi.TrocarLista(_fonte, lista);
         int rej = lista.Count(m => m.Situacao is "Rejeitado" or "Em Digitação");
         _resumo.Text = $"{lista.Count} MDF-e   •   {lista.Count(m => m.Situacao == "Autorizado")} autorizado(s) em aberto   •   {lista.Count(m => m.Situacao == "Encerrado")} encerrado(s)   •   " +
                        $"{rej} rejeitado(s)/rascunho(s) para corrigir        (duplo clique: corrige se rejeitado, abre o DAMDFE se autorizado)";

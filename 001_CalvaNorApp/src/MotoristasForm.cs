@@ -58,7 +58,7 @@ public sealed class MotoristasForm : JanelaBase
     /// The repository result is copied into a new List each time, so the BindingSource gets a fresh
     /// list and the grid rebuilds from the current search text.
     /// </summary>
-    private void Recarregar() => _fonte.DataSource = new List<Motorista>(_repo.Listar(_busca.Text));
+    private void Recarregar() => ListaUi.TrocarLista(_fonte, new List<Motorista>(_repo.Listar(_busca.Text)));
 
     private void Novo()
     {

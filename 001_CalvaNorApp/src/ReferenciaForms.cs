@@ -125,7 +125,7 @@ public sealed class MunicipioPickerForm : JanelaBase
         // "(todas)" is the first combo entry and maps to null, which means no UF filter.
         if (uf == "(todas)") uf = null;
         // Results are capped at 500 rows, so a broad filter shows only part of the matches.
-        _fonte.DataSource = new List<Municipio>(_repo.Municipios(_busca.Text, uf, 500));
+        ListaUi.TrocarLista(_fonte, new List<Municipio>(_repo.Municipios(_busca.Text, uf, 500)));
     }
 
     private void Selecionar()
@@ -229,7 +229,7 @@ public sealed class NcmPickerForm : JanelaBase
     /// <summary>
     /// The 300-row cap means a short or empty filter shows only part of the table.
     /// </summary>
-    private void Recarregar() => _fonte.DataSource = new List<Ncm>(_repo.Ncms(_busca.Text, 300));
+    private void Recarregar() => ListaUi.TrocarLista(_fonte, new List<Ncm>(_repo.Ncms(_busca.Text, 300)));
 
     private void Selecionar()
     {

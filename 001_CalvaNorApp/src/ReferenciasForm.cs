@@ -39,7 +39,7 @@ public sealed class ReferenciasForm : JanelaBase
         Load += (_, _) => Recarregar();
     }
 
-    private void Recarregar() => _fonte.DataSource = _tipo == Tipo.Cfop
+    private void Recarregar() => ListaUi.TrocarLista(_fonte, _tipo == Tipo.Cfop
         ? new List<Cfop>(_repo.Cfops(_busca.Text))
-        : new List<Pais>(_repo.Paises(_busca.Text));
+        : new List<Pais>(_repo.Paises(_busca.Text)));
 }

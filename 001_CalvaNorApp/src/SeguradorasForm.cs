@@ -44,7 +44,7 @@ public sealed class SeguradorasForm : JanelaBase
 
     private Seguradora? Atual() => _grid.CurrentRow?.DataBoundItem as Seguradora;
 
-    private void Recarregar() => _fonte.DataSource = new List<Seguradora>(_repo.Listar(_busca.Text));
+    private void Recarregar() => ListaUi.TrocarLista(_fonte, new List<Seguradora>(_repo.Listar(_busca.Text)));
 
     private void Novo()
     {

@@ -33,7 +33,7 @@ public sealed class SuporteForm : JanelaBase
 
     private void Abrir(string url)
     {
-        try { Process.Start(new ProcessStartInfo(url) { UseShellExecute = true }); }
+        try { PdfUtil.Abrir(url); }
         catch { ListaUi.Aviso(this, "Não foi possível abrir o navegador. Acesse: " + url); }
     }
 }

@@ -92,6 +92,25 @@ public class CadastrosTelasTests
     }
 
     [Fact]
+    public void Clientes_BuscaQueEncolheALista_AbaixoDaLinhaSelecionada_MantemAJanela()
+    {
+        DadosIsolados.NovoBanco();
+        var repo = new ClienteRepositorio();
+        foreach (var nome in new[] { "Alfa Ltda", "Beta Ltda", "Gama Ltda" }) repo.Inserir(new Cliente { RazaoSocial = nome });
+        Tela.Rodar(() =>
+        {
+            using var f = new ClientesForm();
+            Tela.Abrir(f);
+            var grid = Tela.Todos(f).OfType<DataGridView>().Single();
+            grid.CurrentCell = grid.Rows[2].Cells[0];
+            Tela.Campo<TextBox>(f, "_busca").Text = "alfa";
+            Application.DoEvents();
+            Assert.Equal("Alfa Ltda", Assert.Single(Tela.Linhas<Cliente>(grid)).RazaoSocial);
+            Assert.Equal(0, grid.CurrentCell.RowIndex);
+        });
+    }
+
+    [Fact]
     public void Seguradoras_NovaAlteraBuscaExcluiESelecionaParaOMdfe()
     {
         DadosIsolados.NovoBanco();

@@ -365,6 +365,20 @@ public class MainFormTests
     }
 
     [Fact]
+    public void ConsultarSintegra_SimAbreOEnderecoDaUfDaEmpresa()
+    {
+        Configurada();
+        var abertos = LeitorDePdf();
+        Rodar(() =>
+        {
+            using var f = Principal();
+            Respondendo(NaFaixa(f, "Geral", "Consultar\nSintegra").PerformClick, j => j.DialogResult = DialogResult.Yes);
+            Esperar(() => File.Exists(abertos));
+            Assert.Equal([SintegraUrls.Para("SP")], File.ReadAllLines(abertos));
+        });
+    }
+
+    [Fact]
     public void FaixaMenuPrincipalMenuDaGradeEAtalhos_AbremSuasJanelas()
     {
         Configurada();

@@ -112,8 +112,7 @@ internal static class Campo
     {
         try
         {
-            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(
-                "https://consultapublica.antt.gov.br/Site/ConsultaRNTRC.aspx") { UseShellExecute = true });
+            PdfUtil.Abrir("https://consultapublica.antt.gov.br/Site/ConsultaRNTRC.aspx");
         }
         catch { /* sem navegador: nada a abrir */ }
     }

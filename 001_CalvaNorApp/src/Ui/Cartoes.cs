@@ -106,7 +106,7 @@ internal sealed class BannerPromo : Panel
         Click += (_, _) =>
         {
             if (string.IsNullOrWhiteSpace(_link)) return;
-            try { System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(_link) { UseShellExecute = true }); }
+            try { PdfUtil.Abrir(_link); }
             catch { /* sem navegador */ }
         };
     }

@@ -103,6 +103,16 @@ internal static class ListaUi
         return p;
     }
 
+    /// <summary>
+    /// Entrega a lista nova à fonte da grade. Sob o Mono, a grade lê a posição antiga da fonte ao receber uma lista
+    /// menor e derruba a janela (ArgumentOutOfRangeException): antes da troca, a seleção vai a uma linha que a lista nova tem.
+    /// </summary>
+    public static void TrocarLista(BindingSource fonte, System.Collections.IList lista)
+    {
+        fonte.Position = Math.Min(fonte.Position, lista.Count - 1);
+        fonte.DataSource = lista;
+    }
+
     /// <summary>Aviso simples (ex.: "Selecione um registro."), com o título da janela dona.</summary>
     public static void Aviso(IWin32Window dono, string mensagem)
         => MessageBox.Show(dono, mensagem, (dono as Form)?.Text ?? "CalvaNor", MessageBoxButtons.OK, MessageBoxIcon.Information);

@@ -18,10 +18,10 @@ internal static class PdfUtil
         Abrir(arquivo);
     }
 
-    /// <summary>Abre o arquivo no programa padrão do sistema (o leitor de PDF, o de XML...).</summary>
+    /// <summary>Abre o arquivo no programa padrão do sistema (o leitor de PDF, o de XML...), ou o endereço no navegador.</summary>
     public static void Abrir(string arquivo)
     {
-        // Sob o Mono, UseShellExecute num arquivo que não é executável só tenta executá-lo e falha: lá quem abre é o xdg-open.
+        // Sob o Mono, UseShellExecute num arquivo ou endereço não o abre (só tenta executá-lo e falha): lá quem abre é o xdg-open.
         System.Diagnostics.Process.Start(Environment.OSVersion.Platform == PlatformID.Unix
             ? new System.Diagnostics.ProcessStartInfo("xdg-open", "\"" + arquivo + "\"") { UseShellExecute = false }
             : new System.Diagnostics.ProcessStartInfo(arquivo) { UseShellExecute = true });
