@@ -1425,6 +1425,9 @@ public sealed class MainForm : JanelaBase
         {
             _settings = f.Settings;
             _settings.Salvar();
+            // A lista de Empresas mostra o nome e o CNPJ que acabaram de ser gravados.
+            var reg = Core.Data.RegistroEmpresas.Carregar();
+            if (reg.Ativa is { } ativa) { Core.Data.EmpresaContexto.PreencherPeloConfig(ativa, Path.Combine(AppSettings.PastaDados, "config.json")); reg.Salvar(); }
             AtualizarStatusBar();
             AtualizarTitulo();
             CarregarGrid();

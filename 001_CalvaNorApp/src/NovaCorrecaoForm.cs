@@ -5,18 +5,21 @@ namespace CalvaNor.App;
 
 /// <summary>
 /// Nova CCe: uma ou mais correções (grupo e campo do <see cref="CorrecaoCatalogo"/> com o valor
-/// correto digitado) e o número de sequência do evento.
+/// correto digitado) e o número de sequência do evento. A grade mostra os rótulos; a correção leva o grupo
+/// e a tag do leiaute.
 /// </summary>
 public sealed class NovaCorrecaoForm : JanelaBase
 {
-    private readonly List<Correcao> _correcoes = new();
+    private sealed record Linha(string Grupo, string Campo, string Valor, Correcao Correcao);
+
+    private readonly List<Linha> _correcoes = new();
     private readonly BindingSource _fonte = new();
     private readonly ComboBox _grupo = new() { DropDownStyle = ComboBoxStyle.DropDownList, Width = 280 };
     private readonly ComboBox _campo = new() { DropDownStyle = ComboBoxStyle.DropDownList, Width = 280 };
     private readonly TextBox _valor = new() { Width = 460 };
     private readonly DataGridView _grid;
 
-    public IReadOnlyList<Correcao> Correcoes => _correcoes;
+    public IReadOnlyList<Correcao> Correcoes => _correcoes.Select(l => l.Correcao).ToList();
     public int NSequencia { get; }
 
     public NovaCorrecaoForm(int nSequencia)
@@ -45,9 +48,9 @@ public sealed class NovaCorrecaoForm : JanelaBase
         corpo.Controls.AddRange([adicionar, remover]);
 
         _grid = ListaUi.Grid();
-        ListaUi.Col(_grid, nameof(Correcao.Grupo), "Grupo", 190);
-        ListaUi.Col(_grid, nameof(Correcao.Campo), "Campo", 170);
-        ListaUi.ColEstica(_grid, nameof(Correcao.Valor), "Valor correto", 160);
+        ListaUi.Col(_grid, nameof(Linha.Grupo), "Grupo", 190);
+        ListaUi.Col(_grid, nameof(Linha.Campo), "Campo", 170);
+        ListaUi.ColEstica(_grid, nameof(Linha.Valor), "Valor correto", 160);
         _fonte.DataSource = _correcoes;
         _grid.DataSource = _fonte;
         var lista = new Panel { Dock = DockStyle.Fill, Padding = new Padding(18, 4, 18, 8) };
@@ -73,7 +76,7 @@ public sealed class NovaCorrecaoForm : JanelaBase
         _grupo.SelectedIndexChanged += (_, _) =>
         {
             _campo.Items.Clear();
-            if (_grupo.SelectedItem is CorrecaoCatalogo.Grupo g) _campo.Items.AddRange(g.Campos.Select(c => (object)c.Nome).ToArray());
+            if (_grupo.SelectedItem is CorrecaoCatalogo.Grupo g) _campo.Items.AddRange(g.Campos.Cast<object>().ToArray());
             if (_campo.Items.Count > 0) _campo.SelectedIndex = 0;
         };
         _grupo.SelectedIndex = 0;
@@ -82,19 +85,20 @@ public sealed class NovaCorrecaoForm : JanelaBase
     private void Adicionar()
     {
         var valor = _valor.Text.Trim();
-        if (_grupo.SelectedItem is not CorrecaoCatalogo.Grupo g || _campo.SelectedItem is not string campo)
+        if (_grupo.SelectedItem is not CorrecaoCatalogo.Grupo g || _campo.SelectedItem is not CorrecaoCatalogo.Campo campo)
         { ListaUi.Aviso(this, "Escolha o grupo e o campo a corrigir."); return; }
         if (valor.Length == 0) { ListaUi.Aviso(this, "Digite o valor correto."); _valor.Focus(); return; }
         // O mesmo campo duas vezes na mesma carta fica com o último valor digitado.
-        _correcoes.RemoveAll(c => c.Grupo == g.Nome && c.Campo == campo);
-        _correcoes.Add(new Correcao(g.Nome, campo, valor));
+        _correcoes.RemoveAll(c => c.Grupo == g.Nome && c.Campo == campo.Nome);
+        var correcao = campo.Tag.Length > 0 ? new Correcao(campo.GrupoLeiaute, campo.Tag, valor) : new Correcao(g.Nome, campo.Nome, valor);
+        _correcoes.Add(new Linha(g.Nome, campo.Nome, valor, correcao));
         _fonte.ResetBindings(false);
         _valor.Clear();
     }
 
     private void Remover()
     {
-        if (_grid.CurrentRow?.DataBoundItem is not Correcao c) return;
+        if (_grid.CurrentRow?.DataBoundItem is not Linha c) return;
         _correcoes.Remove(c);
         _fonte.ResetBindings(false);
     }

@@ -10,8 +10,8 @@ namespace CalvaNor.App;
 
 /// <summary>
 /// Nova GNRE: UF favorecida, receita e só os campos que a receita exige naquela UF (regras do
-/// GnreConfigUf); o emitente é a empresa. Aberta pelo "GNRE do CT-e", já traz a UF de destino e a
-/// chave do CT-e como documento de origem.
+/// GnreConfigUf); o emitente é a empresa. Aberta pelo "GNRE do CT-e", já traz a UF de início, a chave
+/// do CT-e como documento de origem, o ICMS como valor principal e o destinatário do CT-e.
 /// </summary>
 public sealed class NovaGnreForm : JanelaBase
 {
@@ -70,8 +70,13 @@ public sealed class NovaGnreForm : JanelaBase
 
         _uf.SelectedIndexChanged += (_, _) => CarregarReceitas();
         _receita.SelectedIndexChanged += (_, _) => MostrarCamposDaReceita();
-        // Do CT-e, a UF favorecida é a de destino da prestação.
-        _uf.SelectedItem = string.IsNullOrWhiteSpace(cte?.UfFim) ? emit.Uf : cte!.UfFim;
+        // Do CT-e, a UF favorecida é a de início da prestação, onde o ICMS do transporte é devido.
+        var dados = string.IsNullOrEmpty(cte?.DadosJson) ? null : JsonSerializer.Deserialize<CteEmissao>(cte!.DadosJson);
+        _uf.SelectedItem = string.IsNullOrWhiteSpace(dados?.UfIni) ? emit.Uf : dados!.UfIni;
+        if (cte is null) return;
+        _principal.Valor = string.IsNullOrEmpty(cte.XmlAutorizado) ? dados?.IcmsValor ?? 0 : DacteExtractor.DeConteudo(cte.XmlAutorizado).IcmsValor;
+        if (dados?.Destinatario is { } d)
+        { _destDoc.Text = Documentos.FormatarCpfCnpj(d.CpfCnpj); _destIe.Text = d.InscricaoEstadual; _destRazao.Text = d.RazaoSocial; _destMun.Text = d.CodMunicipio; }
     }
 
     private Control ConstruirCorpo()

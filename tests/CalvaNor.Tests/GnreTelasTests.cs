@@ -83,12 +83,16 @@ public class GnreTelasTests
     }
 
     [Fact]
-    public void GnreDoCte_AutorizadaListadaComControle_PdfAbreELinhaDigitavelDoPortal()
+    public void GnreDoCte_UfDeInicioIcmsEDestinatarioDoCte_AutorizadaListadaComControle_PdfAbreELinhaDigitavelDoPortal()
     {
         var s = Ambiente();
         var ctes = new CteRepositorio();
-        string chave = MdfeTests.ChaveCte(77);
-        int idCte = ctes.Inserir(new CteArmazenado { Numero = 77, Chave = chave, UfFim = "GO", MunicipioFim = "Goiania", Situacao = "Autorizada", Ambiente = 2 });
+        var e = FiscalTeste.Cte(77);
+        (e.CodMunIni, e.MunIni, e.UfIni, e.CodMunFim, e.MunFim, e.UfFim) = ("3106200", "Belo Horizonte", "MG", "5208707", "Goiania", "GO");
+        var cte = new CteEmissaoService(s.Empresa, s.ParaConfiguracaoEmpresa()).Emitir(e);
+        string chave = cte.Chave;
+        int idCte = ctes.Inserir(new CteArmazenado { Numero = 77, Chave = chave, UfFim = "GO", MunicipioFim = "Goiania", Situacao = "Autorizada", Ambiente = 2,
+            DadosJson = System.Text.Json.JsonSerializer.Serialize(e), XmlAutorizado = cte.XmlAutorizado! });
         var repo = new GnreRepositorio();
         Tela.Rodar(() =>
         {
@@ -96,16 +100,18 @@ public class GnreTelasTests
             using (var f = new NovaGnreForm(s, ctes.ObterCompleto(idCte)!))
             {
                 f.Show();
-                Assert.Equal("GO", Campo<ComboBox>(f, "uf").SelectedItem);
+                Assert.Equal("MG", Campo<ComboBox>(f, "uf").SelectedItem);
                 Receita(f, "100099");
                 Assert.Equal(chave, Campo<TextBox>(f, "docOrigem").Text);
                 Assert.Equal("22", ((GnreOpcao)Campo<ComboBox>(f, "docTipo").SelectedItem).Codigo);
-                Campo<TextBox>(f, "valorPrincipal").Text = "150,00";
+                Assert.Equal(("180,00", "33.444.555/0001-63", "0623456789", "Comercio Beta Ltda", "3106200"),
+                    (Campo<TextBox>(f, "valorPrincipal").Text, Campo<TextBox>(f, "destDoc").Text, Campo<TextBox>(f, "destIe").Text,
+                     Campo<TextBox>(f, "destRazao").Text, Campo<TextBox>(f, "destMun").Text));
                 aviso = Clicar(Botao(f, "Transmitir GNRE"));
             }
 
             var g = repo.ObterCompleto(repo.Listar(null, 2).Single().Id)!;
-            Assert.Equal(("Autorizada", chave, chave, 150.0), (g.Situacao, g.CteChave, g.DocOrigem, g.Valor));
+            Assert.Equal(("Autorizada", chave, chave, 180.0), (g.Situacao, g.CteChave, g.DocOrigem, g.Valor));
             var portal = new GnreEmissaoService(s.Empresa, s.ParaConfiguracaoEmpresa()).ConsultarResultado(g.Recibo);
             Assert.Equal((portal.NumeroControle, portal.LinhaDigitavel, portal.PdfBase64), (g.NumeroControle, g.LinhaDigitavel, g.PdfBase64));
             Assert.Contains("Linha digitável:  " + portal.LinhaDigitavel, aviso);
@@ -114,7 +120,7 @@ public class GnreTelasTests
             using var lista = new GnresForm(s);
             lista.Show();
             Assert.Equal(portal.NumeroControle, Linha(lista, g.Id).Cells["NumeroControle"].Value);
-            var pdf = Path.Combine(AppSettings.PastaDados, "GNRE", $"GNRE-GO-{g.NumeroControle}.pdf");
+            var pdf = Path.Combine(AppSettings.PastaDados, "GNRE", $"GNRE-MG-{g.NumeroControle}.pdf");
             File.Delete(pdf);   // a transmissão já abriu a guia uma vez
             Clicar(Botao(lista, "Abrir guia (PDF)"));
             Assert.Equal(Convert.FromBase64String(portal.PdfBase64), File.ReadAllBytes(pdf));

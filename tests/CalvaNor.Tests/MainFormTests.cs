@@ -379,6 +379,30 @@ public class MainFormTests
     }
 
     [Fact]
+    public void Configuracoes_NomeECnpjGravadosAparecemEmEmpresas()
+    {
+        Configurada();
+        EmpresaContexto.Inicializar();
+        Rodar(() =>
+        {
+            using var f = Principal();
+            Respondendo(NaFaixa(f, "Sistema", "Configurações").PerformClick, j =>
+            {
+                if (j is not ConfiguracoesForm c) return;
+                Campo<TextBox>(c, "_razao").Text = "Transportes Serra Azul Ltda";
+                Campo<TextBox>(c, "_cnpj").Text = "22.333.444/0001-72";
+                Botao(c, "Gravar").PerformClick();
+            });
+            var linhas = new List<string>();
+            Respondendo(NaFaixa(f, "Sistema", "Empresas\n(trocar)").PerformClick, j =>
+            {
+                if (j is EmpresasForm e) linhas.AddRange(Todos(e).OfType<DataGridView>().Single().Rows.Cast<DataGridViewRow>().Select(r => $"{r.Cells["Nome"].Value} {r.Cells["Cnpj"].Value}"));
+            });
+            Assert.Equal(["Transportes Serra Azul Ltda 22.333.444/0001-72"], linhas);
+        });
+    }
+
+    [Fact]
     public void FaixaMenuPrincipalMenuDaGradeEAtalhos_AbremSuasJanelas()
     {
         Configurada();

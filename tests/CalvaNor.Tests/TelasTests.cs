@@ -360,6 +360,7 @@ public class TelasTests
         var eventos = new EventoRepositorio();
         Evento(eventos, 1);
         var transmitidas = new List<(IReadOnlyList<Correcao> Correcoes, int NSeq)>();
+        var mostradas = new List<string>();
         Rodar(() =>
         {
             var cte = new CteArmazenado { Numero = 77, Serie = 1, Chave = ChaveNfe, Protocolo = "135240000000001" };
@@ -377,19 +378,24 @@ public class TelasTests
             {
                 if (j is not NovaCorrecaoForm n) return;
                 var grupo = Campo<ComboBox>(n, "_grupo");
-                grupo.SelectedItem = grupo.Items.Cast<object>().First(g => g.ToString() == "Endereço do Destinatário");
-                Campo<ComboBox>(n, "_campo").SelectedItem = "Logradouro";
-                Campo<TextBox>(n, "_valor").Text = "Rua das Palmeiras";
-                Botao(n, "Adicionar").PerformClick();
-                grupo.SelectedItem = grupo.Items.Cast<object>().First(g => g.ToString() == "Informações Complementares");
-                Campo<ComboBox>(n, "_campo").SelectedItem = "Observações Gerais";
-                Campo<TextBox>(n, "_valor").Text = "Entrega no período da manhã";
-                Botao(n, "Adicionar").PerformClick();
+                var campo = Campo<ComboBox>(n, "_campo");
+                void Adicionar(string g, string c, string valor)
+                {
+                    grupo.SelectedItem = grupo.Items.Cast<object>().First(i => i.ToString() == g);
+                    campo.SelectedItem = campo.Items.Cast<object>().First(i => i.ToString() == c);
+                    Campo<TextBox>(n, "_valor").Text = valor;
+                    Botao(n, "Adicionar").PerformClick();
+                }
+                Adicionar("Endereço do Destinatário", "Logradouro", "Rua das Palmeiras");
+                Adicionar("Informações Complementares", "Observações Gerais", "Entrega no período da manhã");
+                Adicionar("Informações Complementares", "Placa do Veículo", "BBB2B22");
+                mostradas = Celulas(Campo<DataGridView>(n, "_grid"), "Campo").Cast<string>().ToList();
                 Botao(n, "Gravar e Transmitir").PerformClick();
             });
+            Assert.Equal(["Logradouro", "Observações Gerais", "Placa do Veículo"], mostradas);
             var (correcoes, seq) = Assert.Single(transmitidas);
             Assert.Equal(2, seq);
-            Assert.Equal(new[] { "Endereço do Destinatário|Logradouro|Rua das Palmeiras", "Informações Complementares|Observações Gerais|Entrega no período da manhã" },
+            Assert.Equal(new[] { "enderDest|xLgr|Rua das Palmeiras", "compl|xObs|Entrega no período da manhã", "Informações Complementares|Placa do Veículo|BBB2B22" },
                 correcoes.Select(c => $"{c.Grupo}|{c.Campo}|{c.Valor}"));
             Assert.Equal(2, historico.Rows.Count);
         });
@@ -437,6 +443,7 @@ public class TelasTests
             var resultado = Campo<Label>(f, "_resultado").Text;
             Assert.Contains("Comercio Beta Ltda", resultado);
             Assert.Contains("0623456789", resultado);
+            Assert.Contains("Credenciamento CT-e:  Credenciado\r\n", resultado);
         });
     }
 

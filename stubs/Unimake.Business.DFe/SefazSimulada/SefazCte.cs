@@ -110,6 +110,9 @@ public static partial class Sefaz
                     nProt == null ? null : E("xEvento", V(inf?.Element(Cte + "detEvento"), "descEvento")), E("nSeqEvento", nSeq),
                     nProt == null ? null : E("dhRegEvento", Agora()), nProt == null ? null : E("nProt", nProt)));
 
+        // CC-e: grupoAlterado e campoAlterado são nomes do leiaute (1 a 20 caracteres), não rótulos de tela.
+        if (inf?.Descendants(Cte + "infCorrecao").Any(c => !NomeDoLeiaute(V(c, "grupoAlterado")) || !NomeDoLeiaute(V(c, "campoAlterado"))) == true)
+            return Ret(215, "Rejeição: Falha no schema XML");
         if (AssinaturaDigital.Verificar(requisicao, "infEvento") == null) return Ret(297, "Rejeição: Assinatura difere do calculado");
         if (inf?.Attribute("Id")?.Value != $"ID{tpEvento}{chave}{nSeq:D3}")
             return Ret(290, "Rejeição: Id do evento não corresponde à concatenação dos campos correspondentes");
@@ -134,6 +137,8 @@ public static partial class Sefaz
             new XElement(Cte + "procEventoCTe", new XAttribute("versao", "4.00"), ev, ret), nsu);
         return ret;
     }
+
+    private static bool NomeDoLeiaute(string nome) => System.Text.RegularExpressions.Regex.IsMatch(nome, "^[A-Za-z][A-Za-z0-9]{0,19}$");
 
     // ------------------------------------------------------------------ cadastro
 
