@@ -3,7 +3,7 @@
 -- Colunas na mesma ordem das tabelas de Db.cs; Ncms.Busca = descrição em maiúsculas e sem acento.
 BEGIN;
 
--- Municípios: código IBGE de 7 dígitos (capitais e cidades usadas nos testes).
+-- Municípios: código IBGE oficial de 7 dígitos (as capitais e algumas outras cidades).
 CREATE TABLE Municipios (CodIbge TEXT, Nome TEXT, Uf TEXT);
 INSERT INTO Municipios VALUES
 ('1100205','Porto Velho','RO'),

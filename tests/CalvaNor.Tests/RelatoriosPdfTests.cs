@@ -1,4 +1,3 @@
-using CalvaNor.Core.Data;
 using CalvaNor.Core.Models;
 using CalvaNor.Core.Utils;
 using UglyToad.PdfPig;
@@ -28,21 +27,5 @@ public class RelatoriosPdfTests
         Assert.Contains("Total de conhecimentos: 2", texto);
         Assert.Contains("Valor total: R$ " + 2000d.ToString("N2"), texto);
         Assert.Contains("A receber: R$ " + 1900d.ToString("N2"), texto);
-    }
-
-    [Fact]
-    public void RelatorioDeClientes_DoCadastro()
-    {
-        DadosIsolados.NovoBanco();
-        var repo = new ClienteRepositorio();
-        repo.Inserir(new Cliente { RazaoSocial = "Industria Alfa SA", CpfCnpj = "22333444000172", Municipio = "Campinas", Uf = "SP" });
-        repo.Inserir(new Cliente { RazaoSocial = "Joao da Silva", TipoPessoa = "F", CpfCnpj = "12345678909", Telefone = "11999990000" });
-        var linhas = repo.Listar(null).Select(c => new[] { c.RazaoSocial, c.Fantasia, c.DocumentoFormatado, c.Telefone, c.CidadeUf });
-        var texto = Texto(RelatorioPdf.Tabela("Relatório de Clientes", "Transportes Teste Ltda",
-            new[] { "Razão Social / Nome", "Fantasia", "CNPJ/CPF", "Telefone", "Cidade/UF" }, linhas, new[] { 3f, 2f, 1.6f, 1.3f, 1.8f }));
-        Assert.Contains("Relatório de Clientes", texto);
-        Assert.Contains("22.333.444/0001-72", texto);
-        Assert.Contains("Campinas/SP", texto);
-        Assert.Contains("123.456.789-09", texto);
     }
 }

@@ -87,7 +87,7 @@ public static class CteErros
     // dígitos vira grupos de 4, no mesmo agrupamento da caixa da chave no PDF.
     public static string FormatarChaves44(string? texto)
         => Regex.Replace(texto ?? "", @"\d{44}",
-            m => string.Join(" ", Regex.Matches(m.Value, @"\d{4}").Cast<Match>().Select(x => x.Value)));
+            m => string.Join(" ", Regex.Matches(m.Value, @"\d{4}").Select(x => x.Value)));
 
     // Atalho de uso geral — rejeição de SEFAZ: cStat + motivo bruto + explicação
     // + como resolver (ou o fallback "mande o código").

@@ -15,7 +15,6 @@ public abstract class ServicoBase
     public XmlDocument ConteudoXML { get; protected set; } = new();
     public XmlDocument? ConteudoXMLAssinado { get; protected set; }
     public XmlDocument? RetornoWSXML { get; protected set; }
-    public string RetornoWSString => RetornoWSXML?.OuterXml ?? "";
 
     /// <summary>Nome do grupo assinado (ex.: "infCte"); null quando a requisição não leva assinatura.</summary>
     protected virtual string? TagAssinatura => null;

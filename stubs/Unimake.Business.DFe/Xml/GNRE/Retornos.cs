@@ -23,8 +23,6 @@ public class SituacaoRecepcao
 public class Recibo
 {
     [XmlElement("numero")] public string Numero { get; set; } = "";
-    [XmlElement("dataHoraRecibo")] public string DataHoraRecibo { get; set; } = "";
-    [XmlElement("tempoEstimadoProc")] public int TempoEstimadoProc { get; set; }
 }
 
 [XmlRoot("TConsLote_GNRE", Namespace = Fmt.Ns)]
@@ -67,7 +65,6 @@ public class Guia
     [XmlElement("contribuinteEmitente")] public ContribuinteEmitente? ContribuinteEmitente { get; set; }
     [XmlElement("itensGNRE")] public ItensGNRE? ItensGNRE { get; set; }
     [XmlElement("valorGNRE")] public double ValorGNRE { get; set; }
-    [XmlElement("dataLimitePagamento")] public DateTime? DataLimitePagamento { get; set; }
     /// <summary>Número de controle da guia.</summary>
     [XmlElement("representacaoNumerica")] public string? RepresentacaoNumerica { get; set; }
     [XmlElement("linhaDigitavel")] public string? LinhaDigitavel { get; set; }

@@ -60,13 +60,9 @@ public class RetEventoMDFeInfEvento
     [XmlAttribute("Id")] public string? Id { get; set; }
     [XmlElement("tpAmb")] public TipoAmbiente TpAmb { get; set; }
     [XmlElement("verAplic")] public string VerAplic { get; set; } = "";
-    [XmlElement("cOrgao")] public int COrgao { get; set; }
     [XmlElement("cStat")] public int CStat { get; set; }
     [XmlElement("xMotivo")] public string XMotivo { get; set; } = "";
     [XmlElement("chMDFe")] public string? ChMDFe { get; set; }
-    [XmlElement("tpEvento")] public string? TpEvento { get; set; }
-    [XmlElement("xEvento")] public string? XEvento { get; set; }
-    [XmlElement("nSeqEvento")] public int NSeqEvento { get; set; }
     [XmlElement("dhRegEvento")] public DateTimeOffset DhRegEvento { get; set; }
     [XmlElement("nProt")] public string? NProt { get; set; }
 }
