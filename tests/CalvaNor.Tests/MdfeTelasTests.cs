@@ -175,18 +175,6 @@ public class MdfeTelasTests
         return Gravado(new MdfeRepositorio().Listar(null, 2).Max(m => m.Numero));
     }
 
-    /// <summary>Um xdg-open de mentira no PATH: anota o arquivo que o programa mandou abrir.</summary>
-    private static string LeitorDePdf()
-    {
-        var dir = Path.Combine(Path.GetTempPath(), "calvanor-testes", "leitor-" + Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(dir);
-        var log = Path.Combine(dir, "abertos.txt");
-        File.WriteAllText(Path.Combine(dir, "xdg-open"), $"#!/bin/sh\necho \"$1\" >> '{log}'\n");
-        using (var p = System.Diagnostics.Process.Start("chmod", $"+x \"{Path.Combine(dir, "xdg-open")}\"")) p!.WaitForExit();
-        Environment.SetEnvironmentVariable("PATH", dir + ":" + Environment.GetEnvironmentVariable("PATH"));
-        return log;
-    }
-
     private static string SemEspacos(string s) => new(s.Where(c => !char.IsWhiteSpace(c)).ToArray());
 
     // ───────────── os trabalhos ─────────────
@@ -239,7 +227,7 @@ public class MdfeTelasTests
         Assert.Equal("AP-778899", xml.Descendants(Ns + "nApol").Single().Value);
         Assert.Equal("11222333000181", xml.Descendants(Ns + "infSeg").Single().Element(Ns + "CNPJ")!.Value);
 
-        var abertos = LeitorDePdf();
+        var abertos = EmissaoTelaTeste.LeitorDePdf();
         using var lista = new MdfesForm(s);
         lista.Show();
         Assert.Equal("Autorizado", SituacaoNaLista(lista, 1));
