@@ -10,7 +10,10 @@ namespace CalvaNor.App;
 /// </summary>
 public sealed class NovaCorrecaoForm : JanelaBase
 {
-    private sealed record Linha(string Grupo, string Campo, string Valor, Correcao Correcao);
+    private sealed record Linha(string Grupo, string Campo, Correcao Correcao)
+    {
+        public string Valor => Correcao.Valor;
+    }
 
     private readonly List<Linha> _correcoes = new();
     private readonly BindingSource _fonte = new();
@@ -91,7 +94,7 @@ public sealed class NovaCorrecaoForm : JanelaBase
         // O mesmo campo duas vezes na mesma carta fica com o último valor digitado.
         _correcoes.RemoveAll(c => c.Grupo == g.Nome && c.Campo == campo.Nome);
         var correcao = campo.Tag.Length > 0 ? new Correcao(campo.GrupoLeiaute, campo.Tag, valor) : new Correcao(g.Nome, campo.Nome, valor);
-        _correcoes.Add(new Linha(g.Nome, campo.Nome, valor, correcao));
+        _correcoes.Add(new Linha(g.Nome, campo.Nome, correcao));
         _fonte.ResetBindings(false);
         _valor.Clear();
     }
