@@ -9,6 +9,10 @@ public sealed class AjudaForm : JanelaBase
     private readonly TreeView _arvore = new() { Dock = DockStyle.Fill, BorderStyle = BorderStyle.None, HideSelection = false, ShowLines = false, ShowRootLines = false, FullRowSelect = true, ItemHeight = 26, Indent = 14, BackColor = Color.White, Font = new Font("Segoe UI", 9.5F) };
     private readonly RichTextBox _texto = new() { Dock = DockStyle.Fill, BorderStyle = BorderStyle.None, ReadOnly = true, BackColor = Color.White, Font = new Font("Segoe UI", 10F), Margin = new Padding(0) };
     private readonly TextBox _busca = new() { BorderStyle = BorderStyle.None };
+    // Cada fonte da árvore e do texto é criada uma vez por janela, reusada a cada busca e artigo e liberada ao fechar.
+    private readonly Dictionary<(string, float, FontStyle), Font> _fontes = new();
+    private Font Fonte(string nome, float tam, FontStyle estilo = FontStyle.Regular)
+        => _fontes.TryGetValue((nome, tam, estilo), out var f) ? f : _fontes[(nome, tam, estilo)] = new Font(nome, tam, estilo);
 
     public AjudaForm()
     {
@@ -50,6 +54,7 @@ public sealed class AjudaForm : JanelaBase
             "Tudo o que você precisa para usar o CalvaNor — passo a passo e os porquês") { Padding = new Padding(0) });
 
         Shown += (_, _) => { MontarArvore(""); SelecionarPrimeiro(); };
+        Disposed += (_, _) => { foreach (var f in _fontes.Values) f.Dispose(); };
     }
 
     // ===== índice =====
@@ -70,9 +75,9 @@ public sealed class AjudaForm : JanelaBase
             // Categories with no matching article are left out of the tree, so a search never
             // shows empty headings.
             if (filhos.Count == 0) continue;
-            var no = new TreeNode(cat) { ForeColor = UiTheme.TextoSec, NodeFont = new Font("Segoe UI Semibold", 8.5F) };
+            var no = new TreeNode(cat) { ForeColor = UiTheme.TextoSec, NodeFont = Fonte("Segoe UI Semibold", 8.5F) };
             foreach (var a in filhos)
-                no.Nodes.Add(new TreeNode(a.Titulo) { Tag = a, NodeFont = new Font("Segoe UI", 9.5F), ForeColor = UiTheme.Texto });
+                no.Nodes.Add(new TreeNode(a.Titulo) { Tag = a, NodeFont = Fonte("Segoe UI", 9.5F), ForeColor = UiTheme.Texto });
             _arvore.Nodes.Add(no); no.Expand();
         }
         _arvore.EndUpdate();
@@ -91,27 +96,27 @@ public sealed class AjudaForm : JanelaBase
     private void Renderizar(Artigo a)
     {
         _texto.Clear();
-        EscreverLinha(a.Titulo, new Font("Segoe UI Semibold", 16F), UiTheme.HeaderAzul, espacoAntes: 10);
+        EscreverLinha(a.Titulo, Fonte("Segoe UI Semibold", 16F), UiTheme.HeaderAzul, espacoAntes: 10);
         foreach (var raw in a.Corpo.Replace("\r", "").Split('\n'))
         {
             // An empty source line becomes a newline in a 4pt font, so paragraph gaps stay short
             // instead of taking a full 10pt line.
-            if (raw.Length == 0) { _texto.SelectionFont = new Font("Segoe UI", 4F); _texto.AppendText("\n"); continue; }
+            if (raw.Length == 0) { _texto.SelectionFont = Fonte("Segoe UI", 4F); _texto.AppendText("\n"); continue; }
             // Prefix checks are ordered: "## " must be tested before "# ", because a "## " line
             // also starts with "# " and would otherwise render as a top-level heading with a stray
             // "#" left in its text.
             if (raw.StartsWith("## "))
-                EscreverLinha(raw[3..], new Font("Segoe UI Semibold", 11.5F), UiTheme.Accent, espacoAntes: 6);
+                EscreverLinha(raw[3..], Fonte("Segoe UI Semibold", 11.5F), UiTheme.Accent, espacoAntes: 6);
             else if (raw.StartsWith("# "))
-                EscreverLinha(raw[2..], new Font("Segoe UI Semibold", 13F), UiTheme.HeaderAzul, espacoAntes: 8);
+                EscreverLinha(raw[2..], Fonte("Segoe UI Semibold", 13F), UiTheme.HeaderAzul, espacoAntes: 8);
             else if (raw.StartsWith("- "))
-                EscreverInline("•  " + raw[2..], new Font("Segoe UI", 10F), UiTheme.Texto);
+                EscreverInline("•  " + raw[2..], Fonte("Segoe UI", 10F), UiTheme.Texto);
             else if (raw.StartsWith("! "))
-                EscreverInline("  ⚠  " + raw[2..], new Font("Segoe UI", 9.5F, FontStyle.Italic), UiTheme.Ambar);
+                EscreverInline("  ⚠  " + raw[2..], Fonte("Segoe UI", 9.5F, FontStyle.Italic), UiTheme.Ambar);
             else if (raw.StartsWith("> "))
-                EscreverInline("     " + raw[2..], new Font("Consolas", 9.5F), UiTheme.TextoSec);
+                EscreverInline("     " + raw[2..], Fonte("Consolas", 9.5F), UiTheme.TextoSec);
             else
-                EscreverInline(raw, new Font("Segoe UI", 10F), UiTheme.Texto);
+                EscreverInline(raw, Fonte("Segoe UI", 10F), UiTheme.Texto);
         }
         // Moving the caret back to the start scrolls a newly loaded article to its top.
         _texto.SelectionStart = 0; _texto.ScrollToCaret();
@@ -121,7 +126,7 @@ public sealed class AjudaForm : JanelaBase
     {
         // The gap above a heading is a blank line whose font size is half of espacoAntes, so
         // espacoAntes 10 gives a 5pt spacer line.
-        if (espacoAntes > 0) { _texto.SelectionFont = new Font("Segoe UI", espacoAntes / 2F); _texto.AppendText("\n"); }
+        if (espacoAntes > 0) { _texto.SelectionFont = Fonte("Segoe UI", espacoAntes / 2F); _texto.AppendText("\n"); }
         _texto.SelectionFont = f; _texto.SelectionColor = cor;
         _texto.AppendText(txt + "\n");
     }
@@ -131,7 +136,7 @@ public sealed class AjudaForm : JanelaBase
     {
         // The bold font stays alive with the runs written with it. The base font is reapplied
         // before the final newline so the caret no longer points at it.
-        var bold = new Font(baseF, baseF.Style | FontStyle.Bold);
+        var bold = Fonte(baseF.Name, baseF.Size, baseF.Style | FontStyle.Bold);
         // Splitting on "**" puts bold text at odd indexes: "a **b** c" gives ["a ", "b", " c"], so
         // only "b" gets the bold font. An unmatched "**" leaves the rest of the line bold.
         var partes = txt.Split("**");

@@ -462,16 +462,17 @@ namespace CalvaNor.App
         }
 
         /// <summary>
-        /// This parses with pt-BR first, so "1.234,56" gives 1234.56. If that fails, it retries
-        /// with the invariant culture, so "1234.56" also gives 1234.56. Empty, null or unparsable
-        /// text gives 0.
+        /// This parses with pt-BR first, so "1.234,56" gives 1234.56. Text without a comma whose
+        /// last point is not followed by exactly three digits uses the invariant culture instead,
+        /// so "1234.56" also gives 1234.56. Empty, null or unparsable text gives 0.
         /// </summary>
         private static decimal Parse(string? s)
         {
             s = (s ?? "").Trim();
             if (string.IsNullOrEmpty(s)) return 0m;
-            if (!decimal.TryParse(s, System.Globalization.NumberStyles.Currency,
-                    System.Globalization.CultureInfo.GetCultureInfo("pt-BR"), out var v)
+            bool pontoDecimal = !s.Contains(',') && System.Text.RegularExpressions.Regex.IsMatch(s, @"\.(\d{0,2}|\d{4,})$");
+            if ((pontoDecimal || !decimal.TryParse(s, System.Globalization.NumberStyles.Currency,
+                    System.Globalization.CultureInfo.GetCultureInfo("pt-BR"), out var v))
                 && !decimal.TryParse(s, System.Globalization.NumberStyles.Any,
                     System.Globalization.CultureInfo.InvariantCulture, out v))
                 return 0m;

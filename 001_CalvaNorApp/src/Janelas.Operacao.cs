@@ -122,7 +122,7 @@ public sealed class UsuariosForm : JanelaBase
             for (var i = 0; i < _grid.Rows.Count; i++)
                 if ((_grid.Rows[i].DataBoundItem as UsuarioLinha)?.Id == idSel)
                 {
-                    _grid.Rows[i].Selected = true;
+                    _grid.CurrentCell = _grid.Rows[i].Cells[0];
                     break;
                 }
     }

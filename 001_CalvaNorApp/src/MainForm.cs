@@ -28,6 +28,7 @@ public sealed class MainForm : JanelaBase
     private Ui.BannerPromo _bannerPromo = null!;
     private DateTime? _certValidade;
     private ToolStripStatusLabel _stHora = null!, _stAmbiente = null!, _stCertificado = null!;
+    private ContextMenuStrip? _menuPrincipal;   // o do último clique em Menu, liberado ao montar o próximo
 
     public MainForm()
     {
@@ -1708,7 +1709,8 @@ public sealed class MainForm : JanelaBase
             if (!string.IsNullOrEmpty(atalho)) it.ShortcutKeyDisplayString = atalho;
             return it;
         }
-        var menu = new ContextMenuStrip { Font = Ui.UiTheme.FonteBase };
+        _menuPrincipal?.Dispose();
+        var menu = _menuPrincipal = new ContextMenuStrip { Font = Ui.UiTheme.FonteBase };
         menu.ShowImageMargin = true;
         menu.ImageScalingSize = new Size(18, 18);
         menu.RenderMode = ToolStripRenderMode.Professional;
@@ -1717,8 +1719,9 @@ public sealed class MainForm : JanelaBase
         var fonteLogo = Marca.Central ?? Marca.Logo;
         if (fonteLogo is not null)
         {
-            // The bitmap is owned by the menu item and is not disposed here.
+            // The bitmap goes with the menu: it is disposed when the menu is.
             var bmp = new System.Drawing.Bitmap(18, 18);
+            menu.Disposed += (_, _) => bmp.Dispose();
             using (var gr = System.Drawing.Graphics.FromImage(bmp))
             {
                 gr.InterpolationMode = System.Drawing.Drawing2D.InterpolationMode.HighQualityBicubic;

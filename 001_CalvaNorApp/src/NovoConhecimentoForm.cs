@@ -1088,14 +1088,17 @@ public sealed class NovoConhecimentoForm : JanelaBase
 
     private void RecalcularTotais()
     {
+        decimal totAnterior = ParseMoeda(_vTotPrest.Text);
         decimal totPrest = _componentes.Sum(c => c.Valor);
         _vTotPrest.Text = "R$ " + totPrest.ToString("N2");
         AtualizarIbsCbs(totPrest);
+        // vazio ou ainda com o total anterior: o campo acompanha o total; um valor que o usuário mudou fica
+        bool Acompanha(TextBox t) => ParseMoeda(t.Text) is var v && (v == 0 || v == totAnterior);
         // se o frete não é pago diretamente, o valor a receber acompanha o total
         // (a regra SEFAZ exige vRec = vCTe quando a forma de pagamento não é "pago")
-        if (!FretePago && ParseMoeda(_vRec.Text) == 0) _vRec.Text = totPrest.ToString("N2");
+        if (!FretePago && Acompanha(_vRec)) _vRec.Text = totPrest.ToString("N2");
         // empresa do Regime Normal: Base de Cálculo do ICMS acompanha o total (o usuário ajusta depois)
-        if (_settings.Empresa.RegimeTributario == 3 && totPrest > 0 && ParseMoeda(_icmsBc.Text) == 0)
+        if (_settings.Empresa.RegimeTributario == 3 && totPrest > 0 && Acompanha(_icmsBc))
             _icmsBc.Text = totPrest.ToString("N2");
     }
 

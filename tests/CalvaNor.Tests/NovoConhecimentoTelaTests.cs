@@ -58,7 +58,8 @@ public class NovoConhecimentoTelaTests
             Assert.Equal("R$ 1.500,00", Campo<Label>(f, "_vTotPrest").Text);
 
             Selecionar(f, "Tributação");
-            Campo<TextBox>(f, "_icmsBc").Text = "1.500,00";
+            // base do ICMS e valor a receber acompanham o total dos dois componentes
+            Assert.Equal(("1.500,00", "1.500,00"), (Campo<TextBox>(f, "_icmsBc").Text, Campo<TextBox>(f, "_vRec").Text));
             Campo<TextBox>(f, "_icmsAliq").Text = "12";
             Assert.Equal("180,00", Campo<TextBox>(f, "_icmsValor").Text);
 

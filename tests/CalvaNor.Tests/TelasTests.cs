@@ -165,31 +165,32 @@ public class TelasTests
             Respondendo(() => Botao(f, "Novo").PerformClick(), j =>
             {
                 if (j.Text != "Novo usuário") return;
-                Campo<TextBox>(j, "_login").Text = "joana";
-                Campo<TextBox>(j, "_nome").Text = "Joana Prado";
+                Campo<TextBox>(j, "_login").Text = "abel";
+                Campo<TextBox>(j, "_nome").Text = "Abel Prado";
                 Campo<TextBox>(j, "_senha").Text = "abc123";
                 Botao(j, "Salvar").PerformClick();
             });
             Assert.Equal(antes + 1, grid.Rows.Count);
-            Assert.NotNull(UsuarioRepositorio.Autenticar("joana", "abc123"));
+            Assert.Same(Linha(grid, "admin"), grid.CurrentRow);   // "abel" entra antes dele: a linha atual segue sendo a do admin
+            Assert.NotNull(UsuarioRepositorio.Autenticar("abel", "abc123"));
 
-            grid.CurrentCell = Linha(grid, "joana").Cells[0];
+            grid.CurrentCell = Linha(grid, "abel").Cells[0];
             Respondendo(() => Botao(f, "Trocar senha").PerformClick(), j =>
             {
                 if (!j.Text.StartsWith("Trocar senha")) return;
                 Campo<TextBox>(j, "_senha").Text = "nova456";
                 Botao(j, "Salvar").PerformClick();
             });
-            Assert.NotNull(UsuarioRepositorio.Autenticar("joana", "nova456"));
+            Assert.NotNull(UsuarioRepositorio.Autenticar("abel", "nova456"));
 
             Botao(f, "Ativar/Inativar").PerformClick();
-            Assert.Equal("Inativo", Linha(grid, "joana").Cells["Situacao"].Value);
-            Assert.Null(UsuarioRepositorio.Autenticar("joana", "nova456"));
+            Assert.Equal("Inativo", Linha(grid, "abel").Cells["Situacao"].Value);
+            Assert.Null(UsuarioRepositorio.Autenticar("abel", "nova456"));
 
-            grid.CurrentCell = Linha(grid, "joana").Cells[0];
+            grid.CurrentCell = Linha(grid, "abel").Cells[0];
             Respondendo(() => Botao(f, "Excluir").PerformClick(), j => j.DialogResult = DialogResult.Yes);
             Assert.Equal(antes, grid.Rows.Count);
-            Assert.DoesNotContain(UsuarioRepositorio.Listar(), u => u.Login == "joana");
+            Assert.DoesNotContain(UsuarioRepositorio.Listar(), u => u.Login == "abel");
         });
     }
 
@@ -253,8 +254,11 @@ public class TelasTests
 
             chave.Text = ChaveNfe;
             Assert.Equal(("1", "1234"), (Campo<TextBox>(f, "_serie").Text, Campo<TextBox>(f, "_num").Text));
+            Campo<TextBox>(f, "_valor").Text = "1234.56";   // ponto como marca decimal
+            Campo<TextBox>(f, "_peso").Text = "1.234,5";
             Botao(f, "Gravar").PerformClick();
-            Assert.Equal((TipoDocRef.NFe, ChaveNfe, "1234"), (f.Resultado!.Tipo, f.Resultado.Chave, f.Resultado.Numero));
+            Assert.Equal((TipoDocRef.NFe, ChaveNfe, "1234", 1234.56m, 1234.5m),
+                (f.Resultado!.Tipo, f.Resultado.Chave, f.Resultado.Numero, f.Resultado.Valor, f.Resultado.PesoKg));
         });
     }
 

@@ -147,7 +147,7 @@ internal static class GridStyler
         using (var iconFont = UiTheme.FonteIcone(12f))
         using (var brushIcon = new SolidBrush(frente))
         {
-            var iconFmt = new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center };
+            using var iconFmt = new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center };
             // The icon sits in a 15-wide box that starts 8 into the pill.
             g.DrawString(icone, iconFont, brushIcon,
                 new RectangleF(rect.X + 9 - 1, rect.Y, 15, rect.Height), iconFmt);
@@ -155,7 +155,7 @@ internal static class GridStyler
 
         using (var brushTexto = new SolidBrush(frente))
         {
-            var fmt = new StringFormat
+            using var fmt = new StringFormat
             {
                 LineAlignment = StringAlignment.Center,
                 Trimming = StringTrimming.EllipsisCharacter,
