@@ -50,7 +50,8 @@ public class ConsultasSefazTests
         var outra = FiscalTeste.Emitente();
         outra.Cnpj = "44555666000154"; outra.RazaoSocial = "Outra Transportadora SA";
         var cte = FiscalTeste.Cte(900);
-        cte.Destinatario = FiscalTeste.Cliente(nos.RazaoSocial, nos.Cnpj, nos.InscricaoEstadual, nos.Municipio, nos.CodigoMunicipio, "SP");
+        cte.Tomador = 4;   // toma4, com o nosso nome antes do emit
+        cte.TomadorOutros = FiscalTeste.Cliente(nos.RazaoSocial, nos.Cnpj, nos.InscricaoEstadual, nos.Municipio, nos.CodigoMunicipio, "SP");
         var recebido = new CteEmissaoService(outra, cfg).Emitir(cte);
         Assert.True(recebido.Autorizado);
         Assert.True(new CteEmissaoService(nos, cfg).Emitir(FiscalTeste.Cte(901)).Autorizado);   // nosso: não vem

@@ -73,6 +73,26 @@ public class CteEmissaoTests
     }
 
     [Fact]
+    public void TomadorRemetente_IndIETomaDoRemetente()
+    {
+        var e = FiscalTeste.Cte(11);
+        e.Tomador = 0;
+        e.Destinatario = FiscalTeste.Cliente("Maria Souza", "12345678909", "", "Belo Horizonte", "3106200", "MG");
+        e.Destinatario.IndicadorIE = 9;
+        var xml = new CteEmissaoService(FiscalTeste.Emitente(), FiscalTeste.Configurar()).MontarXml(e).OuterXml;
+        Assert.Contains("<indIEToma>1</indIEToma>", xml);
+    }
+
+    [Fact]
+    public void Dacte_IcmsOutraUfEHorarioComOFusoDoXml()
+    {
+        var d = DacteExtractor.DeConteudo("<CTe xmlns=\"http://www.portalfiscal.inf.br/cte\"><infCte Id=\"CTe1\"><ide><dhEmi>2026-03-10T23:30:00-03:00</dhEmi></ide>"
+            + "<imp><ICMS><ICMSOutraUF><CST>90</CST><vBCOutraUF>1500.00</vBCOutraUF><pICMSOutraUF>12.00</pICMSOutraUF>"
+            + "<vICMSOutraUF>180.00</vICMSOutraUF></ICMSOutraUF></ICMS></imp></infCte></CTe>");
+        Assert.Equal(("10/03/2026 23:30", 1500m, 12m, 180m), (d.DataHoraEmissao, d.IcmsBase, d.IcmsAliquota, d.IcmsValor));
+    }
+
+    [Fact]
     public void DocumentosDaListaSaemComOCodigoDoLeiaute()
     {
         var e = FiscalTeste.Cte(10);
@@ -95,6 +115,7 @@ public class CteEmissaoTests
             TomNumero = "500", TomBairro = "Industrial", TomCodMun = "3509502", TomMun = "Campinas", TomCep = "13010000", TomUf = "SP",
             ValorTotal = 3200m, ValorReceber = 3200m, NroRegEstadual = "123456", Placa = "ABC-1D23", PlacaUf = "SP",
             TipoFretamento = 1, DhViagem = new DateTime(2026, 3, 10, 14, 30, 0), DocNumero = "881", DocSerie = "1", DocValor = 3200m,
+            SimplesNacional = false,   // o emitente é do Regime Normal
         };
 
         var res = new CteOsEmissaoService(FiscalTeste.Emitente(), cfg).Emitir(os);
@@ -102,6 +123,8 @@ public class CteEmissaoTests
         Assert.True(res.Autorizado, res.CStat + " " + res.Motivo);
         Assert.Equal("67", res.Chave.Substring(20, 2));
         Assert.True(DacteOsPdf.EhCteOs(res.XmlAutorizado));
+        Assert.Contains("<ICMS90><CST>90</CST>", res.XmlAutorizado);
+        Assert.DoesNotContain("ICMSSN", res.XmlAutorizado);
         var lido = CteOsXmlLeitor.Ler(res.XmlAutorizado)!;
         Assert.Equal((55, 6, "Fretamento de onibus", 42m), (lido.Numero, lido.TipoServico, lido.DescricaoServico, lido.Quantidade));
         Assert.Equal(("22333444000172", "Industria Alfa SA", "Campinas"), (lido.TomadorDoc, lido.TomadorNome, lido.TomMun));

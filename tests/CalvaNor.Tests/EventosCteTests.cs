@@ -24,8 +24,9 @@ public class EventosCteTests
         Assert.True(cce.Sucesso, cce.CStat + " " + cce.Motivo);
         Assert.Equal(15, cce.Protocolo.Length);
         Assert.Contains("<evCCeCTe>", cce.XmlProc);
-        var cce2 = svc.CartaCorrecao(cte.Chave, new[] { new Correcao { Grupo = "compl", Campo = "xObs", Valor = "Entrega agendada" } }, 2);
+        var cce2 = svc.CartaCorrecao(cte.Chave, new[] { new Correcao { Grupo = "compl", Campo = "xObs", Valor = "Entrega agendada", Item = "" } }, 2);
         Assert.True(cce2.Sucesso);
+        Assert.DoesNotContain("nroItemAlterado", cce2.XmlProc);   // campo que não se repete: sem o número do item
         Assert.Equal(573, svc.CartaCorrecao(cte.Chave, new[] { new Correcao { Grupo = "compl", Campo = "xObs", Valor = "x" } }, 2).CStat);
 
         Assert.True(svc.PrestacaoDesacordo(cte.Chave, "Valor do frete diverge do contratado").Sucesso);

@@ -71,6 +71,11 @@ public class MdfeTests
         Assert.True(enc.Sucesso, enc.Motivo);
         Assert.Contains("<procEventoMDFe", enc.XmlProc);
         Assert.True(eventos.IncluirCondutor(b.Chave, "Maria Souza", "98765432100").Sucesso);
+        var inclusao = eventos.IncluirDFe(b.Chave, b.Protocolo, "3550308", "São Paulo", "2927408", "Salvador",
+            new[] { "35240122333444000172550010000012341000012345", "35240122333444000172550010000012351000012340" });
+        Assert.True(inclusao.Sucesso, inclusao.Motivo);
+        Assert.Equal(new[] { 1, 1 }, System.Xml.Linq.XDocument.Parse(inclusao.XmlProc).Descendants()
+            .Where(x => x.Name.LocalName == "infDoc").Select(x => x.Elements().Count(c => c.Name.LocalName == "chNFe")));
         Assert.True(eventos.Cancelar(c.Chave, c.Protocolo, "Manifesto emitido com erro de placa").Sucesso);
 
         var abertos = new MdfeConsultaService(emit, cfg).NaoEncerrados();

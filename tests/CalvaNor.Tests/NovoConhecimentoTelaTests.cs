@@ -95,7 +95,7 @@ public class NovoConhecimentoTelaTests
         var d = DacteExtractor.DeConteudo(new CteRepositorio().ObterCompleto(cte.Id)!.XmlAutorizado);
         Assert.Equal(new[] { ch1, ch2 }, d.DocumentosNFe.Select(n => new string(n.Where(char.IsDigit).ToArray())));
         Assert.Equal(new[] { "Frete Peso", "Pedagio" }, d.Componentes.Select(c => c.Nome));
-        Assert.Equal(("00", 180m, "Outros"), (d.IcmsSituacao, d.IcmsValor, d.TomadorPapel));
+        Assert.Equal(("00", 180m, "Outros", "Atacado Delta Ltda"), (d.IcmsSituacao, d.IcmsValor, d.TomadorPapel, d.Tomador.Nome));
         var xml = new CteRepositorio().ObterCompleto(cte.Id)!.XmlAutorizado;
         Assert.Contains("<nFat>FAT-77</nFat>", xml);
         Assert.Contains("44555666000181", xml);

@@ -498,8 +498,11 @@ CREATE INDEX IF NOT EXISTS IX_Ncm_Cod ON Ncms(Codigo);
             CopiarTabelaParaPg(lite, pg, tab);
         }
         // Runs even when Municipios was just copied; then every code already exists and nothing is
-        // inserted.
-        CompletarMunicipiosPg(lite, pg);
+        // inserted. Like the loop, it skips a reference file without Municipios.
+        using var temMunicipios = lite.CreateCommand();
+        temMunicipios.CommandText = "SELECT COUNT(*) FROM sqlite_master WHERE type='table' AND name=@n";
+        AddP(temMunicipios, "@n", "Municipios");
+        if (Convert.ToInt64(temMunicipios.ExecuteScalar()) > 0) CompletarMunicipiosPg(lite, pg);
     }
 
     // Municipios pode já estar preenchida por uma versão anterior — insere os municípios
@@ -613,9 +616,14 @@ CREATE INDEX IF NOT EXISTS IX_Ncm_Cod ON Ncms(Codigo);
                 cmd.ExecuteNonQuery();
             }
             // Municipios pode já estar preenchida por uma versão anterior — completa com os
-            // municípios da base de referência cujo código IBGE ainda não existe.
-            cmd.CommandText = "INSERT INTO Municipios (CodIbge, Nome, Uf) SELECT r.CodIbge, r.Nome, r.Uf FROM ref.Municipios r WHERE NOT EXISTS (SELECT 1 FROM Municipios m WHERE m.CodIbge = r.CodIbge);";
-            cmd.ExecuteNonQuery();
+            // municípios da base de referência cujo código IBGE ainda não existe (se ela os tiver).
+            cmd.CommandText = "SELECT COUNT(*) FROM ref.sqlite_master WHERE type='table' AND name=@n";
+            AddP(cmd, "@n", "Municipios");
+            if (Convert.ToInt64(cmd.ExecuteScalar()) > 0)
+            {
+                cmd.CommandText = "INSERT INTO Municipios (CodIbge, Nome, Uf) SELECT r.CodIbge, r.Nome, r.Uf FROM ref.Municipios r WHERE NOT EXISTS (SELECT 1 FROM Municipios m WHERE m.CodIbge = r.CodIbge);";
+                cmd.ExecuteNonQuery();
+            }
         }
         finally
         {

@@ -125,11 +125,12 @@ public static class EmpresaContexto
         var reg = RegistroEmpresas.Carregar();
         var mudou = false;
         foreach (var e in reg.Empresas)
-            if (!string.IsNullOrEmpty(e.Pasta) && e.Pasta.StartsWith(antigo, StringComparison.OrdinalIgnoreCase))
+            if (!string.IsNullOrEmpty(e.Pasta) && (string.Equals(e.Pasta, antigo, StringComparison.OrdinalIgnoreCase)
+                    || e.Pasta.StartsWith(antigo + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)))
             {
                 // Only the prefix is swapped, e.g. "<AppData>\CalvaNor\emp2" becomes
-                // "<raiz>\emp2". The match is prefix-only, so a sibling folder that starts with
-                // the same text is also rewritten.
+                // "<raiz>\emp2". Only the old root itself and folders inside it match, so a sibling
+                // folder that starts with the same text is left alone.
                 e.Pasta = novo + e.Pasta[antigo.Length..];
                 mudou = true;
             }

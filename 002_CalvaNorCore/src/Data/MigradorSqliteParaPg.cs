@@ -17,7 +17,7 @@ public static class MigradorSqliteParaPg
     static readonly string[] TabelasDados =
     {
         "Clientes", "Veiculos", "Motoristas", "Seguradoras",
-        "Ctes", "Eventos", "Mdfes", "Gnres", "DistribuicaoDocs",
+        "Ctes", "Mdfes", "Eventos", "Gnres", "DistribuicaoDocs",
     };
 
     /// <param name="caminhoSqlite">Arquivo .db legado.</param>

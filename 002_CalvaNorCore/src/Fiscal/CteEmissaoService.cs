@@ -66,6 +66,8 @@ public sealed class CteEmissaoService
     {
         var rem = e.Remetente ?? throw new System.InvalidOperationException("Informe o remetente.");
         var dest = e.Destinatario ?? throw new System.InvalidOperationException("Informe o destinatário.");
+        // indIEToma é o do tomador (0 remetente, 1 expedidor, 2 recebedor, 3 destinatário, 4 outros)
+        var toma = e.Tomador switch { 0 => rem, 1 => e.Expedidor, 2 => e.Recebedor, 4 => e.TomadorOutros, _ => dest } ?? dest;
 
         var cte = new Unimake.Business.DFe.Xml.CTe.CTe();
         var inf = new InfCTe { Versao = "4.00" };
@@ -83,7 +85,7 @@ public sealed class CteEmissaoService
             TpServ = (TipoServicoCTe)e.TipoServico,
             CMunIni = e.CodMunIni, XMunIni = e.MunIni, UFIni = Uf(e.UfIni),
             CMunFim = e.CodMunFim, XMunFim = e.MunFim, UFFim = Uf(e.UfFim),
-            Retira = SimNao.Sim, IndIEToma = (IndicadorIEDestinatario)MapIndIE(dest.IndicadorIE),
+            Retira = SimNao.Sim, IndIEToma = (IndicadorIEDestinatario)MapIndIE(toma.IndicadorIE),
         };
 
         inf.Emit = MontarEmit();

@@ -200,14 +200,16 @@ public sealed class CteOsEmissaoService
             InfCTeNorm = infNorm,
             Imp = new Imp
             {
-                ICMS = new ICMS
+                // Simples Nacional: ICMSSN; Regime Normal: CST 40, 41 e 51 no ICMS45 (sem valores), os demais como 90
+                ICMS = e.SimplesNacional ? new ICMS
                 {
                     ICMSSN = new ICMSSN
                     {
                         CST = "90",
                         IndSN = SimNao.Sim
                     }
-                },
+                } : e.IcmsCst is "40" or "41" or "51" ? new ICMS { ICMS45 = new ICMS45 { CST = e.IcmsCst } }
+                  : new ICMS { ICMS90 = new ICMS90 { CST = "90" } },
                 InfTribFed = Doc(e.TomadorDoc).Length == 14 || e.ValorInss > 0
                     ? new InfTribFed { VINSS = (double)e.ValorInss } : null,
                 IBSCBS = IbsCbsBuilder.Montar(_ibs, e.ValorTotal),

@@ -158,7 +158,7 @@ public static class DacteExtractor
         d.Recebedor = Pessoa(inf.SelectSingleNode("c:receb", nsm), nsm, "enderReceb");
         // Must run after the parties above are read, since it returns one of those same objects
         // rather than a copy.
-        d.Tomador = DefinirTomador(d);
+        d.Tomador = d.TomadorPapel == "Outros" ? Pessoa(inf.SelectSingleNode("c:ide/c:toma4", nsm), nsm, "enderToma") : DefinirTomador(d);
 
         // Valores
         d.ValorTotalPrestacao = Dec(T(inf, "c:vPrest/c:vTPrest", nsm));
@@ -179,9 +179,10 @@ public static class DacteExtractor
             d.IcmsSituacao = T(icms, "c:CST", nsm);
             // Only a variant named exactly "ICMSSN" marks the Simples Nacional regime.
             d.SimplesNacional = icms.LocalName == "ICMSSN";
-            d.IcmsBase = Dec(T(icms, "c:vBC", nsm));
-            d.IcmsAliquota = Dec(T(icms, "c:pICMS", nsm));
-            d.IcmsValor = Dec(T(icms, "c:vICMS", nsm));
+            // The regular tag is tried first and then the OutraUF variant (vBCOutraUF...).
+            d.IcmsBase = Dec(T(icms, "c:vBC", nsm) is { Length: > 0 } a ? a : T(icms, "c:vBCOutraUF", nsm));
+            d.IcmsAliquota = Dec(T(icms, "c:pICMS", nsm) is { Length: > 0 } b ? b : T(icms, "c:pICMSOutraUF", nsm));
+            d.IcmsValor = Dec(T(icms, "c:vICMS", nsm) is { Length: > 0 } w ? w : T(icms, "c:vICMSOutraUF", nsm));
         }
 
         // IBS/CBS
@@ -275,7 +276,7 @@ public static class DacteExtractor
     }
 
     /// <summary>
-    /// Role "Outros" and an unknown or missing role both fall back to the recipient.
+    /// An unknown or missing role falls back to the recipient; "Outros" is read from toma4 by the caller.
     /// </summary>
     static DactePessoa DefinirTomador(DacteDados d) => d.TomadorPapel switch
     {
@@ -318,10 +319,11 @@ public static class DacteExtractor
         decimal.TryParse(s, NumberStyles.Any, CultureInfo.InvariantCulture, out var v) ? v : 0m;
 
     /// <summary>
-    /// Dates that fail to parse are returned unchanged instead of being blanked.
+    /// Dates that fail to parse are returned unchanged instead of being blanked. The time is the
+    /// one written with its UTC offset, not converted to this machine's zone.
     /// </summary>
     static string Data(string s) =>
-        DateTime.TryParse(s, CultureInfo.InvariantCulture, DateTimeStyles.None, out var dt) ? dt.ToString("dd/MM/yyyy HH:mm") : s;
+        DateTimeOffset.TryParse(s, CultureInfo.InvariantCulture, DateTimeStyles.None, out var dt) ? dt.ToString("dd/MM/yyyy HH:mm") : s;
 
     static string DataDia(string s) =>
         DateTime.TryParse(s, CultureInfo.InvariantCulture, DateTimeStyles.None, out var dt) ? dt.ToString("dd/MM/yyyy") : s;

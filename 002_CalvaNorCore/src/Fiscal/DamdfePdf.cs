@@ -290,10 +290,10 @@ namespace CalvaNor.Core.Fiscal
         /// <summary>Tradução do cUnid de peso da NF-e (01 = KG, 02 = TON) para a unidade do MDF-e (KG | TON).</summary>
         private static string Unid(string c) => c switch { "01" => "KG", "02" => "TON", "KG" => "KG", "TON" => "TON", _ => c };
         /// <summary>
-        /// Text that isn't a date is shown as-is. A timestamp with an offset is converted to local
-        /// time by DateTimeStyles.None.
+        /// Text that isn't a date is shown as-is. A timestamp with an offset keeps the time written
+        /// with it, not converted to this machine's zone.
         /// </summary>
-        private static string Data(string s) => DateTime.TryParse(s, CultureInfo.InvariantCulture, DateTimeStyles.None, out var d) ? d.ToString("dd/MM/yyyy HH:mm") : s;
+        private static string Data(string s) => DateTimeOffset.TryParse(s, CultureInfo.InvariantCulture, DateTimeStyles.None, out var d) ? d.ToString("dd/MM/yyyy HH:mm") : s;
         private static string Cnpj(string s) => Core.Models.Formatadores.CpfCnpj(s);
         private static string Cpf(string s) => Core.Models.Formatadores.CpfCnpj(s);
         private static string Chave(string ch)

@@ -95,7 +95,9 @@ public sealed class DistribuicaoService
             }
 
             doc.Chave = chave;
-            doc.Emitente = Pega("xNome");
+            // no CT-e completo o nome vem do emit (o toma4, antes dele no ide, também tem xNome); no resumo, direto
+            var emit = x.Descendants().FirstOrDefault(e => e.Name.LocalName == "emit");
+            doc.Emitente = emit?.Elements().FirstOrDefault(e => e.Name.LocalName == "xNome")?.Value.Trim() ?? Pega("xNome");
             doc.Valor = double.TryParse(Pega("vTPrest"),
                 System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out var v) ? v : 0;
             doc.DataDoc = Pega("dhEmi");

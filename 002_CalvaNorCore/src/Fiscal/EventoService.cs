@@ -92,7 +92,7 @@ public sealed class EventoService
                 new XElement(X("grupoAlterado"), c.Grupo),
                 new XElement(X("campoAlterado"), c.Campo),
                 new XElement(X("valorAlterado"), c.Valor),
-                new XElement(X("nroItemAlterado"), Dig(c.Item))));
+                Dig(c.Item) is { Length: > 0 } item ? new XElement(X("nroItemAlterado"), item) : null));
         evCCe.Add(new XElement(X("xCondUso"), CondUsoCCe));
 
         var det = new XElement(X("detEvento"), new XAttribute("versaoEvento", "4.00"), evCCe);

@@ -99,7 +99,7 @@ public sealed class MdfeEventoService
     }
 
     // ===== Inclusao de DF-e (evento 110115) =====
-    // <evIncDFeMDFe> = descEvento + nProt + cMunCarrega + xMunCarrega + infDoc{cMunDescarga + xMunDescarga + chNFe...}.
+    // <evIncDFeMDFe> = descEvento + nProt + cMunCarrega + xMunCarrega + infDoc{cMunDescarga + xMunDescarga + chNFe} por NF-e.
     public EventoResultado IncluirDFe(string chaveMdfe, string protocolo,
                                        string codMunCarrega, string munCarrega, string codMunDescarga, string munDescarga,
                                        IReadOnlyList<string> chavesNfe, int nSeq = 1)
@@ -108,10 +108,11 @@ public sealed class MdfeEventoService
         if (chaves.Count == 0)
             throw new InvalidOperationException("Informe ao menos uma chave de NF-e (44 dígitos) para incluir.");
 
-        var infDoc = new XElement(X("infDoc"),
+        // um infDoc por NF-e, cada um com o município de descarga
+        var infDoc = chaves.Select(ch => new XElement(X("infDoc"),
             new XElement(X("cMunDescarga"), So(codMunDescarga)),
-            new XElement(X("xMunDescarga"), (munDescarga ?? "").Trim()));
-        foreach (var ch in chaves) infDoc.Add(new XElement(X("chNFe"), ch));
+            new XElement(X("xMunDescarga"), (munDescarga ?? "").Trim()),
+            new XElement(X("chNFe"), ch)));
 
         var evInc = new XElement(X("evIncDFeMDFe"),
             new XElement(X("descEvento"), "Inclusão DF-e"),

@@ -149,8 +149,14 @@ public class Imp
 
 public class ICMS
 {
+    [XmlElement("ICMS45")] public ICMS45 ICMS45 { get; init; }
+    [XmlElement("ICMS90")] public ICMS90 ICMS90 { get; init; }
     [XmlElement("ICMSSN")] public ICMSSN ICMSSN { get; init; }
 }
+
+/// <summary>Os mesmos grupos ICMS45 e ICMS90 do CT-e.</summary>
+public class ICMS45 : CTe.ICMS45 { }
+public class ICMS90 : CTe.ICMS90 { }
 
 public class ICMSSN
 {
