@@ -53,10 +53,10 @@ public sealed class CartaCorrecaoForm : JanelaBase
         // taken off.
         int w = Width - 36 - 18;
 
-        var dhEmi = EntreTags(_cte.XmlAutorizado, "dhRecbto");
+        var dhRecbto = EntreTags(_cte.XmlAutorizado, "dhRecbto");
         // If the receipt timestamp cannot be parsed, it is shown raw. If the tag is absent, the
         // field is empty.
-        if (DateTime.TryParse(dhEmi, out var dhEmiDt)) dhEmi = dhEmiDt.ToString("dd/MM/yyyy HH:mm:ss");
+        if (DateTime.TryParse(dhRecbto, out var dhRecbtoDt)) dhRecbto = dhRecbtoDt.ToString("dd/MM/yyyy HH:mm:ss");
         var tomadorNome = ResolverTomador(_cte);
 
         int y = 6;
@@ -78,7 +78,7 @@ public sealed class CartaCorrecaoForm : JanelaBase
 
         y += 52;
         Campo(panel, "Protocolo de Autorização", _cte.Protocolo, l, y, 320);
-        Campo(panel, "Data e Hora", dhEmi, l + 340, y, w - 340);
+        Campo(panel, "Data e Hora", dhRecbto, l + 340, y, w - 340);
 
         return panel;
     }

@@ -55,7 +55,7 @@ public sealed class CteOsForm : JanelaBase
         Col("ServicoOs", "Serviço", 130);
         Col("DestinatarioNome", "Descrição", 150);
         Col("MunicipioFim", "Destino", 120);
-        C2("ValorPrestacao", "Valor", 90).DefaultCellStyle.Format = "N2";
+        ColDireita("ValorPrestacao", "Valor", 90).DefaultCellStyle.Format = "N2";
         Col("Situacao", "Situação", 95);
         ListaUi.ColEstica(_grid, "Motivo", "Retorno da SEFAZ / motivo", 160);
         _grid.DataSource = _fonte;
@@ -84,7 +84,7 @@ public sealed class CteOsForm : JanelaBase
 
         // Local helper that always right-aligns the column; used only for the value column so its
         // N2 format lines up.
-        DataGridViewTextBoxColumn C2(string p, string t, int w) => ListaUi.Col(_grid, p, t, w, true);
+        DataGridViewTextBoxColumn ColDireita(string p, string t, int w) => ListaUi.Col(_grid, p, t, w, true);
         return _grid;
     }
 

@@ -226,8 +226,8 @@ public sealed class MainForm : JanelaBase
         else
         {
             using var path = Ui.UiTheme.Arredondado(r, 8);
-            using var ico = new SolidBrush(Ui.UiTheme.Accent);
-            g.FillPath(ico, path);
+            using var pincel = new SolidBrush(Ui.UiTheme.Accent);
+            g.FillPath(pincel, path);
         }
     }
 
@@ -1308,8 +1308,8 @@ public sealed class MainForm : JanelaBase
         try
         {
             UseWaitCursor = true;
-            var evt = new EventoService(_settings.Empresa, _settings.ParaConfiguracaoEmpresa());
-            var r = evt.Cancelar(linha.Chave!, linha.Protocolo!, justificativa);
+            var svc = new EventoService(_settings.Empresa, _settings.ParaConfiguracaoEmpresa());
+            var r = svc.Cancelar(linha.Chave!, linha.Protocolo!, justificativa);
             // nSeq is always 1 for a cancellation.
             var salvo = SalvarEvento(linha.Chave!, "Cancelamento", 1, justificativa, r);
             // The event is saved whatever the SEFAZ result was. The local row becomes Cancelada

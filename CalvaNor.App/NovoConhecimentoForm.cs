@@ -339,7 +339,7 @@ public sealed class NovoConhecimentoForm : JanelaBase
 
         p.Controls.AddRange([gRem, gDest]);
         // marca Remetente e Destinatário como obrigatórios
-        Label Topo(int x)
+        Label Asterisco(int x)
         {
             var t = new Label
             {
@@ -349,8 +349,8 @@ public sealed class NovoConhecimentoForm : JanelaBase
             };
             p.Controls.Add(t); t.BringToFront(); return t;
         }
-        Topo(96);   // Remetente
-        Topo(590);  // Destinatário
+        Asterisco(96);   // Remetente
+        Asterisco(590);  // Destinatário
         p.Controls.Add(new Panel { Dock = DockStyle.Bottom, Height = 1, BackColor = UiTheme.Borda });
         return p;
     }
@@ -467,8 +467,8 @@ public sealed class NovoConhecimentoForm : JanelaBase
         using var f = new DocumentoReferenciadoForm(existente);
         if (f.ShowDialog(this) != DialogResult.OK || f.Resultado is not { } novo) return;
 
-        bool spd(TipoDocRef t) => t is TipoDocRef.CteComplementado or TipoDocRef.CteSubstituicao;
-        if (spd(novo.Tipo) && _docs.Any(d => !ReferenceEquals(d, existente) && spd(d.Tipo)))
+        bool ComplementaOuSubstitui(TipoDocRef t) => t is TipoDocRef.CteComplementado or TipoDocRef.CteSubstituicao;
+        if (ComplementaOuSubstitui(novo.Tipo) && _docs.Any(d => !ReferenceEquals(d, existente) && ComplementaOuSubstitui(d.Tipo)))
         {
             Aviso("Um CT-e só pode referenciar UM documento de complementação ou substituição.");
             return;
@@ -567,7 +567,7 @@ public sealed class NovoConhecimentoForm : JanelaBase
 
         decimal valorTotal = notas.Sum(d => d.Valor);
         decimal pesoTotal = notas.Sum(d => d.PesoKg);
-        string? modelo = notas.Where(d => d.ProdutoDescricao.Length > 0)
+        string? produtoPredominante = notas.Where(d => d.ProdutoDescricao.Length > 0)
                               .GroupBy(d => d.ProdutoDescricao)
                               .Select(g => (Produto: g.Key, Valor: g.Sum(d => d.Valor)))
                               .OrderByDescending(x => x.Valor)
@@ -586,10 +586,10 @@ public sealed class NovoConhecimentoForm : JanelaBase
             if (atual.Length == 0 || (_pesoAuto.HasValue && ParseMoeda(_peso.Text) == _pesoAuto.Value))
             { _peso.Text = pesoTotal.ToString("N2"); _pesoAuto = pesoTotal; }
         }
-        if (modelo is { Length: > 0 })
+        if (produtoPredominante is { Length: > 0 })
         {
             string pp = _proPred.Text.Trim();
-            if (pp.Length == 0 || pp == _proPredAuto) { _proPred.Text = modelo; _proPredAuto = modelo; }
+            if (pp.Length == 0 || pp == _proPredAuto) { _proPred.Text = produtoPredominante; _proPredAuto = produtoPredominante; }
         }
     }
 
@@ -1442,8 +1442,8 @@ public sealed class NovoConhecimentoForm : JanelaBase
     private decimal ProximoNumeroCte(int serie)
     {
         var ambiente = (int)_settings.Ambiente;
-        var proximoLocal = serie == _settings.SerieCte ? _settings.UltimoNumeroCte : 0;
-        return Math.Max(_repo.MaiorNumero(serie, ambiente), proximoLocal) + 1;
+        var doSettings = serie == _settings.SerieCte ? _settings.UltimoNumeroCte : 0;
+        return Math.Max(_repo.MaiorNumero(serie, ambiente), doSettings) + 1;
     }
 
     /// <summary>Abre o seletor de municípios e preenche nome + IBGE + UF.</summary>

@@ -240,12 +240,12 @@ public sealed class NovoCteOsForm : JanelaBase
             _tomMun.Text = d.TomMun; _tomCodMun.Text = d.TomCodMun;
             // A stored indicator of 1, 2 or 9 is respected and marked as manual, so later IE edits
             // do not overwrite it. Any other value is derived from the IE text instead.
-            int rem = d.TomadorIndIE;
-            IndIE = rem is >= 1 and <= 2 or 9 ? d.TomadorIndIE : IndIEPelaIe(d.TomadorIe);
+            int indGravado = d.TomadorIndIE;
+            IndIE = indGravado is >= 1 and <= 2 or 9 ? d.TomadorIndIE : IndIEPelaIe(d.TomadorIe);
             // Indicator 1 with an IE that has no digits is re-derived from the IE text. This
             // avoids sending "contributor" with no registration number.
             if (IndIE == 1 && !d.TomadorIe.Any(char.IsDigit)) IndIE = IndIEPelaIe(d.TomadorIe);
-            _indManual = rem is >= 1 and <= 2 or 9;
+            _indManual = indGravado is >= 1 and <= 2 or 9;
             _tomVinculado = _clientes.ObterPorDocumento(d.TomadorDoc);
             if (!string.IsNullOrWhiteSpace(d.UfIni)) _origUf.SelectedItem = d.UfIni;
             _origMun.Text = d.MunIni; _origCodMun.Text = d.CodMunIni;
@@ -517,10 +517,10 @@ public sealed class NovoCteOsForm : JanelaBase
         tab.Controls.Add(wrap);
         // The text box is sized to the tab's width minus the margins, with at least 200 pixels. It
         // is re-laid out on resize and on handle creation because the width is not known earlier.
-        void Layout2() => wrap.SetBounds(22, topo, Math.Max(200, tab.ClientSize.Width - 44), 160);
-        tab.Resize += (_, _) => Layout2();
-        tab.HandleCreated += (_, _) => Layout2();
-        Layout2();
+        void AjustarObs() => wrap.SetBounds(22, topo, Math.Max(200, tab.ClientSize.Width - 44), 160);
+        tab.Resize += (_, _) => AjustarObs();
+        tab.HandleCreated += (_, _) => AjustarObs();
+        AjustarObs();
         return tab;
     }
 

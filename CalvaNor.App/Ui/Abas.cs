@@ -32,16 +32,16 @@ internal static class Abas
     /// Same positional mapping as AplicarIcones, but loads icon files at 18×18 instead of drawing
     /// glyphs.
     /// </summary>
-    public static void AplicarIconesArquivo(TabControl tabs, params (string folder, string file, Color cor)[] icones)
+    public static void AplicarIconesArquivo(TabControl tabs, params (string slug, string glifo, Color cor)[] icones)
     {
         var imageList = new ImageList
         {
             ImageSize = new Size(18, 18),
             ColorDepth = ColorDepth.Depth32Bit
         };
-        foreach (var (folder, file, cor) in icones)
+        foreach (var (slug, glifo, cor) in icones)
         {
-            imageList.Images.Add(Icones.Obter(folder, file, cor, 18));
+            imageList.Images.Add(Icones.Obter(slug, glifo, cor, 18));
         }
 
         tabs.ImageList = imageList;

@@ -27,6 +27,6 @@ internal static class Icones
         return System.Text.RegularExpressions.Regex.Replace(semAcento.ToLowerInvariant(), "[^a-z0-9]+", "-").Trim('-');
     }
 
-    public static Image Obter(string slugOuPasta, string glifoOuArquivo, Color cor, int tamanho)
-        => Imagem(slugOuPasta, tamanho) ?? RibbonFactory.GlifoParaImagem(glifoOuArquivo, tamanho, cor);
+    public static Image Obter(string slug, string glifo, Color cor, int tamanho)
+        => Imagem(slug, tamanho) ?? RibbonFactory.GlifoParaImagem(glifo, tamanho, cor);
 }
