@@ -254,8 +254,7 @@ public sealed class MainForm : JanelaBase
     /// <summary>Textinho de certificado (data + cor: verde/âmbar/vermelho).</summary>
     private (string Texto, Color Cor) TextoValidadeCertificado()
     {
-        DateTime? validade = _certValidade;
-        if (validade is not { } v) return ("Certificado não configurado", Color.FromArgb(245, 196, 81));
+        if (_certValidade is not { } v) return ("Certificado não configurado", Color.FromArgb(245, 196, 81));
         string quando = v.ToString("dd/MM/yyyy");
         // The count is in whole calendar days. A certificate expiring today gives 0 and is shown
         // as "vence em 0 dias", not as expired.
@@ -938,7 +937,7 @@ public sealed class MainForm : JanelaBase
                     ValorPrestacao = (double)res.ValorPrestacao, ValorReceber = (double)res.ValorReceber,
                     Situacao = res.Protocolo != null ? "Autorizada" : "Importada",
                     Protocolo = res.Protocolo ?? "", XmlAutorizado = File.ReadAllText(arquivo),
-                    Ambiente = res.TipoAmbiente == "2" ? 2 : 1
+                    Ambiente = res.TipoAmbiente == "2" ? (int)TipoAmbiente.Homologacao : (int)TipoAmbiente.Producao
                 });
                 lidos++;
             }
@@ -1194,7 +1193,7 @@ public sealed class MainForm : JanelaBase
             // The counter in the settings only moves forward. It is only bumped for an authorized
             // CT-e, in environment 1, in the configured series. Homologation sends and other
             // series never change UltimoNumeroCte.
-            if (res.Autorizado && ambiente == 1 && emissao.Serie == _settings.SerieCte && emissao.Numero > _settings.UltimoNumeroCte)
+            if (res.Autorizado && ambiente == (int)TipoAmbiente.Producao && emissao.Serie == _settings.SerieCte && emissao.Numero > _settings.UltimoNumeroCte)
             {
                 _settings.UltimoNumeroCte = emissao.Numero;
                 _settings.Salvar();

@@ -175,10 +175,10 @@ internal static class GridStyler
     /// </summary>
     private static string IconeSituacao(string s) => s.ToLowerInvariant() switch
     {
-        "autorizada" or "autorizado" => "\uE73E",
+        "autorizada" or "autorizado" => Glyph.Check,
         "rejeitada" or "rejeitado" => "\uE7BA",
-        "cancelada" or "cancelado" => "\uE711",
-        "em digitação" or "em digitacao" => "\uE70F",
+        "cancelada" or "cancelado" => Glyph.Cancelar,
+        "em digitação" or "em digitacao" => Glyph.Editar,
         "encerrado" => "\uE7C1",
         "importada" => "\uE896",
         _ => "\uE946"
