@@ -26,7 +26,7 @@ public static class CteOsXmlLeitor
         var norm = ci.Element(N + "infCTeNorm");
         var rodo = norm?.Descendants(N + "rodoOS").FirstOrDefault();
         var fret = rodo?.Element(N + "infFretamento");
-        var doc1 = norm?.Element(N + "infDocRef");
+        var docRef = norm?.Element(N + "infDocRef");
 
         var emit = new CteOsEmissao
         {
@@ -52,8 +52,8 @@ public static class CteOsXmlLeitor
             TipoFretamento = Inteiro(Texto(fret, "tpFretamento")) == 2 ? 2 : 1,
             DhViagem = DateTimeOffset.TryParse(Texto(fret, "dhViagem"), CultureInfo.InvariantCulture, DateTimeStyles.None, out var dhV)
                        ? dhV.LocalDateTime : null,
-            DocNumero = Texto(doc1, "nDoc"), DocSerie = Texto(doc1, "serie"), DocValor = Decimal(Texto(doc1, "vDoc")),
-            DocChaveBPe = Texto(doc1, "chBPe"),
+            DocNumero = Texto(docRef, "nDoc"), DocSerie = Texto(docRef, "serie"), DocValor = Decimal(Texto(docRef, "vDoc")),
+            DocChaveBPe = Texto(docRef, "chBPe"),
             Observacoes = Texto(ci.Element(N + "compl"), "xObs")
         };
 
@@ -61,7 +61,7 @@ public static class CteOsXmlLeitor
         // value is kept.
         if (DateTimeOffset.TryParse(Texto(ide, "dhEmi"), CultureInfo.InvariantCulture, DateTimeStyles.None, out var dhEmi))
             emit.DataEmissao = dhEmi.LocalDateTime;
-        if (DateTime.TryParse(Texto(doc1, "dEmi"), CultureInfo.InvariantCulture, DateTimeStyles.None, out var dEmiDoc))
+        if (DateTime.TryParse(Texto(docRef, "dEmi"), CultureInfo.InvariantCulture, DateTimeStyles.None, out var dEmiDoc))
             emit.DocData = dEmiDoc;
 
         return emit;

@@ -58,12 +58,12 @@ public static class CteReader
 
         // Protocol fields stay null when there is no protCTe, as in a document that was signed but
         // never authorized.
-        var inf2 = doc.SelectSingleNode("//c:protCTe/c:infProt", nsm);
-        if (inf2 != null)
+        var infProt = doc.SelectSingleNode("//c:protCTe/c:infProt", nsm);
+        if (infProt != null)
         {
-            r.Protocolo = Txt(inf2, "c:nProt", nsm);
+            r.Protocolo = Txt(infProt, "c:nProt", nsm);
             // This combines into "cStat - xMotivo", for example "100 - Autorizado o uso do CT-e".
-            r.StatusProtocolo = Txt(inf2, "c:cStat", nsm) + " - " + Txt(inf2, "c:xMotivo", nsm);
+            r.StatusProtocolo = Txt(infProt, "c:cStat", nsm) + " - " + Txt(infProt, "c:xMotivo", nsm);
         }
 
         return r;

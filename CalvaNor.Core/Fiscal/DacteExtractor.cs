@@ -292,8 +292,8 @@ public static class DacteExtractor
         // toma3 ou toma4
         var toma3 = T(inf, "c:ide/c:toma3/c:toma", nsm);
         // toma3 is used when present; otherwise the role code comes from toma4.
-        var toma4 = string.IsNullOrWhiteSpace(toma3) ? T(inf, "c:ide/c:toma4/c:toma", nsm) : toma3;
-        return toma4 switch
+        var toma = string.IsNullOrWhiteSpace(toma3) ? T(inf, "c:ide/c:toma4/c:toma", nsm) : toma3;
+        return toma switch
         {
             "0" => "Remetente",
             "1" => "Expedidor",

@@ -153,10 +153,10 @@ public static class DacteOsPdf
             d.IcmsAliq = Dec(T(icms, "c:pICMS", nsm) is { Length: > 0 } b ? b : T(icms, "c:pICMSOutraUF", nsm));
             d.IcmsValor = Dec(T(icms, "c:vICMS", nsm) is { Length: > 0 } w ? w : T(icms, "c:vICMSOutraUF", nsm));
             var red = T(icms, "c:pRedBC", nsm); var redOut = T(icms, "c:pRedBCOutraUF", nsm);
-            var red2 = red is { Length: > 0 } ? red : redOut;
+            var reducao = red is { Length: > 0 } ? red : redOut;
             // The reduction is formatted in pt-BR, for example "33.33" becomes "33,33%"; with no
             // reduction the cell stays empty rather than showing "0,00%".
-            d.IcmsRedBc = string.IsNullOrWhiteSpace(red2) ? "" : Dec(red2).ToString("N2", PtBr) + "%";
+            d.IcmsRedBc = string.IsNullOrWhiteSpace(reducao) ? "" : Dec(reducao).ToString("N2", PtBr) + "%";
         }
         // INSS (quando destacado em imp/infTribFed)
         var inss = T(inf, "c:imp/c:infTribFed/c:vINSS", nsm);
@@ -212,8 +212,8 @@ public static class DacteOsPdf
         var xObs = T(inf, "c:compl/c:xObs", nsm); if (!string.IsNullOrWhiteSpace(xObs)) obs.Add(xObs);
         foreach (XmlNode oc in inf.SelectNodes("c:compl/c:ObsCont", nsm)!)
         {
-            var campo = Attr(oc, "xCampo"); var txto = T(oc, "c:xTexto", nsm);
-            if (!string.IsNullOrWhiteSpace(txto)) obs.Add(string.IsNullOrWhiteSpace(campo) ? txto : campo + ": " + txto);
+            var campo = Attr(oc, "xCampo"); var texto = T(oc, "c:xTexto", nsm);
+            if (!string.IsNullOrWhiteSpace(texto)) obs.Add(string.IsNullOrWhiteSpace(campo) ? texto : campo + ": " + texto);
         }
         // All observation sources are joined into one paragraph in this order: tax authority
         // notes, free text, then each field/text pair.

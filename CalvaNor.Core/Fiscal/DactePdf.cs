@@ -498,8 +498,8 @@ public static class DactePdf
     {
         // Each entry pairs a bar/space flag with a width in modules. Summing every width, spaces
         // included, gives the viewBox width, so one SVG unit equals one module.
-        var moduloUnidade = Code128.CodificarNumerico(chave);
-        int total = moduloUnidade.Sum(m => m.Item2);
+        var modulos = Code128.CodificarNumerico(chave);
+        int total = modulos.Sum(m => m.Item2);
 
         var sb = new System.Text.StringBuilder();
         // With preserveAspectRatio='none' the code stretches to whatever width the container gives
@@ -507,7 +507,7 @@ public static class DactePdf
         // the viewBox and the bars.
         sb.Append($"<svg xmlns='http://www.w3.org/2000/svg' viewBox='0 0 {total} {(int)altura}' preserveAspectRatio='none'>");
         int x = 0;
-        foreach (var (barra, m) in moduloUnidade)
+        foreach (var (barra, m) in modulos)
         {
             // Only bar modules become rectangles. Spaces are never drawn; they exist only as the
             // gap left when x advances past them.

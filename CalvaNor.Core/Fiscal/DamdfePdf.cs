@@ -33,42 +33,42 @@ namespace CalvaNor.Core.Fiscal
             // isn't synchronised, so concurrent first calls may both set it; the assignment is the
             // same either way.
             if (!_licenca) { QuestPDF.Settings.License = LicenseType.Professional; _licenca = true; }
-            var x = XDocument.Parse(xmlMdfe);
+            var doc = XDocument.Parse(xmlMdfe);
             // Descendants rather than Element, so this works whether the root is a bare MDFe or an
             // envelope with the protocol. Only the first infMDFe is used.
-            var infMdfe = x.Descendants(Ns + "infMDFe").FirstOrDefault()
+            var infMdfe = doc.Descendants(Ns + "infMDFe").FirstOrDefault()
                 ?? throw new InvalidOperationException("XML não contém um MDF-e válido.");
             var ide = infMdfe.Element(Ns + "ide");
             var emit = infMdfe.Element(Ns + "emit");
             var rodo = infMdfe.Descendants(Ns + "rodo").FirstOrDefault();
             var veic = rodo?.Element(Ns + "veicTracao");
             var tot = infMdfe.Element(Ns + "tot");
-            var infProt = x.Descendants(Ns + "infProt").FirstOrDefault();
+            var infProt = doc.Descendants(Ns + "infProt").FirstOrDefault();
             // The Id attribute carries the "MDFe" prefix ahead of the digits; removing it leaves
             // the bare key. A missing Id gives "", which skips the barcode and prints an empty
             // key.
             var chave = (infMdfe.Attribute("Id")?.Value ?? "").Replace("MDFe", "");
-            var qrCod = x.Descendants(Ns + "infMDFeSupl").FirstOrDefault()
+            var qrCod = doc.Descendants(Ns + "infMDFeSupl").FirstOrDefault()
                 ?.Element(Ns + "qrCodMDFe")?.Value ?? "";
-            bool homolog = hx(ide, "tpAmb") == "2";
+            bool homolog = Texto(ide, "tpAmb") == "2";
 
-            var munCarr = infMdfe.Descendants(Ns + "infMunCarrega").Select(m => hx(m, "xMunCarrega")).Where(s => s.Length > 0).ToList();
+            var munCarr = infMdfe.Descendants(Ns + "infMunCarrega").Select(m => Texto(m, "xMunCarrega")).Where(s => s.Length > 0).ToList();
             // Unloading towns are de-duplicated because the same town can appear once per linked
             // document group. Loading towns are kept as they are.
-            var munDesc = infMdfe.Descendants(Ns + "infMunDescarga").Select(m => hx(m, "xMunDescarga")).Where(s => s.Length > 0).Distinct().ToList();
-            var percurso = infMdfe.Descendants(Ns + "infPercurso").Select(p => hx(p, "UFPer")).Where(s => s.Length > 0).ToList();
+            var munDesc = infMdfe.Descendants(Ns + "infMunDescarga").Select(m => Texto(m, "xMunDescarga")).Where(s => s.Length > 0).Distinct().ToList();
+            var percurso = infMdfe.Descendants(Ns + "infPercurso").Select(p => Texto(p, "UFPer")).Where(s => s.Length > 0).ToList();
             // The route is start UF, then the transit UFs in document order, then end UF, with
             // empty parts dropped, e.g. "SP › MG › BA".
-            var rota = string.Join(" › ", new[] { hx(ide, "UFIni") }.Concat(percurso).Append(hx(ide, "UFFim")).Where(s => s.Length > 0));
+            var rota = string.Join(" › ", new[] { Texto(ide, "UFIni") }.Concat(percurso).Append(Texto(ide, "UFFim")).Where(s => s.Length > 0));
 
             var prodPred = infMdfe.Descendants(Ns + "prodPred").FirstOrDefault()?.Element(Ns + "xProd")?.Value ?? "";
 
             // When there is no rodo element, every road-only list falls back to empty, so the rows
             // still print with blank cells.
-            var condutores = rodo?.Descendants(Ns + "condutor").Select(c => hx(c, "xNome") + " (" + Cpf(hx(c, "CPF")) + ")").ToList() ?? new List<string>();
+            var condutores = rodo?.Descendants(Ns + "condutor").Select(c => Texto(c, "xNome") + " (" + Cpf(Texto(c, "CPF")) + ")").ToList() ?? new List<string>();
             var reboques = rodo?.Elements(Ns + "veicReboque").Select(x =>
-                $"Placa {hx(x,"placa")} ({hx(x,"UF")})  RENAVAM {hx(x,"RENAVAM")}  Tara {hx(x,"tara")}kg  Cap {hx(x,"capKG")}kg").ToList() ?? new List<string>();
-            var lacres = rodo?.Descendants(Ns + "lacRodo").Select(l => hx(l, "nLacre")).Where(s => s.Length > 0).ToList() ?? new List<string>();
+                $"Placa {Texto(x,"placa")} ({Texto(x,"UF")})  RENAVAM {Texto(x,"RENAVAM")}  Tara {Texto(x,"tara")}kg  Cap {Texto(x,"capKG")}kg").ToList() ?? new List<string>();
+            var lacres = rodo?.Descendants(Ns + "lacRodo").Select(l => Texto(l, "nLacre")).Where(s => s.Length > 0).ToList() ?? new List<string>();
 
             // seguro
             var seg = infMdfe.Descendants(Ns + "seg").FirstOrDefault();
@@ -118,11 +118,11 @@ namespace CalvaNor.Core.Fiscal
                     {
                         r.RelativeItem(4).Border(0.5f).Padding(5).Column(c =>
                         {
-                            c.Item().Text(hx(emit, "xNome")).Bold().FontSize(10);
+                            c.Item().Text(Texto(emit, "xNome")).Bold().FontSize(10);
                             var end = emit?.Element(Ns + "enderEmit");
-                            c.Item().Text($"{hx(end, "xLgr")}, {hx(end, "nro")} - {hx(end, "xBairro")}");
-                            c.Item().Text($"{hx(end, "xMun")}/{hx(end, "UF")}  CEP {hx(end, "CEP")}");
-                            c.Item().Text("CNPJ: " + Cnpj(hx(emit, "CNPJ")) + "   IE: " + hx(emit, "IE"));
+                            c.Item().Text($"{Texto(end, "xLgr")}, {Texto(end, "nro")} - {Texto(end, "xBairro")}");
+                            c.Item().Text($"{Texto(end, "xMun")}/{Texto(end, "UF")}  CEP {Texto(end, "CEP")}");
+                            c.Item().Text("CNPJ: " + Cnpj(Texto(emit, "CNPJ")) + "   IE: " + Texto(emit, "IE"));
                         });
                         r.RelativeItem(5).Border(0.5f).Padding(5).Column(c =>
                         {
@@ -131,8 +131,8 @@ namespace CalvaNor.Core.Fiscal
                             if (infProt != null)
                             {
                                 c.Item().AlignCenter().PaddingTop(6).Text("PROTOCOLO DE AUTORIZAÇÃO").FontSize(5.5f).FontColor(Colors.Grey.Darken2);
-                                c.Item().AlignCenter().Text(hx(infProt, "nProt")).Bold().FontSize(9);
-                                c.Item().AlignCenter().Text(Data(hx(infProt, "dhRecbto"))).FontSize(6.5f);
+                                c.Item().AlignCenter().Text(Texto(infProt, "nProt")).Bold().FontSize(9);
+                                c.Item().AlignCenter().Text(Data(Texto(infProt, "dhRecbto"))).FontSize(6.5f);
                             }
                         });
                     });
@@ -158,14 +158,14 @@ namespace CalvaNor.Core.Fiscal
                     // ide
                     col.Item().Border(0.6f).Row(r =>
                     {
-                        Cel(r.RelativeItem(1), "MODELO", hx(ide, "mod"));
-                        Cel(r.RelativeItem(1), "SÉRIE", hx(ide, "serie"));
-                        Cel(r.RelativeItem(1), "NÚMERO", hx(ide, "nMDF"));
+                        Cel(r.RelativeItem(1), "MODELO", Texto(ide, "mod"));
+                        Cel(r.RelativeItem(1), "SÉRIE", Texto(ide, "serie"));
+                        Cel(r.RelativeItem(1), "NÚMERO", Texto(ide, "nMDF"));
                         Cel(r.RelativeItem(1), "MODAL", "Rodoviário");
-                        Cel(r.RelativeItem(2), "EMISSÃO", Data(hx(ide, "dhEmi")));
-                        Cel(r.RelativeItem(2), "INÍCIO DA VIAGEM", Data(hx(ide, "dhIniViagem")));
-                        Cel(r.RelativeItem(1), "UF INÍCIO", hx(ide, "UFIni"));
-                        Cel(r.RelativeItem(1), "UF FIM", hx(ide, "UFFim"));
+                        Cel(r.RelativeItem(2), "EMISSÃO", Data(Texto(ide, "dhEmi")));
+                        Cel(r.RelativeItem(2), "INÍCIO DA VIAGEM", Data(Texto(ide, "dhIniViagem")));
+                        Cel(r.RelativeItem(1), "UF INÍCIO", Texto(ide, "UFIni"));
+                        Cel(r.RelativeItem(1), "UF FIM", Texto(ide, "UFFim"));
                     });
 
                     // Trajeto
@@ -179,10 +179,10 @@ namespace CalvaNor.Core.Fiscal
                     // Veículo
                     col.Item().Border(0.6f).Row(r =>
                     {
-                        Cel(r.RelativeItem(1), "PLACA", hx(veic, "placa"));
-                        Cel(r.RelativeItem(1), "RENAVAM", hx(veic, "RENAVAM"));
-                        Cel(r.RelativeItem(1), "TARA (kg)", hx(veic, "tara"));
-                        Cel(r.RelativeItem(1), "CAP. (kg)", hx(veic, "capKG"));
+                        Cel(r.RelativeItem(1), "PLACA", Texto(veic, "placa"));
+                        Cel(r.RelativeItem(1), "RENAVAM", Texto(veic, "RENAVAM"));
+                        Cel(r.RelativeItem(1), "TARA (kg)", Texto(veic, "tara"));
+                        Cel(r.RelativeItem(1), "CAP. (kg)", Texto(veic, "capKG"));
                         Cel(r.RelativeItem(1), "RNTRC", rodo?.Descendants(Ns + "RNTRC").FirstOrDefault()?.Value ?? "");
                         Cel(r.RelativeItem(3), "CONDUTOR(ES)", string.Join(", ", condutores));
                     });
@@ -202,13 +202,13 @@ namespace CalvaNor.Core.Fiscal
                     // Carga
                     col.Item().Border(0.6f).Row(r =>
                     {
-                        Cel(r.RelativeItem(1), "QTD. CT-e", hx(tot, "qCTe"));
-                        Cel(r.RelativeItem(1), "QTD. NF-e", hx(tot, "qNFe"));
+                        Cel(r.RelativeItem(1), "QTD. CT-e", Texto(tot, "qCTe"));
+                        Cel(r.RelativeItem(1), "QTD. NF-e", Texto(tot, "qNFe"));
                         Cel(r.RelativeItem(2), "PRODUTO PREDOMINANTE", prodPred);
                         // Moeda is also used for the weight, so both print with two decimals in
                         // the current culture.
-                        Cel(r.RelativeItem(2), "VALOR TOTAL DA CARGA", "R$ " + Moeda(hx(tot, "vCarga")));
-                        Cel(r.RelativeItem(2), "PESO TOTAL", Moeda(hx(tot, "qCarga")) + " " + Unid(hx(tot, "cUnid")));
+                        Cel(r.RelativeItem(2), "VALOR TOTAL DA CARGA", "R$ " + Moeda(Texto(tot, "vCarga")));
+                        Cel(r.RelativeItem(2), "PESO TOTAL", Moeda(Texto(tot, "qCarga")) + " " + Unid(Texto(tot, "cUnid")));
                     });
 
                     // Seguro (junto da carga, antes das seções de serviço)
@@ -224,7 +224,7 @@ namespace CalvaNor.Core.Fiscal
                         col.Item().Border(0.6f).Row(r =>
                         {
                             Cel(r.RelativeItem(3), "CONTRATANTE DO SERVIÇO", contrNome);
-                            Cel(r.RelativeItem(2), "CNPJ/CPF CONTRATANTE", hy(contrDoc));
+                            Cel(r.RelativeItem(2), "CNPJ/CPF CONTRATANTE", FormatarCpfCnpj(contrDoc));
                         });
                     // Vale-pedágio and the payee only appear together with a CIOT; without a CIOT
                     // they are not printed even if present.
@@ -233,14 +233,14 @@ namespace CalvaNor.Core.Fiscal
                         col.Item().Border(0.6f).Row(r =>
                         {
                             Cel(r.RelativeItem(2), "CIOT", ciot);
-                            Cel(r.RelativeItem(2), "VALE-PEDÁGIO (FORNECEDOR)", vpForn.Length > 0 ? hy(vpForn) : "—");
+                            Cel(r.RelativeItem(2), "VALE-PEDÁGIO (FORNECEDOR)", vpForn.Length > 0 ? FormatarCpfCnpj(vpForn) : "—");
                             Cel(r.RelativeItem(1), "VALOR VALE-PED.", vpValor.Length > 0 ? "R$ " + Moeda(vpValor) : "—");
                         });
                         if (pagNome.Length > 0 || pagDoc.Length > 0)
                             col.Item().Border(0.6f).Row(r =>
                             {
                                 Cel(r.RelativeItem(3), "MOTORISTA AUTÔNOMO (RECEBE O FRETE)", pagNome);
-                                Cel(r.RelativeItem(2), "CPF/CNPJ DO AUTÔNOMO", hy(pagDoc));
+                                Cel(r.RelativeItem(2), "CPF/CNPJ DO AUTÔNOMO", FormatarCpfCnpj(pagDoc));
                             });
                     }
 
@@ -278,9 +278,9 @@ namespace CalvaNor.Core.Fiscal
             });
 
         // ===== format =====
-        // hx: null-safe para child-elements.
-        internal static string hx(XElement? p, string n) => p?.Element(Ns + n)?.Value ?? "";
-        internal static string hy(string? d) => CalvaNor.Core.Utils.Documentos.FormatarCpfCnpj(d);
+        // Texto: null-safe para child-elements.
+        internal static string Texto(XElement? p, string n) => p?.Element(Ns + n)?.Value ?? "";
+        internal static string FormatarCpfCnpj(string? d) => CalvaNor.Core.Utils.Documentos.FormatarCpfCnpj(d);
         /// <summary>
         /// Values are parsed with the invariant culture (dot as decimal separator), as the XML
         /// writes them, and formatted with "N2" in the current culture. Anything that fails to

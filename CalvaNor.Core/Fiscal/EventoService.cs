@@ -209,16 +209,16 @@ public sealed class EventoService
 
     private string MontarEvento(string chave, string tpEvento, int nSeq, XElement detEvento)
     {
-        var pChave = Dig(chave);
+        var chaveLimpa = Dig(chave);
         if (!Enum.TryParse<UFBrasil>(_emit.Uf, out var uf)) uf = UFBrasil.PA;
         var cOrgao = ((int)uf).ToString();
 
         var infEvento = new XElement(X("infEvento"),
-            new XAttribute("Id", $"ID{tpEvento}{pChave}{nSeq:D3}"),
+            new XAttribute("Id", $"ID{tpEvento}{chaveLimpa}{nSeq:D3}"),
             new XElement(X("cOrgao"), cOrgao),
             new XElement(X("tpAmb"), (int)_cfg.Ambiente),
             new XElement(X("CNPJ"), Documentos.Normalizar(_emit.Cnpj)),
-            new XElement(X("chCTe"), pChave),
+            new XElement(X("chCTe"), chaveLimpa),
             new XElement(X("dhEvento"), DateTimeOffset.Now.ToString("yyyy-MM-ddTHH:mm:sszzz")),
             new XElement(X("tpEvento"), tpEvento),
             new XElement(X("nSeqEvento"), nSeq),

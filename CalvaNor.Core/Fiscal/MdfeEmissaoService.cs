@@ -263,9 +263,9 @@ public sealed class MdfeEmissaoService
         bool temCiot = !string.IsNullOrWhiteSpace(e.Ciot);
         if (temCiot)
         {
-            var docRecCiot = Doc(e.DocRespCiot);
+            var docRespCiot = Doc(e.DocRespCiot);
             var ciot = new InfCIOT { CIOT = So(e.Ciot) };
-            if (docRecCiot.Length == 11) ciot.CPF = docRecCiot; else if (docRecCiot.Length == 14) ciot.CNPJ = docRecCiot;
+            if (docRespCiot.Length == 11) ciot.CPF = docRespCiot; else if (docRespCiot.Length == 14) ciot.CNPJ = docRespCiot;
             antt.InfCIOT = new List<InfCIOT> { ciot };
 
             // Vale-pedágio (somente com CIOT informado, fornecedor com CNPJ e valor positivo).
