@@ -85,7 +85,7 @@ public sealed class CteEmissaoService
             TpServ = (TipoServicoCTe)e.TipoServico,
             CMunIni = e.CodMunIni, XMunIni = e.MunIni, UFIni = Uf(e.UfIni),
             CMunFim = e.CodMunFim, XMunFim = e.MunFim, UFFim = Uf(e.UfFim),
-            Retira = SimNao.Sim, IndIEToma = (IndicadorIEDestinatario)MapIndIE(toma.IndicadorIE),
+            Retira = SimNao.Sim, IndIEToma = MapIndIE(toma.IndicadorIE),
         };
 
         inf.Emit = MontarEmit();
@@ -556,11 +556,11 @@ public sealed class CteEmissaoService
     /// <summary>
     /// Any indicator other than 1 or 2, including 9, maps to non-contributor.
     /// </summary>
-    private static int MapIndIE(int indicadorCliente) => indicadorCliente switch
+    private static IndicadorIEDestinatario MapIndIE(int indicadorCliente) => indicadorCliente switch
     {
-        1 => (int)IndicadorIEDestinatario.ContribuinteICMS,
-        2 => (int)IndicadorIEDestinatario.ContribuinteIsento,
-        _ => (int)IndicadorIEDestinatario.NaoContribuinte,
+        1 => IndicadorIEDestinatario.ContribuinteICMS,
+        2 => IndicadorIEDestinatario.ContribuinteIsento,
+        _ => IndicadorIEDestinatario.NaoContribuinte,
     };
 
     /// <summary>CRT do emitente: 1 Simples Nacional | 2 Simples — excesso de sublimite de receita bruta | 3 Regime Normal | 4 Simples — MEI.</summary>

@@ -217,19 +217,17 @@ public sealed class CteOsEmissaoService
             }
         };
 
-        var cteObj = cte;
-
         // This notice is added to the fiscal additional information only when the Simples Nacional
         // flag is set on the input, no matter which CRT was mapped for the issuer.
         if (e.SimplesNacional)
-            cteObj.InfCTe.Imp.InfAdFisco =
+            cte.InfCTe.Imp.InfAdFisco =
                 "Documento emitido por ME ou EPP optante pelo Simples Nacional; Não gera direito a crédito fiscal de ICMS.";
 
         // Whitespace runs are collapsed and the text is cut to 2000 characters.
         if (!string.IsNullOrWhiteSpace(e.Observacoes))
-            cteObj.InfCTe.Compl = new Compl { XObs = Truncar(e.Observacoes, 2000) };
+            cte.InfCTe.Compl = new Compl { XObs = Truncar(e.Observacoes, 2000) };
 
-        return cteObj;
+        return cte;
     }
 
     /// <summary>indIEToma: 1 = contribuinte (com IE), 2 = isento de IE, 9 = não contribuinte.

@@ -23,8 +23,7 @@ namespace CalvaNor.Core.Fiscal
 
         public static byte[] Gerar(string xmlMdfe)
         {
-            var doc = Montar(xmlMdfe);
-            return QuestPDF.Fluent.GenerateExtensions.GeneratePdf(doc);
+            return Montar(xmlMdfe).GeneratePdf();
         }
 
         private static IDocument Montar(string xmlMdfe)
