@@ -17,7 +17,7 @@ public sealed class CteRepositorio
     public IReadOnlyList<CteArmazenado> Listar(string? filtro, int? ambiente, int? modelo)
     {
         using var cn = Db.Abrir();
-        string sql = $"SELECT Id, Numero, Serie, Chave, DataEmissao, TomadorNome, RemetenteNome, DestinatarioNome, DestinatarioDoc, MunicipioFim, UfFim, ValorPrestacao, ValorReceber, Situacao, CStat, Motivo, Protocolo, (CASE WHEN DadosJson IS NULL OR DadosJson='' THEN 0 ELSE 1 END) AS TemDadosJson, (CASE WHEN RemetenteNome LIKE 'CT-e OS%' THEN 67 ELSE 57 END) AS Modelo, Ambiente FROM Ctes";
+        string sql = $"SELECT {ColsLista}, Ambiente FROM Ctes";
         var cond = new System.Collections.Generic.List<string>();
         if (ambiente.HasValue) cond.Add("Ambiente=@amb");
         // The model filter reuses that same sender name prefix rule; any model other than 57 or 67

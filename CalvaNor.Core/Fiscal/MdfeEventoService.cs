@@ -46,7 +46,7 @@ public sealed class MdfeEventoService
     // Monta o evEncMDFe com nProt + dtEnc + cUF + cMun.
     public string MontarXmlEncerramento(string chaveMdfe, string protocolo, DateTime dataEnc, string ufEnc, string codMunEnc)
     {
-        var cUF = Enum.TryParse(ufEnc, out UFBrasil u) ? ((int)u).ToString() : "15";
+        var cUF = Enum.TryParse(ufEnc, out UFBrasil u) ? ((int)u).ToString() : ((int)UFBrasil.PA).ToString();
         var evEnc = new XElement(X("evEncMDFe"),
             new XElement(X("descEvento"), "Encerramento"),
             new XElement(X("nProt"), So(protocolo)),
@@ -136,7 +136,7 @@ public sealed class MdfeEventoService
     private string MontarEvento(string chave, string tpEvento, int nSeq, XElement detEvento)
     {
         var chaveLimpa = So(chave);
-        var cOrgao = Enum.TryParse(_emit.Uf, out UFBrasil uf) ? ((int)uf).ToString() : "15";
+        var cOrgao = Enum.TryParse(_emit.Uf, out UFBrasil uf) ? ((int)uf).ToString() : ((int)UFBrasil.PA).ToString();
         var id = $"ID{tpEvento}{chaveLimpa}{nSeq:D2}";
         var dh = DateTimeOffset.Now.ToString("yyyy-MM-ddTHH:mm:sszzz");
 
